@@ -1,0 +1,48 @@
+using System;
+using System.Text;
+using System.Data;
+using System.Linq;
+using System.Collections.Generic;
+namespace MiviLin.CRMUpdater.CRM
+{
+    public static class Extensions
+    {
+        public static string ToCsv( this DataTable table, char dataDelimiter, char fieldDelimiter )
+        {
+            var builder = new StringBuilder();
+            builder.AppendLine( string.Join( fieldDelimiter.ToString(), ( from d in table.Columns.Cast<DataColumn>()
+                                                                          select d.Caption.Contains( fieldDelimiter ) ? dataDelimiter.ToString() + d.Caption + dataDelimiter.ToString() : d.Caption ).ToArray() ) );
+            builder.Append( string.Join( "\r\n", ( from row in table.Rows.Cast<DataRow>()
+                                                   select string.Join( fieldDelimiter.ToString(), ( from s in row.ItemArray
+                                                                                                     select ( ( s.ToString().Contains( fieldDelimiter ) ) || ( (s.GetType() == typeof( System.DBNull ) ? "" : s.ToString()).Contains( "\n" )) ) ? dataDelimiter.ToString() + ( s.GetType() == typeof( System.DBNull ) ? "" : s.ToString() ) + dataDelimiter.ToString() : ( s.GetType() == typeof( System.DBNull ) ? "" : s.ToString() ) ).ToArray() ) ).ToArray() ) );
+
+            return builder.ToString();
+        }
+
+        public static DataTable FromCsv( this string csv, char dataDelimiter, char fieldDelimiter )
+        {
+            var lines = csv.Replace( "\r\n", "\n" ).Split( '\n' );
+            var dt = new DataTable();
+            dt.Columns.AddRange( ( from c in lines.First().splitter( dataDelimiter, fieldDelimiter )
+                                   select new DataColumn( c ) ).ToArray() );
+            var lines2 = ( from r in lines.Skip( 1 )
+                           select new { result = dt.Rows.Add( r.splitter( dataDelimiter, fieldDelimiter ).ToArray() ), row = r } ).ToArray();
+            return dt;
+        }
+
+        private static IEnumerable<string> splitter( this string row, char dataDelimiter, char fieldDelimiter )
+        {
+            var ca = row.ToCharArray();
+            bool ignore = false;
+            var start = 0;
+            for ( int i = 0; i < ca.Length; i++ )
+            {
+                if ( ca[i] == dataDelimiter )
+                    ignore = !ignore;
+                else if ( ca[i] == fieldDelimiter && !ignore )
+                { yield return row.Substring( start, ( i - start ) ).Replace( dataDelimiter.ToString(), "" ); start = i + 1; }
+            }
+            yield return row.Substring( start, ca.Length - start ).Replace( dataDelimiter.ToString(), "" ).Replace("\n", "");
+        }
+    }
+}

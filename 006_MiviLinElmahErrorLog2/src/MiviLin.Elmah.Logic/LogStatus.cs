@@ -1,0 +1,9 @@
+namespace MiviLin.Elmah.Logic
+{
+    public enum LogStatus 
+    {
+        Succeed = 0,
+        AlreadyLogged = 1,
+        Failed = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace MiviLin.Elmah.Presenter
+{
+    public partial class AgentList
+    {
+        protected global::System.Web.UI.WebControls.Repeater rptAgents;
+    }
+}

@@ -1,0 +1,338 @@
+using System;
+using System.Linq;
+using System.Web;
+using System.Web.Profile;
+using System.Web.UI.WebControls;
+using MiviLin.Elmah.Logic;
+
+namespace MiviLin.Elmah.Presenter
+{
+    public partial class ErrorSearch : System.Web.UI.UserControl
+    {
+
+        #region Protected Properties
+
+        protected SearchRecordCollection SearchResults { get; private set; }
+
+        protected ErrorSearchFilter SearchFilter
+        {
+            get { return _searchFilter ?? (_searchFilter = new ErrorSearchFilter()); }
+            set { _searchFilter = value; }
+        }
+
+        #endregion
+
+        #region Events
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+
+            Keyword.Attributes.Add("onkeydown",
+                                   string.Format(
+                                       @"if ((event.which && event.which == 13) ||(event.keyCode && event.keyCode == 13)){{document.getElementById('{0}').click();return false;}} else return true;",
+                                       Search.ClientID));
+
+            if (!Page.IsPostBack)
+            {
+                SetSearchResults();
+            }
+        }
+
+        protected override void OnInit(EventArgs e)
+        {
+            base.OnInit(e);
+
+            if (!Page.IsPostBack)
+            {
+                CreateSearchFilterFromQueryString();
+                MapSavedSearchFilterToUI();
+                MapFilterToUI();
+            }
+        }
+
+        protected void Search_Click(object sender, EventArgs e)
+        {
+            var profile = Context.Profile.GetProfileGroup("SearchFilters");
+
+            profile.SetPropertyValue("DefaultSearchFilter", SearchFilter);
+
+            if (!Page.IsValid)
+            {
+                SearchFilter = new ErrorSearchFilter();
+                SetSearchResults();
+                return;
+            }
+
+            MapUIToFilter();
+            SetSearchResults();
+        }
+
+        protected void SaveFilter_Click(object sender, EventArgs e)
+        {
+            MapUIToFilter();
+            Utility.SaveSearchFilter(Context, "DefaultSearchFilter", SearchFilter);
+
+            var btn = sender as Button;
+            SearchFilter.Name = (FindControl("tbSearchFilterName" + btn.CommandArgument) as TextBox).Text;
+            SearchFilter.Id = int.Parse(btn.CommandArgument);
+
+            Utility.SaveSearchFilter(Context, string.Format("SearchFilter{0}", SearchFilter.Id), SearchFilter);
+
+            System.Web.UI.ScriptManager.RegisterStartupScript(Page, GetType(), "SaveFilterOk",
+                                                              @"alert(""Search filter is saved!"");", true);
+
+            SetSearchResults();
+        }
+
+        #endregion
+
+        #region Helper methods
+
+        private void SetSearchResults()
+        {
+            Results.SearchFilter = SearchFilter;
+            Results.Refresh();
+        }
+
+        private void MapFilterToUI()
+        {
+            InitializeApplications();
+            InitializeTimeFrames();
+            Keyword.Text = SearchFilter.Keyword;
+            InitializeResultViews();
+            InitializeErrorLevels();
+            InitializeErrorTypes();
+            InitializeUserTypes();
+        }
+
+        private void MapUIToFilter()
+        {
+            SearchFilter =
+                new ErrorSearchFilter(
+                    Applications.SelectedValues,
+                    TimeFrames.SelectedValue.ParseEnum<ErrorSearchFilter.TimeFrameEnum>(),
+                    Keyword.Text,
+                    ErrorTypes.CombinedEnumValues<ErrorSearchFilter.ErrorTypeEnum>(),
+                    ErrorLevels.CombinedEnumValues<ErrorSearchFilter.ErrorLevelEnum>(),
+                    UserTypes.CombinedEnumValues<ErrorSearchFilter.UserTypeEnum>(),
+                    ResultViews.SelectedValue.ParseEnum<ErrorSearchFilter.ResultViewGroup>());
+        }
+
+        private void MapSavedSearchFilterToUI()
+        {
+            var profile = Context.Profile.GetProfileGroup("SearchFilters");
+
+            for (int i = 1; i <= 10; i++)
+            {
+                (FindControl(string.Format("tbSearchFilterName{0}", i)) as TextBox).Text =
+                    (profile[string.Format("SearchFilter{0}", i)] as ErrorSearchFilter).Name;
+            }
+        }
+
+        private void InitializeApplications()
+        {
+            var dataService = new MiviLinElmahErrorService();
+            Applications.DataSource = dataService.GetApplicationsLastYear();
+            Applications.DataBind();
+
+            if (SearchFilter.AllApplications)
+            {
+                Applications.Items.Cast<ListItem>().ToList().ForEach(a => a.Selected = true);
+            }
+            else
+            {
+                SearchFilter.Applications.ToList().ForEach(a =>
+                    {
+                        var item = Applications.Items.FindByText(a);
+                        if (item != null)
+                        {
+                            item.Selected = true;
+                        }
+                    });
+            }
+        }
+
+        private void InitializeErrorLevels()
+        {
+            AddToErrorLevels("Error Level: 0,1", ErrorSearchFilter.ErrorLevelEnum.LessThan100);
+            AddToErrorLevels("Error Level: 2,3", ErrorSearchFilter.ErrorLevelEnum.Between100And399);
+            AddToErrorLevels("Error Level: 4,5", ErrorSearchFilter.ErrorLevelEnum.GreaterThanOrEqualTo400);
+        }
+
+        private void InitializeErrorTypes()
+        {
+            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.IF2007);
+            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.IF2016);
+        }
+
+        private void InitializeUserTypes()
+        {
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Anonymous);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Administrator);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Employee);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.External);
+        }
+
+        private void InitializeTimeFrames()
+        {
+            AddToTimeFrames("Last 12 hours", ErrorSearchFilter.TimeFrameEnum.Day0_5);
+            AddToTimeFrames("Last 24 hours", ErrorSearchFilter.TimeFrameEnum.Day1);
+            AddToTimeFrames("Last 48 hours", ErrorSearchFilter.TimeFrameEnum.Day2);
+            AddToTimeFrames("Last week", ErrorSearchFilter.TimeFrameEnum.Week);
+            AddToTimeFrames("Last month", ErrorSearchFilter.TimeFrameEnum.Month);
+            AddToTimeFrames("Last year", ErrorSearchFilter.TimeFrameEnum.Year);
+        }
+
+        private void InitializeResultViews()
+        {
+            AddToResultViews("Exception message", ErrorSearchFilter.ResultViewGroup.ExceptionMessage);
+            AddToResultViews("Exception type", ErrorSearchFilter.ResultViewGroup.ExceptionType);
+            AddToResultViews("Url", ErrorSearchFilter.ResultViewGroup.Url);
+            AddToResultViews("List view", ErrorSearchFilter.ResultViewGroup.Hosts);
+        }
+
+        private void AddToResultViews(string text, ErrorSearchFilter.ResultViewGroup resultViewGroup)
+        {
+            AddToList(ResultViews, text, resultViewGroup.ToString(), SearchFilter.ViewGroup == resultViewGroup);
+        }
+
+        private void AddToTimeFrames(string text, ErrorSearchFilter.TimeFrameEnum timeFrame)
+        {
+            AddToList(TimeFrames, text, timeFrame.ToString(), SearchFilter.TimeFrame == timeFrame);
+        }
+
+        private void AddToErrorLevels(string text, ErrorSearchFilter.ErrorLevelEnum errorLevel)
+        {
+            AddToList(ErrorLevels, text, errorLevel.ToString(), (SearchFilter.ErrorLevel & errorLevel) == errorLevel);
+        }
+
+        private void AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum errorType)
+        {
+            AddToList(ErrorTypes, errorType.ToString(), errorType.ToString(),
+                      (SearchFilter.ErrorType & errorType) == errorType);
+        }
+
+        private void AddToUserTypes(ErrorSearchFilter.UserTypeEnum userType)
+        {
+            AddToList(UserTypes, userType.ToString(), userType.ToString(), (SearchFilter.UserType & userType) == userType);
+        }
+
+        private void AddToList(ListControl control, string text, string value, bool selected)
+        {
+            control.Items.Add(new ListItem(text, value) {Selected = selected});
+        }
+
+        private ErrorSearchFilter _searchFilter;
+
+        private void CreateSearchFilterFromQueryString()
+        {
+            int searchFilterIndex;
+
+            if (!string.IsNullOrEmpty(Request.QueryString["fsid"]) &&
+                int.TryParse(Request.QueryString["fsid"], out searchFilterIndex))
+            {
+                var newSearchFilter =
+                    Utility.GetSearchFilter(Context, string.Format("SearchFilter{0}", searchFilterIndex));
+
+                if (newSearchFilter.Applications.Count == 0)
+                {
+                    newSearchFilter.AllApplications = true;
+                }
+
+                Utility.SaveSearchFilter(Context, "DefaultSearchFilter", newSearchFilter);
+
+                SearchFilter = newSearchFilter;
+            }
+            else
+            {
+                bool createSearchFilter = false;
+
+                bool allApplications = false;
+                string applications = string.Empty;
+                var timeFrame = ErrorSearchFilter.TimeFrameEnum.Week;
+                var resultGroupView = ErrorSearchFilter.ResultViewGroup.ExceptionMessage;
+                string keyword = string.Empty;
+
+                var errorLevel = ErrorSearchFilter.ErrorLevelEnum.Default;
+                var errorType = ErrorSearchFilter.ErrorTypeEnum.Default;
+                var userType = ErrorSearchFilter.UserTypeEnum.Default;
+
+                if (Request.QueryString["allapp"].IsNotNullOrEmpty() &&
+                    Request.QueryString["allapp"].ToLower() == "true")
+                {
+                    allApplications = true;
+                    createSearchFilter = true;
+                }
+                if (Request.QueryString["app"].IsNotNullOrEmpty())
+                {
+                    applications = Request.QueryString["app"];
+                    createSearchFilter = true;
+                }
+
+                int newEnum;
+                if (Request.QueryString["tf"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["tf"], out newEnum))
+                {
+                    timeFrame = (ErrorSearchFilter.TimeFrameEnum) Enum.ToObject(typeof (ErrorSearchFilter.TimeFrameEnum),
+                                                                                newEnum);
+                    createSearchFilter = true;
+                }
+
+                if (Request.QueryString["gv"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["gv"], out newEnum))
+                {
+                    resultGroupView = newEnum.EnumToObject<ErrorSearchFilter.ResultViewGroup>();
+                    createSearchFilter = true;
+                }
+
+                if (Request.QueryString["kw"].IsNotNullOrEmpty())
+                {
+                    keyword = Request.QueryString["kw"];
+                    createSearchFilter = true;
+                }
+
+                if (Request.QueryString["el"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["el"], out newEnum))
+                {
+                    errorLevel = newEnum.EnumToObject<ErrorSearchFilter.ErrorLevelEnum>();
+                    createSearchFilter = true;
+                }
+
+                if (Request.QueryString["et"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["et"], out newEnum))
+                {
+                    errorType = newEnum.EnumToObject<ErrorSearchFilter.ErrorTypeEnum>();
+                    createSearchFilter = true;
+                }
+
+                if (Request.QueryString["ut"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["ut"], out newEnum))
+                {
+                    userType = newEnum.EnumToObject<ErrorSearchFilter.UserTypeEnum>();
+                    createSearchFilter = true;
+                }
+
+                if (createSearchFilter)
+                {
+                    SearchFilter = new ErrorSearchFilter
+                                       {
+                                           AllApplications = allApplications,
+                                           TimeFrame = timeFrame,
+                                           ViewGroup = resultGroupView,
+                                           Keyword = HttpUtility.UrlDecode(keyword),
+                                           ErrorLevel = errorLevel,
+                                           ErrorType = errorType,
+                                           UserType = userType
+                                       };
+
+                    if (applications.IsNotNullOrEmpty())
+                    {
+                        var apps = applications.
+                            Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries).ToList();
+
+                        apps.ForEach(SearchFilter.Applications.Add);
+                    }
+                }
+            }
+        }
+
+        #endregion
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace MiviLin.Elmah.Presenter
+{
+    public partial class Last100Errors
+    {
+        protected global::System.Web.UI.WebControls.Repeater rptErrors;
+    }
+}
