@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Web;
+using System.Web.Configuration;
 using System.Reflection;
 using Elmah;
 
@@ -69,13 +70,11 @@ namespace MiviLin.Elmah.HttpModule
 				BindingFlags.Static |
 				BindingFlags.Instance;
 		
-			Type type = assembly.GetType("System.Web.CustomErrors");
-			object obj = ConfigurationSettings.GetConfig(CUSTOM_ERRORS_CONFIG_SECTION);
-			IDictionary dicRedirectCodes = (IDictionary)type.InvokeMember("_codeRedirects", exposuare, null, obj, new object[0]);
-			if(dicRedirectCodes[INTERNAL_SERVER_ERROR_STATUS_CODE]==null)
+			CustomErrorsSection obj = (CustomErrorsSection)ConfigurationSettings.GetConfig(CUSTOM_ERRORS_CONFIG_SECTION);
+			if(obj.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE]==null)
 				return;
 
-			string redirectToErrorPage=dicRedirectCodes[INTERNAL_SERVER_ERROR_STATUS_CODE] as string;
+			string redirectToErrorPage=obj.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE].Redirect;
 			if(redirectToErrorPage.Length>0)
 			{
 				if(redirectToErrorPage.IndexOf("?")==-1)
