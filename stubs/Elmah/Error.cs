@@ -31,10 +31,10 @@ namespace Elmah
 			Message = baseException.Message;
 			Source = baseException.Source;
 			Detail = e.ToString();
-			User = Thread.CurrentPrincipal.Identity.Name;
+			User = Thread.CurrentPrincipal.Identity.Name ?? string.Empty;
 			Time = DateTime.Now;
 
-			HttpException httpException = e as HttpException;
+			HttpException httpException = baseException as HttpException ?? e as HttpException;
 			if (httpException != null)
 				StatusCode = httpException.GetHttpCode();
 
@@ -102,13 +102,13 @@ namespace Elmah
 				throw new ArgumentNullException("reader");
 
 			reader.MoveToContent();
-			ApplicationName = reader.GetAttribute("application");
-			HostName = reader.GetAttribute("host");
-			Type = reader.GetAttribute("type");
-			Message = reader.GetAttribute("message");
-			Source = reader.GetAttribute("source");
-			Detail = reader.GetAttribute("detail");
-			User = reader.GetAttribute("user");
+			ApplicationName = reader.GetAttribute("application") ?? string.Empty;
+			HostName = reader.GetAttribute("host") ?? string.Empty;
+			Type = reader.GetAttribute("type") ?? string.Empty;
+			Message = reader.GetAttribute("message") ?? string.Empty;
+			Source = reader.GetAttribute("source") ?? string.Empty;
+			Detail = reader.GetAttribute("detail") ?? string.Empty;
+			User = reader.GetAttribute("user") ?? string.Empty;
 			string time = reader.GetAttribute("time");
 			Time = time == null ? DateTime.MinValue : XmlConvert.ToDateTime(time, XmlDateTimeSerializationMode.Local);
 			string statusCode = reader.GetAttribute("statusCode");

@@ -2,7 +2,7 @@
 // application's unhandled errors and dismiss those an assertion matches.
 using System;
 using System.Collections;
-using System.Configuration;
+using System.Runtime.CompilerServices;
 using System.Web;
 using Elmah.Assertions;
 
@@ -54,14 +54,32 @@ namespace Elmah
 		event ExceptionFilterEventHandler Filtering;
 	}
 
+	/// <summary>
+	/// The modules of an application. Mono's HttpApplication.Modules is still empty while the modules' Init runs,
+	/// so the modules of this library register themselves there and are handed out instead.
+	/// </summary>
 	public static class HttpModuleRegistry
 	{
+		private static readonly ConditionalWeakTable<HttpApplication, ArrayList> _registered = new ConditionalWeakTable<HttpApplication, ArrayList>();
+
+		internal static void Register(HttpApplication application, IHttpModule module)
+		{
+			ArrayList modules = _registered.GetOrCreateValue(application);
+			lock (modules)
+				modules.Add(module);
+		}
+
 		public static ICollection GetModules(HttpApplication application)
 		{
 			if (application == null)
 				throw new ArgumentNullException("application");
 
-			return application.Modules;
+			if (application.Modules.Count > 0)
+				return application.Modules;
+
+			ArrayList modules = _registered.GetOrCreateValue(application);
+			lock (modules)
+				return (ICollection)modules.Clone();
 		}
 	}
 
@@ -74,6 +92,7 @@ namespace Elmah
 
 		public virtual void Init(HttpApplication application)
 		{
+			HttpModuleRegistry.Register(application, this);
 			application.Error += new EventHandler(OnError);
 		}
 
@@ -109,27 +128,14 @@ namespace Elmah
 	}
 
 	/// <summary>
-	/// Dismisses the errors of the IExceptionFiltering modules that the configured assertion matches.
+	/// Dismisses the errors of the IExceptionFiltering modules that the assertion matches; Init is left to the
+	/// subclass (O1ErrorFilterModule), which reads the assertion and hooks OnErrorModuleFiltering.
 	/// </summary>
-	public class ErrorFilterModule : IHttpModule
+	public abstract class ErrorFilterModule : IHttpModule
 	{
 		protected IAssertion assert;
 
-		public virtual void Init(HttpApplication application)
-		{
-			ErrorFilterConfiguration config = (ErrorFilterConfiguration)ConfigurationSettings.GetConfig("elmah/errorFilter");
-			if (config == null)
-				return;
-
-			assert = config.Assertion;
-			HttpModuleCollection modules = (HttpModuleCollection)HttpModuleRegistry.GetModules(application);
-			for (int i = 0; i < modules.Count; i++)
-			{
-				IExceptionFiltering filtering = modules.Get(i) as IExceptionFiltering;
-				if (filtering != null)
-					filtering.Filtering += new ExceptionFilterEventHandler(OnErrorModuleFiltering);
-			}
-		}
+		public abstract void Init(HttpApplication application);
 
 		public virtual void Dispose()
 		{

@@ -16,7 +16,7 @@ namespace Elmah.Assertions
 	}
 
 	/// <summary>
-	/// Matches errors whose HTTP status code is the "statusCode" param, e.g. 404.
+	/// Matches errors whose HTTP status code (of the innermost HttpException) is the "statusCode" param, e.g. 404.
 	/// </summary>
 	public class StatusCodeAssertion : IAssertion
 	{
@@ -30,7 +30,7 @@ namespace Elmah.Assertions
 		public bool Test(object context)
 		{
 			ExceptionFilterEventArgs args = (ExceptionFilterEventArgs)context;
-			HttpException httpException = args.Exception as HttpException;
+			HttpException httpException = args.Exception.GetBaseException() as HttpException ?? args.Exception as HttpException;
 			return httpException != null && httpException.GetHttpCode() == _statusCode;
 		}
 	}
