@@ -40,7 +40,7 @@ namespace Elmah
 
 			if (context != null)
 			{
-				if (context.User != null && context.User.Identity.Name.Length > 0)
+				if (context.User != null && !string.IsNullOrEmpty(context.User.Identity.Name))
 					User = context.User.Identity.Name;
 				_serverVariables = new NameValueCollection(context.Request.ServerVariables);
 			}
