@@ -1,0 +1,86 @@
+// Stand-in for the CRM 4.0 SDK's property and value types (Microsoft.Crm.Sdk), written from the callers.
+using System;
+
+namespace Microsoft.Crm.Sdk
+{
+    public abstract class Property
+    {
+        public string Name { get; set; }
+
+        /// <summary>The value the PropertyCollection indexer reads and writes.</summary>
+        internal abstract object Content { get; set; }
+
+        /// <summary>The value as the CRM stand-in keeps it in its data file.</summary>
+        internal virtual string Text
+        {
+            get { return Convert.ToString(Content); }
+            set { Content = value; }
+        }
+
+        /// <summary>The value a query condition compares with.</summary>
+        internal virtual object MatchValue { get { return Content; } }
+    }
+
+    public class StringProperty : Property
+    {
+        public StringProperty() { }
+        public StringProperty(string name, string value) { Name = name; Value = value; }
+
+        public string Value { get; set; }
+        internal override object Content { get { return Value; } set { Value = (string)value; } }
+    }
+
+    public class Key
+    {
+        public Key() { }
+        public Key(Guid value) { Value = value; }
+
+        public Guid Value { get; set; }
+        public override string ToString() { return Value.ToString(); }
+    }
+
+    public class KeyProperty : Property
+    {
+        public KeyProperty() { }
+        public KeyProperty(string name, Key value) { Name = name; Value = value; }
+
+        public Key Value { get; set; }
+        internal override object Content { get { return Value; } set { Value = (Key)value; } }
+        internal override string Text { get { return Value.ToString(); } set { Value = new Key(new Guid(value)); } }
+        internal override object MatchValue { get { return Value.Value; } }
+    }
+
+    public class Lookup
+    {
+        public Lookup() { }
+        public Lookup(string type, Guid value) { this.type = type; Value = value; }
+
+        public string type { get; set; }
+        public Guid Value { get; set; }
+        public override string ToString() { return Value.ToString(); }
+    }
+
+    public class LookupProperty : Property
+    {
+        public LookupProperty() { }
+        public LookupProperty(string name, Lookup value) { Name = name; Value = value; }
+
+        public Lookup Value { get; set; }
+        internal override object Content { get { return Value; } set { Value = (Lookup)value; } }
+        internal override string Text
+        {
+            get { return Value.type + ":" + Value.Value; }
+            set { Value = new Lookup(value.Substring(0, value.IndexOf(':')), new Guid(value.Substring(value.IndexOf(':') + 1))); }
+        }
+        internal override object MatchValue { get { return Value.Value; } }
+    }
+
+    public class CrmNumber
+    {
+        public CrmNumber() { }
+        public CrmNumber(int value) { Value = value; }
+
+        public int Value { get; set; }
+        public override string ToString() { return Value.ToString(); }
+    }
+}
