@@ -65,6 +65,8 @@ namespace CrmStandIn
             string keyName = entity.Name + "id";
             if (!entity.Properties.Contains(keyName))
                 entity.Properties.Add(new KeyProperty(keyName, new Key(Guid.NewGuid())));
+            else if (FindRecord(entity.Name, ((Key)entity.Properties[keyName]).Value) != null)
+                throw Fault("Cannot insert duplicate key: " + entity.Name + " " + entity.Properties[keyName]);
             Section("records").Add(ToXml(entity));
             return ((Key)entity.Properties[keyName]).Value;
         }

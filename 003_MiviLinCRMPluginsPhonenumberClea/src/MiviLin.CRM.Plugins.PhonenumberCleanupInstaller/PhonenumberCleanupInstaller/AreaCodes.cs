@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Crm.Sdk;
-using MiviLin.CRM.Helpers;
 using Microsoft.Crm.SdkTypeProxy;
 
 namespace MiviLin.CRM.Plugins.PhonenumberCleanupInstaller
