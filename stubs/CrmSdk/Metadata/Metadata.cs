@@ -61,7 +61,11 @@ namespace Microsoft.Crm.Sdk.Metadata
         public CrmCascadeType CascadeUnshare { get; set; }
     }
 
-    public enum AttributeType { String, Lookup, PrimaryKey }
+    public enum AttributeType
+    {
+        String, Lookup, PrimaryKey, Memo, Integer, Boolean, DateTime, Decimal, Float, Money, Picklist, State, Status,
+        Owner, Customer, UniqueIdentifier, PartyList, Virtual
+    }
     public enum AttributeRequiredLevel { Recommended, Required }
     public enum OwnershipTypes { UserOwned }
     public enum AssociatedMenuBehavior { UseLabel }

@@ -16,7 +16,7 @@ namespace Microsoft.Crm.Sdk.Query
         internal abstract bool Matches(DynamicEntity entity);
     }
 
-    public class QueryExpression : QueryBase
+    public partial class QueryExpression : QueryBase
     {
         public FilterExpression Criteria { get; set; }
         public bool Distinct { get; set; }
@@ -54,6 +54,8 @@ namespace Microsoft.Crm.Sdk.Query
     public enum ConditionOperator
     {
         Equal,
+        NotEqual,
+        Null,
         NotNull
     }
 
@@ -72,6 +74,11 @@ namespace Microsoft.Crm.Sdk.Query
                 case ConditionOperator.Equal:
                     return value != null && string.Equals(Convert.ToString(value, CultureInfo.InvariantCulture),
                         Convert.ToString(Values[0], CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+                case ConditionOperator.NotEqual:
+                    return !string.Equals(Convert.ToString(value, CultureInfo.InvariantCulture),
+                        Convert.ToString(Values[0], CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
+                case ConditionOperator.Null:
+                    return value == null;
                 case ConditionOperator.NotNull:
                     return value != null;
                 default:

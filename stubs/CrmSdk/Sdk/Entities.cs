@@ -18,7 +18,7 @@ namespace Microsoft.Crm.Sdk
         public PropertyCollection Properties { get; set; }
     }
 
-    public class BusinessEntityCollection
+    public partial class BusinessEntityCollection
     {
         public BusinessEntityCollection() { BusinessEntities = new List<BusinessEntity>(); }
         public List<BusinessEntity> BusinessEntities { get; set; }

@@ -50,7 +50,7 @@ namespace Microsoft.Crm.Sdk
         internal override object MatchValue { get { return Value.Value; } }
     }
 
-    public class Lookup
+    public partial class Lookup
     {
         public Lookup() { }
         public Lookup(string type, Guid value) { this.type = type; Value = value; }
@@ -75,7 +75,7 @@ namespace Microsoft.Crm.Sdk
         internal override object MatchValue { get { return Value.Value; } }
     }
 
-    public class CrmNumber
+    public partial class CrmNumber
     {
         public CrmNumber() { }
         public CrmNumber(int value) { Value = value; }

@@ -53,7 +53,7 @@ namespace Microsoft.Crm.SdkTypeProxy
         internal BusinessEntityCollection RetrieveMultiple(QueryBase query, bool returnDynamicEntities)
         {
             BusinessEntityCollection result = new BusinessEntityCollection();
-            result.BusinessEntities.AddRange(CrmStore.Open().Records(query.EntityName).Where(query.Matches)
+            result.BusinessEntities.AddRange(Page(query, CrmStore.Open().Records(query.EntityName).Where(query.Matches), result)
                 .Select(e => returnDynamicEntities ? e : ToTyped(e)));
             return result;
         }

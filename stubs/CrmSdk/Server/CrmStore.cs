@@ -95,7 +95,7 @@ namespace CrmStandIn
             return new XElement("record",
                 new XAttribute("entity", entity.Name),
                 new XAttribute("id", entity.Properties[entity.Name + "id"].ToString()),
-                entity.Properties.Select(p => new XElement("property",
+                entity.Properties.Where(p => !CrmNullableValue.IsEmpty(p.Content)).Select(p => new XElement("property",
                     new XAttribute("name", p.Name), new XAttribute("type", p.GetType().FullName), p.Text)));
         }
 
