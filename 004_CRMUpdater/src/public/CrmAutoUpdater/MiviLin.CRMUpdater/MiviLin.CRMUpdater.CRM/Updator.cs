@@ -222,6 +222,7 @@ namespace MiviLin.CRMUpdater.CRM
         public void UploadToCrm(DataTable table, string entity)
         {
             ErrorCounter = 0;
+            Finished = false;
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(toCrm), new object[] { table, entity});
         }
@@ -514,6 +515,7 @@ namespace MiviLin.CRMUpdater.CRM
         public void ChangeStateInCrm(DataTable table, string entityName)
         {
             ErrorCounter = 0;
+            Finished = false;
 
             ThreadPool.QueueUserWorkItem(new WaitCallback(changeStateInCrm), new object[] { table, entityName });
         }
