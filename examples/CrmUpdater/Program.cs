@@ -48,9 +48,9 @@ namespace CrmUpdater
             if (updator.Error)
                 return 1;
 
-            string entity = args.Length > 2 ? args[2] : null;
-            QueryItem query = args.Length > 4 && args[1] == "get" ? Query(updator, entity, args[4])
-                : args.Length > 3 && args[1] == "delete" ? Query(updator, entity, args[3]) : null;
+            string entity = args.ElementAtOrDefault(2);
+            string queryName = args[1] == "get" ? args.ElementAtOrDefault(4) : args[1] == "delete" ? args.ElementAtOrDefault(3) : null;
+            QueryItem query = queryName == null ? null : updator.GetQueries(entity).Single(q => q.SavedQueryName == queryName);
             switch (args[1])
             {
                 case "entities":
@@ -86,11 +86,6 @@ namespace CrmUpdater
             if (args[1] == "upload" || args[1] == "setstate")
                 Console.WriteLine("Finished with {0} error(s)", updator.ErrorCounter);
             return updator.Error ? 1 : 0;
-        }
-
-        static QueryItem Query(Updator updator, string entity, string name)
-        {
-            return updator.GetQueries(entity).Single(q => q.SavedQueryName == name);
         }
 
         static void WaitFor(Updator updator)
