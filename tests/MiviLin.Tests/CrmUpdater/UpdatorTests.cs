@@ -188,7 +188,7 @@ namespace MiviLin.Tests.CrmUpdater
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
                 // The X server stops once this test process has ended.
-                string script = "Xvfb -displayfd 1 -nolisten tcp & while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null; do sleep 1; done; kill $!";
+                string script = "Xvfb -displayfd 1 -nolisten tcp & while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null; do sleep 1; done; kill $!; wait";
                 Process xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"" + script + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
             }
