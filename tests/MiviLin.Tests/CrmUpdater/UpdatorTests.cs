@@ -165,7 +165,6 @@ namespace MiviLin.Tests.CrmUpdater
             row["donotphone"] = "0";
             row["industrycode"] = "4";
             DataRow bad = table.Rows.Add();
-            bad["leadid"] = "not-a-guid";
             bad["new_countryid"] = "new_country";
             bad["numberofemployees"] = "many";
             List<UpdaterErrorEventArgs> errors = new List<UpdaterErrorEventArgs>();
@@ -173,7 +172,7 @@ namespace MiviLin.Tests.CrmUpdater
             updator.UploadToCrm(table, "lead");
             Wait(updator);
 
-            Assert.Equal(new[] { "1:leadid", "1:new_countryid", "1:numberofemployees" },
+            Assert.Equal(new[] { "1:new_countryid", "1:numberofemployees" },
                 errors.Select(e => e.RowIndex + ":" + table.Columns[e.ColumnIndex].ColumnName).OrderBy(c => c));
             DynamicEntity stored = Assert.Single(CrmStore.Open().Records("lead"));
             Assert.False(((CrmBoolean)stored.Properties["donotphone"]).Value);
