@@ -89,11 +89,12 @@ namespace MiviLin.Tests.CrmUpdater
         }
 
         [Fact]
-        public void UploadUpdatesKeyedRowsAndReportsBadRows()
+        public void UploadUpdatesKeyedRowsCreatesOthersAndReportsBadRows()
         {
             Updator updator = LogIn();
             DataTable table = updator.GetRecords(null, "new_country").ToCsv('"', ';').Replace(";Belgium;", ";België;").FromCsv('"', ';');
             table.Rows.Add("not-a-guid", "Bad", "1");
+            table.Rows.Add("", "Narnia", "998");
             List<UpdaterErrorEventArgs> errors = new List<UpdaterErrorEventArgs>();
             List<int> uploaded = new List<int>();
             updator.ErrorOccurred += (s, e) => errors.Add(e);
@@ -105,21 +106,8 @@ namespace MiviLin.Tests.CrmUpdater
             UpdaterErrorEventArgs error = Assert.Single(errors);
             Assert.Equal(2, error.RowIndex);
             Assert.Equal(0, error.ColumnIndex);
-            Assert.Equal(new[] { 0, 1 }, uploaded);
-            Assert.Equal(new[] { "Atlantis", "België" }, Names(updator));
-        }
-
-        [Fact]
-        public void UploadWithoutKeyColumnCreates()
-        {
-            Updator updator = LogIn();
-            DataTable table = "new_name;new_telephoneprefix\r\nNarnia;998".FromCsv('"', ';');
-
-            updator.UploadToCrm(table, "new_country");
-            Wait(updator);
-
-            Assert.False(updator.Error);
-            Assert.Equal(new[] { "Atlantis", "Belgium", "Narnia" }, Names(updator));
+            Assert.Equal(new[] { 0, 1, 3 }, uploaded);
+            Assert.Equal(new[] { "Atlantis", "België", "Narnia" }, Names(updator));
         }
 
         [Fact]

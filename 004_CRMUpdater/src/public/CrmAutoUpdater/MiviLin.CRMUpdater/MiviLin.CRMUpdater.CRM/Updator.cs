@@ -1052,13 +1052,13 @@ namespace MiviLin.CRMUpdater.CRM
                                             } 
                 },
                 {"PrimaryKey", (string val) => { 
-                                                return new KeyProperty { 
+                                                return string.IsNullOrEmpty(val) ? null : new KeyProperty { 
                                                     Value = new Key(new Guid(val))
                                                 };
                                             } 
                 },
                 {"Key", (string val) => { 
-                                                return new KeyProperty { 
+                                                return string.IsNullOrEmpty(val) ? null : new KeyProperty { 
                                                     Value = new Key(new Guid(val))
                                                 };
                                             } 
