@@ -8,6 +8,11 @@ namespace MiviLin.Elmah.Logic
     /// </summary>
     public class ComWrapper
     {
+        enum COMPUTER_NAME_FORMAT
+        {
+            ComputerNameDnsFullyQualified = 3
+        }
+
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         static extern bool GetComputerNameEx(COMPUTER_NAME_FORMAT NameType, [Out] StringBuilder lpBuffer, ref uint lpnSize);
 

@@ -17,7 +17,7 @@ namespace MiviLin.Elmah.Logic
             Provider = provider;
         }
 
-        public Agent GetByCreatedOn(DateTime creationDate, string agentName)
+        public MiviLin.Elmah.Data.Agent GetByCreatedOn(DateTime creationDate, string agentName)
         {
             return Provider.Context.Agents.Where(agent => agent.CreatedOn == creationDate && agent.Name == agentName).FirstOrDefault();
         }
@@ -46,7 +46,7 @@ namespace MiviLin.Elmah.Logic
         /// <summary>
         /// Saves the agent to the database
         /// </summary>
-        public void Save(Agent agent)
+        public void Save(MiviLin.Elmah.Data.Agent agent)
         {
             if (!Provider.Context.Agents.Contains(agent))
             {
