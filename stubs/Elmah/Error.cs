@@ -108,7 +108,7 @@ namespace Elmah
 			Message = reader.GetAttribute("message");
 			Source = reader.GetAttribute("source");
 			Detail = reader.GetAttribute("detail");
-			User = reader.GetAttribute("user");
+			User = reader.GetAttribute("user") ?? string.Empty;
 			string time = reader.GetAttribute("time");
 			Time = time == null ? DateTime.MinValue : XmlConvert.ToDateTime(time, XmlDateTimeSerializationMode.Local);
 			string statusCode = reader.GetAttribute("statusCode");
