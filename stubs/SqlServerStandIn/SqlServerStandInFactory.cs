@@ -21,9 +21,10 @@ namespace SqlServerStandIn
     {
         internal readonly SqliteConnection Inner = new SqliteConnection();
 
+        // LINQ to SQL reads MultipleActiveResultSets here: SQLite keeps several readers open on one connection.
         public override string ConnectionString
         {
-            get { return Inner.ConnectionString; }
+            get { return Inner.ConnectionString + ";MultipleActiveResultSets=True"; }
             set { Inner.ConnectionString = value; }
         }
 
