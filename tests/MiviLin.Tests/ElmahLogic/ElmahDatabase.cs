@@ -1,0 +1,79 @@
+using System;
+using System.Configuration;
+using System.Data.Common;
+using System.IO;
+using System.Xml;
+using Elmah;
+using MiviLin.Elmah.Logic;
+using Xunit;
+
+namespace MiviLin.Tests.ElmahLogic
+{
+    [CollectionDefinition("ElmahDatabase")]
+    public class ElmahDatabaseCollection
+    {
+    }
+
+    /// <summary>
+    /// The test database of App.config, made afresh from ElmahDatabase.sql, and errors logged in the 009 module's form.
+    /// </summary>
+    internal static class ElmahDatabase
+    {
+        public const string Firefox = "Mozilla/5.0 (X11; Linux x86_64; rv:120.0) Gecko/20100101 Firefox/120.0";
+        public const string Googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)";
+
+        public static void Create()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            File.Delete(Path.Combine(folder, "elmah-test.db"));
+            Execute(File.ReadAllText(Path.Combine(folder, "ElmahLogic", "ElmahDatabase.sql")));
+        }
+
+        public static void Execute(string sql)
+        {
+            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["MiviLinElmah"];
+            using (DbConnection connection = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection())
+            {
+                connection.ConnectionString = settings.ConnectionString;
+                connection.Open();
+                DbCommand command = connection.CreateCommand();
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static string ErrorXml(Guid id, string application, string message, string url, string user,
+            string userAgent, string address, DateTime time)
+        {
+            Error error = new Error
+            {
+                ApplicationName = application, HostName = "web01", Type = "System.InvalidOperationException",
+                Message = message, Source = "App_Web", Detail = "at Page_Load()", User = user, Time = time, StatusCode = 500
+            };
+            error.ServerVariables.Add("URL", url);
+            error.ServerVariables.Add("HTTP_USER_AGENT", userAgent);
+            error.ServerVariables.Add("REMOTE_ADDR", address);
+            StringWriter text = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(text))
+            {
+                writer.WriteStartElement("error");
+                writer.WriteAttributeString("errorId", id.ToString());
+                error.ToXml(writer);
+                writer.WriteEndElement();
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// Saves an error as the web service's LogError does; returns its id.
+        /// </summary>
+        public static Guid Log(string application, string message, string url = "/Default.aspx", string user = "",
+            string userAgent = Firefox, string address = "83.134.1.2", double minutesAgo = 10)
+        {
+            Guid id = Guid.NewGuid();
+            string xml = ErrorXml(id, application, message, url, user, userAgent, address, DateTime.Now.AddMinutes(-minutesAgo));
+            Assert.Equal(LogStatus.Succeed, new MiviLinElmahErrorService().SaveError(xml, id));
+            return id;
+        }
+    }
+}
