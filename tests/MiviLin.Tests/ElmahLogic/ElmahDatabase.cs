@@ -14,13 +14,11 @@ namespace MiviLin.Tests.ElmahLogic
     {
     }
 
-    /// <summary>
-    /// The test database of App.config, made afresh from ElmahDatabase.sql, and errors logged in the 009 module's form.
-    /// </summary>
+    // The test database of App.config, made afresh from ElmahDatabase.sql; errors logged in the 009 module's form.
     internal static class ElmahDatabase
     {
-        public const string Firefox = "Mozilla/5.0 (X11; Linux x86_64; rv:120.0) Gecko/20100101 Firefox/120.0";
-        public const string Googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1; +http://www.google.com/bot.html)";
+        public const string Firefox = "Mozilla/5.0 Firefox/120.0";
+        public const string Googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1)";
 
         public static void Create()
         {
@@ -64,9 +62,7 @@ namespace MiviLin.Tests.ElmahLogic
             return text.ToString();
         }
 
-        /// <summary>
-        /// Saves an error as the web service's LogError does; returns its id.
-        /// </summary>
+        // Saves an error as the web service's LogError does.
         public static Guid Log(string application, string message, string url = "/Default.aspx", string user = "",
             string userAgent = Firefox, string address = "83.134.1.2", double minutesAgo = 10)
         {
