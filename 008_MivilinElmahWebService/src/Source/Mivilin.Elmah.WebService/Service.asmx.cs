@@ -8,6 +8,7 @@ using log4net;
 using log4net.Config;
 using MiviLin.Elmah.Data;
 using MiviLin.Elmah.Logic;
+using Agent = MiviLin.Elmah.Data.Agent;
 
 namespace MiviLin.Elmah.WebService
 {
