@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml;
+using MiviLin.Elmah.Agent;
+using MiviLin.Elmah.Agent.ElmahWebService;
+using Xunit;
+
+namespace MiviLin.Tests.Agent
+{
+    /// <summary>
+    /// The agent's pass over a folder, against the running web service site whose URL the test App.config names.
+    /// </summary>
+    public class AgentTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
+
+        public AgentTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "errors"));
+            Directory.CreateDirectory(Path.Combine(_root, "invalid"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+        }
+
+        [Fact]
+        public void PassLogsAndRemovesFilesAndMovesInvalidOnes()
+        {
+            var configuration = Configuration(AgentConfiguration.Load().ElmahWebServiceUrl);
+            var service = new Service { Url = configuration.ElmahWebServiceUrl };
+            Guid newId = Guid.NewGuid(), loggedId = Guid.NewGuid();
+            Assert.Equal(0, service.LogError(ErrorXml(loggedId), loggedId));
+            var fresh = Write("error-new.xml", ErrorXml(newId));
+            var already = Write("error-logged.xml", ErrorXml(loggedId));
+            var broken = Write("error-broken.xml", "<error errorId=");
+            var other = Write("notes.txt", "not matched by the filter");
+
+            Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
+
+            Assert.False(File.Exists(fresh));
+            Assert.False(File.Exists(already));
+            Assert.False(File.Exists(broken));
+            Assert.True(File.Exists(Path.Combine(_root, "invalid", "error-broken.xml")));
+            Assert.True(File.Exists(other));
+            Assert.Equal(1, service.LogError(ErrorXml(newId), newId));
+        }
+
+        [Fact]
+        public void UnreachableServiceLeavesFilesForTheNextBeat()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var url = new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString();
+            var file = Write("error-new.xml", ErrorXml(Guid.NewGuid()));
+
+            Assert.Equal(1234, Program.Beat(Configuration(url), new Service { Url = url }, 1234));
+
+            Assert.True(File.Exists(file));
+        }
+
+        private AgentConfiguration Configuration(string url)
+        {
+            return new AgentConfiguration(new DateTime(2026, 1, 1), "AgentTests", "agent tests",
+                Path.Combine(_root, "errors"), "error-*.xml", Path.Combine(_root, "invalid"), url);
+        }
+
+        private string Write(string name, string content)
+        {
+            var path = Path.Combine(_root, "errors", name);
+            File.WriteAllText(path, content);
+            return path;
+        }
+
+        private static string ErrorXml(Guid errorId)
+        {
+            return string.Format("<error errorId=\"{0}\" application=\"AgentTests\" host=\"tests\" type=\"System.Exception\" message=\"agent test\" time=\"{1}\" statusCode=\"500\"><serverVariables /></error>",
+                errorId, XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local));
+        }
+    }
+}
