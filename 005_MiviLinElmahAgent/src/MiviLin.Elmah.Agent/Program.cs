@@ -78,10 +78,12 @@ namespace MiviLin.Elmah.Agent
             if (errorId == Guid.Empty || service.LogError(xml, errorId) == Failed)
             {
                 File.Move(file, Path.Combine(configuration.InvalidLogFileFolder, Path.GetFileName(file)));
+                Console.WriteLine("{0:u} Not logged, moved to the invalid folder: {1}", DateTime.Now, file);
             }
             else
             {
                 File.Delete(file);
+                Console.WriteLine("{0:u} Logged: {1}", DateTime.Now, file);
             }
         }
     }
