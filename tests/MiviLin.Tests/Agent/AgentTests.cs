@@ -11,57 +11,75 @@ namespace MiviLin.Tests.Agent
 {
     /// <summary>
     /// The agent's pass over a folder, against the running web service site whose URL the test App.config names.
+    /// Mono's web service client turns its AppDomain's configuration into the web one, which would hide App.config
+    /// from the tests that follow: each test runs in a domain of its own, as the agent runs in a process of its own.
     /// </summary>
-    public class AgentTests : IDisposable
+    public class AgentTests
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
-
-        public void Dispose()
-        {
-            Directory.Delete(_root, true);
-        }
-
         [Fact]
         public void PassLogsAndRemovesFilesAndMovesInvalidOnes()
         {
-            var configuration = Configuration(AgentConfiguration.Load().ElmahWebServiceUrl);
-            var service = new Service { Url = configuration.ElmahWebServiceUrl };
-            Guid newId = Guid.NewGuid(), loggedId = Guid.NewGuid();
-            Assert.Equal(0, service.LogError(ErrorXml(loggedId), loggedId));
-            var fresh = Write(configuration, "error-new.xml", ErrorXml(newId));
-            var already = Write(configuration, "error-logged.xml", ErrorXml(loggedId));
-            var broken = Write(configuration, "error-broken.xml", "<error errorId=");
-            var other = Write(configuration, "notes.txt", "not matched by the filter");
+            InOwnDomain(() =>
+            {
+                var configuration = Configuration(AgentConfiguration.Load().ElmahWebServiceUrl);
+                var service = new Service { Url = configuration.ElmahWebServiceUrl };
+                Guid newId = Guid.NewGuid(), loggedId = Guid.NewGuid();
+                Assert.Equal(0, service.LogError(ErrorXml(loggedId), loggedId));
+                var fresh = Write(configuration, "error-new.xml", ErrorXml(newId));
+                var already = Write(configuration, "error-logged.xml", ErrorXml(loggedId));
+                var broken = Write(configuration, "error-broken.xml", "<error errorId=");
+                var other = Write(configuration, "notes.txt", "not matched by the filter");
 
-            Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
+                Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
 
-            Assert.False(File.Exists(fresh));
-            Assert.False(File.Exists(already));
-            Assert.False(File.Exists(broken));
-            Assert.True(File.Exists(Path.Combine(configuration.InvalidLogFileFolder, "error-broken.xml")));
-            Assert.True(File.Exists(other));
-            Assert.Equal(1, service.LogError(ErrorXml(newId), newId));
+                Assert.False(File.Exists(fresh));
+                Assert.False(File.Exists(already));
+                Assert.False(File.Exists(broken));
+                Assert.True(File.Exists(Path.Combine(configuration.InvalidLogFileFolder, "error-broken.xml")));
+                Assert.True(File.Exists(other));
+                Assert.Equal(1, service.LogError(ErrorXml(newId), newId));
+            });
         }
 
         [Fact]
         public void UnreachableServiceLeavesFilesForTheNextBeat()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var configuration = Configuration(new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString());
-            var file = Write(configuration, "error-new.xml", ErrorXml(Guid.NewGuid()));
+            InOwnDomain(() =>
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                var configuration = Configuration(new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString());
+                var file = Write(configuration, "error-new.xml", ErrorXml(Guid.NewGuid()));
 
-            Assert.Equal(1234, Program.Beat(configuration, new Service { Url = configuration.ElmahWebServiceUrl }, 1234));
+                Assert.Equal(1234, Program.Beat(configuration, new Service { Url = configuration.ElmahWebServiceUrl }, 1234));
 
-            Assert.True(File.Exists(file));
+                Assert.True(File.Exists(file));
+            });
         }
 
-        private AgentConfiguration Configuration(string url)
+        private static void InOwnDomain(CrossAppDomainDelegate test)
         {
+            var domain = AppDomain.CreateDomain("agent", null, AppDomain.CurrentDomain.SetupInformation);
+            var root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
+            domain.SetData("root", root);
+            try
+            {
+                domain.DoCallBack(test);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Directory.Delete(root, true);
+            }
+        }
+
+        private static AgentConfiguration Configuration(string url)
+        {
+            var root = (string)AppDomain.CurrentDomain.GetData("root");
             var configuration = new AgentConfiguration(new DateTime(2026, 1, 1), "AgentTests", "agent tests",
-                Path.Combine(_root, "errors"), "error-*.xml", Path.Combine(_root, "invalid"), url);
+                Path.Combine(root, "errors"), "error-*.xml", Path.Combine(root, "invalid"), url);
             Directory.CreateDirectory(configuration.ErrorXmlSourceFolder);
             Directory.CreateDirectory(configuration.InvalidLogFileFolder);
             return configuration;
