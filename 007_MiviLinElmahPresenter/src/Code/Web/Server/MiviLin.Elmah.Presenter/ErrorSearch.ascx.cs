@@ -155,41 +155,41 @@ namespace MiviLin.Elmah.Presenter
 
         private void InitializeErrorLevels()
         {
-            AddToErrorLevels("Error Level: 0,1", ErrorSearchFilter.ErrorLevelEnum.LessThan100);
-            AddToErrorLevels("Error Level: 2,3", ErrorSearchFilter.ErrorLevelEnum.Between100And399);
-            AddToErrorLevels("Error Level: 4,5", ErrorSearchFilter.ErrorLevelEnum.GreaterThanOrEqualTo400);
+            AddToErrorLevels("Error Level: 0,1", ErrorSearchFilter.ErrorLevelEnum.Level1);
+            AddToErrorLevels("Error Level: 2,3", ErrorSearchFilter.ErrorLevelEnum.Level2);
+            AddToErrorLevels("Error Level: 4,5", ErrorSearchFilter.ErrorLevelEnum.Level3);
         }
 
         private void InitializeErrorTypes()
         {
-            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.IF2007);
-            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.IF2016);
+            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.Infrastructure);
+            AddToErrorTypes(ErrorSearchFilter.ErrorTypeEnum.Code);
         }
 
         private void InitializeUserTypes()
         {
             AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Anonymous);
-            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Administrator);
-            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Employee);
-            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.External);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.User);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.Webbots);
+            AddToUserTypes(ErrorSearchFilter.UserTypeEnum.HomeUser);
         }
 
         private void InitializeTimeFrames()
         {
-            AddToTimeFrames("Last 12 hours", ErrorSearchFilter.TimeFrameEnum.Day0_5);
-            AddToTimeFrames("Last 24 hours", ErrorSearchFilter.TimeFrameEnum.Day1);
-            AddToTimeFrames("Last 48 hours", ErrorSearchFilter.TimeFrameEnum.Day2);
-            AddToTimeFrames("Last week", ErrorSearchFilter.TimeFrameEnum.Week);
-            AddToTimeFrames("Last month", ErrorSearchFilter.TimeFrameEnum.Month);
-            AddToTimeFrames("Last year", ErrorSearchFilter.TimeFrameEnum.Year);
+            AddToTimeFrames("Last 12 hours", ErrorSearchFilter.TimeFrameEnum.Last12Hours);
+            AddToTimeFrames("Last 24 hours", ErrorSearchFilter.TimeFrameEnum.Last24Hours);
+            AddToTimeFrames("Last 48 hours", ErrorSearchFilter.TimeFrameEnum.Last48Hours);
+            AddToTimeFrames("Last week", ErrorSearchFilter.TimeFrameEnum.LastWeek);
+            AddToTimeFrames("Last month", ErrorSearchFilter.TimeFrameEnum.LastMonth);
+            AddToTimeFrames("Last year", ErrorSearchFilter.TimeFrameEnum.LastYear);
         }
 
         private void InitializeResultViews()
         {
             AddToResultViews("Exception message", ErrorSearchFilter.ResultViewGroup.ExceptionMessage);
             AddToResultViews("Exception type", ErrorSearchFilter.ResultViewGroup.ExceptionType);
-            AddToResultViews("Url", ErrorSearchFilter.ResultViewGroup.Url);
-            AddToResultViews("List view", ErrorSearchFilter.ResultViewGroup.Hosts);
+            AddToResultViews("Url", ErrorSearchFilter.ResultViewGroup.URL);
+            AddToResultViews("List view", ErrorSearchFilter.ResultViewGroup.ListView);
         }
 
         private void AddToResultViews(string text, ErrorSearchFilter.ResultViewGroup resultViewGroup)
@@ -250,13 +250,13 @@ namespace MiviLin.Elmah.Presenter
 
                 bool allApplications = false;
                 string applications = string.Empty;
-                var timeFrame = ErrorSearchFilter.TimeFrameEnum.Week;
+                var timeFrame = ErrorSearchFilter.TimeFrameEnum.LastWeek;
                 var resultGroupView = ErrorSearchFilter.ResultViewGroup.ExceptionMessage;
                 string keyword = string.Empty;
 
-                var errorLevel = ErrorSearchFilter.ErrorLevelEnum.Default;
-                var errorType = ErrorSearchFilter.ErrorTypeEnum.Default;
-                var userType = ErrorSearchFilter.UserTypeEnum.Default;
+                var errorLevel = ErrorSearchFilter.ErrorLevelEnum.All;
+                var errorType = ErrorSearchFilter.ErrorTypeEnum.All;
+                var userType = ErrorSearchFilter.UserTypeEnum.All;
 
                 if (Request.QueryString["allapp"].IsNotNullOrEmpty() &&
                     Request.QueryString["allapp"].ToLower() == "true")
