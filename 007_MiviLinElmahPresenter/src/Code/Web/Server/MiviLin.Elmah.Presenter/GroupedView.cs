@@ -1,5 +1,6 @@
 using System;
 using System.Web;
+using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using MiviLin.Elmah.Logic;
@@ -15,6 +16,11 @@ namespace MiviLin.Elmah.Presenter
 
         public ErrorSearchFilter SearchFilter { get; set; }
 
+        protected override HtmlTextWriterTag TagKey
+        {
+            get { return HtmlTextWriterTag.Div; }
+        }
+
         public void Refresh()
         {
             Controls.Clear();
@@ -29,7 +35,7 @@ namespace MiviLin.Elmah.Presenter
 
                 var header = new HtmlGenericControl("div");
                 header.Attributes.Add("class", "searchgroupheader");
-                header.InnerHtml = string.Format("{0} <span class=\"count\">{1} errors</span>, last {2} ago",
+                header.InnerHtml = string.Format("{0} <span class=\"count\">{1} errors</span>, the last {2} ago",
                                                  HttpUtility.HtmlEncode(record.Key), record.Count,
                                                  GetTimeAgo(record.MostRecent));
                 group.Controls.Add(header);
