@@ -1,14 +1,12 @@
 // Client side of RequiredFieldValidatorForCheckBoxLists: valid when a box of the list is checked.
 function RequiredFieldValidatorForCheckBoxListsIsValid(val) {
+    var valid = false;
     var list = document.getElementById(val.controltovalidate);
-    if (list == null) {
-        return true;
-    }
-    var boxes = list.getElementsByTagName("input");
+    var boxes = list == null ? [] : list.getElementsByTagName("input");
     for (var i = 0; i < boxes.length; i++) {
-        if (boxes[i].checked) {
-            return true;
-        }
+        valid = valid || boxes[i].checked;
     }
-    return false;
+    // Mono's validation script leaves showing the message to the evaluation function.
+    ValidatorUpdateDisplay(val, valid || list == null);
+    return valid || list == null;
 }
