@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
+using MiviLin.Elmah.Agent.ElmahWebService;
+using Xunit;
+using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
+
+namespace MiviLin.Tests.Presenter
+{
+    /// <summary>
+    /// The web service (8086) and the presenter site (8087) on the service's database, each started with
+    /// scripts/serve-site.sh unless it already answers; errors of one new application and an agent logged
+    /// through the web service as the agent sends them.
+    /// </summary>
+    public class PresenterSiteFixture : IDisposable
+    {
+        public const string SiteUrl = "http://127.0.0.1:8087/";
+        public readonly string App = "/LM/W3SVC/1/ROOT/Presenter" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string Agent = "Presenter tests " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly Guid CartErrorId = Guid.NewGuid();
+        private readonly List<int> _started = new List<int>();
+        private readonly string _root;
+
+        public PresenterSiteFixture()
+        {
+            _root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(_root, "MiviLin.sln")))
+                _root = Path.GetDirectoryName(_root.TrimEnd('/'));
+            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", 8086, "Service.asmx");
+            Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", 8087, "");
+
+            var service = new Service { Url = "http://127.0.0.1:8086/Service.asmx" };
+            Log(service, CartErrorId, "Null reference in the cart", "", Firefox);
+            Log(service, Guid.NewGuid(), "Null reference in the cart", "DOMAIN\\jan", Firefox);
+            Log(service, Guid.NewGuid(), "Timeout in the shop", "", Googlebot);
+            service.SetHeartbeat(new HeartbeatRequest
+                { Name = Agent, Description = "sends test errors", CreatedOn = DateTime.Now, Current = DateTime.Now });
+        }
+
+        private void Log(Service service, Guid id, string message, string user, string userAgent)
+        {
+            string xml = ErrorXml(id, App, message, "/cart.aspx", user, userAgent, "83.134.1.2", DateTime.Now.AddMinutes(-5));
+            Assert.Equal(0, service.LogError(xml, id));
+        }
+
+        private void Serve(string site, int port, string page)
+        {
+            if (new Browser().Get("http://127.0.0.1:" + port + "/" + page) != null)
+                return;
+            Run("start " + Path.Combine(_root, site) + " " + port);
+            _started.Add(port);
+        }
+
+        public void Dispose()
+        {
+            _started.ForEach(port => Run("stop " + port));
+        }
+
+        private void Run(string arguments)
+        {
+            var info = new ProcessStartInfo("bash", Path.Combine(_root, "scripts", "serve-site.sh") + " " + arguments)
+                { UseShellExecute = false };
+            using (Process process = Process.Start(info))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A visitor with its own cookies (the anonymous profile id), who reads pages and posts their forms back.
+    /// </summary>
+    public class Browser
+    {
+        private readonly CookieContainer _cookies = new CookieContainer();
+
+        /// <summary>
+        /// The page's HTML, or null when nothing answers.
+        /// </summary>
+        public string Get(string url)
+        {
+            return Send((HttpWebRequest) WebRequest.Create(url));
+        }
+
+        /// <summary>
+        /// Posts the page's form as a browser would on a click of the button named, with the values changed.
+        /// </summary>
+        public string Post(string url, string html, string button, IDictionary<string, string> changes)
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(html, "<input [^>]*>"))
+            {
+                string type = Attribute(input.Value, "type"), name = Attribute(input.Value, "name");
+                if (type == "hidden" || type == "text" || (type == "checkbox" && input.Value.Contains("checked=")))
+                    fields[name] = HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? "on");
+            }
+            foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]+)\"[\\s\\S]*?</select>"))
+                fields[select.Groups[1].Value] = Regex.Match(select.Value, "selected=\"selected\" value=\"([^\"]*)\"").Groups[1].Value;
+            foreach (KeyValuePair<string, string> change in changes)
+            {
+                if (change.Value == null)
+                    fields.Remove(change.Key);
+                else
+                    fields[change.Key] = change.Value;
+            }
+            fields[button] = "x";
+
+            var body = new StringBuilder();
+            foreach (KeyValuePair<string, string> field in fields)
+                body.Append(HttpUtility.UrlEncode(field.Key)).Append('=').Append(HttpUtility.UrlEncode(field.Value)).Append('&');
+            var request = (HttpWebRequest) WebRequest.Create(url);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            byte[] bytes = Encoding.UTF8.GetBytes(body.ToString());
+            using (Stream stream = request.GetRequestStream())
+                stream.Write(bytes, 0, bytes.Length);
+            return Send(request);
+        }
+
+        public static string Attribute(string tag, string name)
+        {
+            Match match = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
+            return match.Success ? match.Groups[1].Value : null;
+        }
+
+        private string Send(HttpWebRequest request)
+        {
+            request.CookieContainer = _cookies;
+            request.Timeout = 60000;
+            try
+            {
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
+            }
+            catch (WebException e)
+            {
+                if (e.Response == null)
+                    return null;
+                using (var reader = new StreamReader(e.Response.GetResponseStream()))
+                    throw new InvalidOperationException(reader.ReadToEnd(), e);
+            }
+        }
+    }
+}
