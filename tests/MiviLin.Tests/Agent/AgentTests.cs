@@ -16,12 +16,6 @@ namespace MiviLin.Tests.Agent
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
 
-        public AgentTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_root, "errors"));
-            Directory.CreateDirectory(Path.Combine(_root, "invalid"));
-        }
-
         public void Dispose()
         {
             Directory.Delete(_root, true);
@@ -34,17 +28,17 @@ namespace MiviLin.Tests.Agent
             var service = new Service { Url = configuration.ElmahWebServiceUrl };
             Guid newId = Guid.NewGuid(), loggedId = Guid.NewGuid();
             Assert.Equal(0, service.LogError(ErrorXml(loggedId), loggedId));
-            var fresh = Write("error-new.xml", ErrorXml(newId));
-            var already = Write("error-logged.xml", ErrorXml(loggedId));
-            var broken = Write("error-broken.xml", "<error errorId=");
-            var other = Write("notes.txt", "not matched by the filter");
+            var fresh = Write(configuration, "error-new.xml", ErrorXml(newId));
+            var already = Write(configuration, "error-logged.xml", ErrorXml(loggedId));
+            var broken = Write(configuration, "error-broken.xml", "<error errorId=");
+            var other = Write(configuration, "notes.txt", "not matched by the filter");
 
             Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
 
             Assert.False(File.Exists(fresh));
             Assert.False(File.Exists(already));
             Assert.False(File.Exists(broken));
-            Assert.True(File.Exists(Path.Combine(_root, "invalid", "error-broken.xml")));
+            Assert.True(File.Exists(Path.Combine(configuration.InvalidLogFileFolder, "error-broken.xml")));
             Assert.True(File.Exists(other));
             Assert.Equal(1, service.LogError(ErrorXml(newId), newId));
         }
@@ -56,30 +50,33 @@ namespace MiviLin.Tests.Agent
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var url = new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString();
-            var file = Write("error-new.xml", ErrorXml(Guid.NewGuid()));
+            var configuration = Configuration(new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString());
+            var file = Write(configuration, "error-new.xml", ErrorXml(Guid.NewGuid()));
 
-            Assert.Equal(1234, Program.Beat(Configuration(url), new Service { Url = url }, 1234));
+            Assert.Equal(1234, Program.Beat(configuration, new Service { Url = configuration.ElmahWebServiceUrl }, 1234));
 
             Assert.True(File.Exists(file));
         }
 
         private AgentConfiguration Configuration(string url)
         {
-            return new AgentConfiguration(new DateTime(2026, 1, 1), "AgentTests", "agent tests",
+            var configuration = new AgentConfiguration(new DateTime(2026, 1, 1), "AgentTests", "agent tests",
                 Path.Combine(_root, "errors"), "error-*.xml", Path.Combine(_root, "invalid"), url);
+            Directory.CreateDirectory(configuration.ErrorXmlSourceFolder);
+            Directory.CreateDirectory(configuration.InvalidLogFileFolder);
+            return configuration;
         }
 
-        private string Write(string name, string content)
+        private static string Write(AgentConfiguration configuration, string name, string content)
         {
-            var path = Path.Combine(_root, "errors", name);
+            var path = Path.Combine(configuration.ErrorXmlSourceFolder, name);
             File.WriteAllText(path, content);
             return path;
         }
 
         private static string ErrorXml(Guid errorId)
         {
-            return string.Format("<error errorId=\"{0}\" application=\"AgentTests\" host=\"tests\" type=\"System.Exception\" message=\"agent test\" time=\"{1}\" statusCode=\"500\"><serverVariables /></error>",
+            return string.Format("<error errorId=\"{0}\" application=\"AgentTests\" host=\"tests\" type=\"System.Exception\" message=\"agent test\" time=\"{1}\"><serverVariables /></error>",
                 errorId, XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local));
         }
     }
