@@ -10,7 +10,7 @@ namespace MiviLin.Tests.Presenter
     /// </summary>
     public class PresenterPagesTests : IClassFixture<PresenterSiteFixture>
     {
-        private const string Search = PresenterSiteFixture.SiteUrl + "Pages/Search.aspx";
+        private static readonly string Search = PresenterSiteFixture.SiteUrl + "Pages/Search.aspx";
         private readonly PresenterSiteFixture _site;
 
         public PresenterPagesTests(PresenterSiteFixture site)

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
+using MiviLin.Elmah.Agent;
 using MiviLin.Elmah.Agent.ElmahWebService;
 using Xunit;
 using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
@@ -13,13 +15,13 @@ using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
 namespace MiviLin.Tests.Presenter
 {
     /// <summary>
-    /// The web service (8086) and the presenter site (8087) on the service's database, each started with
+    /// The web service and the presenter site of the test settings (on one database), each started with
     /// scripts/serve-site.sh unless it already answers; errors of one new application and an agent logged
     /// through the web service as the agent sends them.
     /// </summary>
     public class PresenterSiteFixture : IDisposable
     {
-        public const string SiteUrl = "http://127.0.0.1:8087/";
+        public static readonly string SiteUrl = ConfigurationManager.AppSettings["PresenterSiteUrl"];
         public readonly string App = "/LM/W3SVC/1/ROOT/Presenter" + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly string Agent = "Presenter tests " + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly Guid CartErrorId = Guid.NewGuid();
@@ -28,13 +30,16 @@ namespace MiviLin.Tests.Presenter
 
         public PresenterSiteFixture()
         {
+            // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
+            // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
+            DbProviderFactories.GetFactoryClasses();
             _root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(_root, "MiviLin.sln")))
                 _root = Path.GetDirectoryName(_root.TrimEnd('/'));
-            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", 8086, "Service.asmx");
-            Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", 8087, "");
+            var service = new Service { Url = AgentConfiguration.Load().ElmahWebServiceUrl };
+            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", service.Url);
+            Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", SiteUrl);
 
-            var service = new Service { Url = "http://127.0.0.1:8086/Service.asmx" };
             Log(service, CartErrorId, "Null reference in the cart", "", Firefox);
             Log(service, Guid.NewGuid(), "Null reference in the cart", "DOMAIN\\jan", Firefox);
             Log(service, Guid.NewGuid(), "Timeout in the shop", "", Googlebot);
@@ -48,10 +53,11 @@ namespace MiviLin.Tests.Presenter
             Assert.Equal(0, service.LogError(xml, id));
         }
 
-        private void Serve(string site, int port, string page)
+        private void Serve(string site, string url)
         {
-            if (new Browser().Get("http://127.0.0.1:" + port + "/" + page) != null)
+            if (new Browser().Get(url) != null)
                 return;
+            int port = new Uri(url).Port;
             Run("start " + Path.Combine(_root, site) + " " + port);
             _started.Add(port);
         }
@@ -98,7 +104,7 @@ namespace MiviLin.Tests.Presenter
             {
                 string type = Attribute(input.Value, "type"), name = Attribute(input.Value, "name");
                 if (type == "hidden" || type == "text" || (type == "checkbox" && input.Value.Contains("checked=")))
-                    fields[name] = HttpUtility.HtmlDecode(Attribute(input.Value, "value") ?? "on");
+                    fields[name] = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? "on");
             }
             foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]+)\"[\\s\\S]*?</select>"))
                 fields[select.Groups[1].Value] = Regex.Match(select.Value, "selected=\"selected\" value=\"([^\"]*)\"").Groups[1].Value;
@@ -113,7 +119,7 @@ namespace MiviLin.Tests.Presenter
 
             var body = new StringBuilder();
             foreach (KeyValuePair<string, string> field in fields)
-                body.Append(HttpUtility.UrlEncode(field.Key)).Append('=').Append(HttpUtility.UrlEncode(field.Value)).Append('&');
+                body.Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(field.Value)).Append('&');
             var request = (HttpWebRequest) WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "application/x-www-form-urlencoded";
