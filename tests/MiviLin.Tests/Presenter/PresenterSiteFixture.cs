@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data.Common;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using MiviLin.Elmah.Agent;
+using MiviLin.Elmah.Agent.ElmahWebService;
+using Xunit;
+using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
+
+namespace MiviLin.Tests.Presenter
+{
+    /// <summary>
+    /// The web service and the presenter site of the test settings (on one database), each started with
+    /// scripts/serve-site.sh unless it already answers; errors of one new application and an agent logged
+    /// through the web service as the agent sends them.
+    /// </summary>
+    public class PresenterSiteFixture : IDisposable
+    {
+        public static readonly string SiteUrl = ConfigurationManager.AppSettings["PresenterSiteUrl"];
+        public readonly string App = "/LM/W3SVC/1/ROOT/Presenter" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly string Agent = "Presenter tests " + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public readonly Guid CartErrorId = Guid.NewGuid();
+        private readonly List<int> _started = new List<int>();
+        private readonly string _root;
+
+        public PresenterSiteFixture()
+        {
+            // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
+            // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
+            DbProviderFactories.GetFactoryClasses();
+            _root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(_root, "MiviLin.sln")))
+                _root = Path.GetDirectoryName(_root.TrimEnd('/'));
+            var service = new Service { Url = AgentConfiguration.Load().ElmahWebServiceUrl };
+            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", service.Url);
+            Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", SiteUrl);
+
+            Log(service, CartErrorId, "Null reference in the cart", "", Firefox);
+            Log(service, Guid.NewGuid(), "Null reference in the cart", "DOMAIN\\jan", Firefox);
+            Log(service, Guid.NewGuid(), "Timeout in the shop", "", Googlebot);
+            service.SetHeartbeat(new HeartbeatRequest
+                { Name = Agent, Description = "sends test errors", CreatedOn = DateTime.Now, Current = DateTime.Now });
+        }
+
+        private void Log(Service service, Guid id, string message, string user, string userAgent)
+        {
+            string xml = ErrorXml(id, App, message, "/cart.aspx", user, userAgent, "83.134.1.2", DateTime.Now.AddMinutes(-5));
+            Assert.Equal(0, service.LogError(xml, id));
+        }
+
+        private void Serve(string site, string url)
+        {
+            if (new Browser().Get(url) != null)
+                return;
+            int port = new Uri(url).Port;
+            Run("start " + Path.Combine(_root, site) + " " + port);
+            _started.Add(port);
+        }
+
+        public void Dispose()
+        {
+            _started.ForEach(port => Run("stop " + port));
+        }
+
+        private void Run(string arguments)
+        {
+            var info = new ProcessStartInfo("bash", Path.Combine(_root, "scripts", "serve-site.sh") + " " + arguments)
+                { UseShellExecute = false };
+            using (Process process = Process.Start(info))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A visitor with its own cookies (the anonymous profile id), who reads pages and posts their forms back.
+    /// </summary>
+    public class Browser
+    {
+        private readonly CookieContainer _cookies = new CookieContainer();
+
+        /// <summary>
+        /// The page's HTML, or null when nothing answers.
+        /// </summary>
+        public string Get(string url)
+        {
+            return Send((HttpWebRequest) WebRequest.Create(url));
+        }
+
+        /// <summary>
+        /// Posts the page's form as a browser would on a click of the button named, with the values changed.
+        /// </summary>
+        public string Post(string url, string html, string button, IDictionary<string, string> changes)
+        {
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(html, "<input [^>]*>"))
+            {
+                string type = Attribute(input.Value, "type"), name = Attribute(input.Value, "name");
+                if (type == "hidden" || type == "text" || (type == "checkbox" && input.Value.Contains("checked=")))
+                    fields[name] = WebUtility.HtmlDecode(Attribute(input.Value, "value") ?? "on");
+            }
+            foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]+)\"[\\s\\S]*?</select>"))
+                fields[select.Groups[1].Value] = Regex.Match(select.Value, "selected=\"selected\" value=\"([^\"]*)\"").Groups[1].Value;
+            foreach (KeyValuePair<string, string> change in changes)
+            {
+                if (change.Value == null)
+                    fields.Remove(change.Key);
+                else
+                    fields[change.Key] = change.Value;
+            }
+            fields[button] = "x";
+
+            var body = new StringBuilder();
+            foreach (KeyValuePair<string, string> field in fields)
+                body.Append(Uri.EscapeDataString(field.Key)).Append('=').Append(Uri.EscapeDataString(field.Value)).Append('&');
+            var request = (HttpWebRequest) WebRequest.Create(url);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            byte[] bytes = Encoding.UTF8.GetBytes(body.ToString());
+            using (Stream stream = request.GetRequestStream())
+                stream.Write(bytes, 0, bytes.Length);
+            return Send(request);
+        }
+
+        public static string Attribute(string tag, string name)
+        {
+            Match match = Regex.Match(tag, " " + name + "=\"([^\"]*)\"");
+            return match.Success ? match.Groups[1].Value : null;
+        }
+
+        private string Send(HttpWebRequest request)
+        {
+            request.CookieContainer = _cookies;
+            request.Timeout = 60000;
+            try
+            {
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
+            }
+            catch (WebException e)
+            {
+                if (e.Response == null)
+                    return null;
+                using (var reader = new StreamReader(e.Response.GetResponseStream()))
+                    throw new InvalidOperationException(reader.ReadToEnd(), e);
+            }
+        }
+    }
+}
