@@ -1,4 +1,5 @@
 using System;
+using System.Data.Common;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -11,15 +12,20 @@ namespace MiviLin.Tests.Agent
 {
     /// <summary>
     /// The agent's pass over a folder, against the running web service site whose URL the test App.config names.
-    /// Mono's web service client turns its AppDomain's configuration into the web one, which would hide App.config
-    /// from the tests that follow: each test runs in a domain of its own, as the agent runs in a process of its own.
     /// </summary>
     public class AgentTests
     {
+        public AgentTests()
+        {
+            // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
+            // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
+            DbProviderFactories.GetFactoryClasses();
+        }
+
         [Fact]
         public void PassLogsAndRemovesFilesAndMovesInvalidOnes()
         {
-            InOwnDomain(() =>
+            InOwnFolder(() =>
             {
                 var configuration = Configuration(AgentConfiguration.Load().ElmahWebServiceUrl);
                 var service = new Service { Url = configuration.ElmahWebServiceUrl };
@@ -44,7 +50,7 @@ namespace MiviLin.Tests.Agent
         [Fact]
         public void UnreachableServiceLeavesFilesForTheNextBeat()
         {
-            InOwnDomain(() =>
+            InOwnFolder(() =>
             {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
@@ -59,18 +65,16 @@ namespace MiviLin.Tests.Agent
             });
         }
 
-        private static void InOwnDomain(CrossAppDomainDelegate test)
+        private static void InOwnFolder(Action test)
         {
-            var domain = AppDomain.CreateDomain("agent", null, AppDomain.CurrentDomain.SetupInformation);
             var root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
-            domain.SetData("root", root);
+            AppDomain.CurrentDomain.SetData("root", root);
             try
             {
-                domain.DoCallBack(test);
+                test();
             }
             finally
             {
-                AppDomain.Unload(domain);
                 Directory.Delete(root, true);
             }
         }
