@@ -101,7 +101,8 @@ namespace Elmah
 			if (reader == null)
 				throw new ArgumentNullException("reader");
 
-			reader.MoveToContent();
+			if (!reader.IsStartElement("error"))
+				throw new XmlException("Not an error element: " + reader.Name);
 			ApplicationName = reader.GetAttribute("application") ?? string.Empty;
 			HostName = reader.GetAttribute("host") ?? string.Empty;
 			Type = reader.GetAttribute("type") ?? string.Empty;

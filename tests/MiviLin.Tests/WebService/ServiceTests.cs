@@ -27,6 +27,7 @@ namespace MiviLin.Tests.WebService
 
             Assert.Equal(0, new Service().LogError(xml, id));
             Assert.Equal(1, new Service().LogError(xml, id));
+            Assert.Throws<System.Xml.XmlException>(() => new Service().LogError("<notAnError errorId=\"" + id + "\" />", Guid.NewGuid()));
 
             ELMAH_Error stored = new MiviLinElmahErrorService().Provider.Context.ELMAH_Errors.Single();
             Assert.Equal(id + " 1 Code Browser is not human-1", stored.ErrorId + " " + stored.ErrorLevel + " " + stored.ErrorType + " " + stored.AppliedRules);
