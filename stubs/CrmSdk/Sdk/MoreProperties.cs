@@ -20,10 +20,6 @@ namespace Microsoft.Crm.Sdk
         }
     }
 
-    public partial class Lookup : CrmNullableValue
-    {
-    }
-
     public partial class CrmNumber : CrmNullableValue
     {
     }
@@ -38,7 +34,7 @@ namespace Microsoft.Crm.Sdk
         internal abstract T Parse(string text);
     }
 
-    /// <summary>A value of the form type + id (Owner, Customer), stored as "type:id" like a Lookup.</summary>
+    /// <summary>A value of the form type + id (Lookup, Owner, Customer), stored as "type:id".</summary>
     public abstract class CrmReference : CrmNullableValue
     {
         public string type { get; set; }

@@ -50,29 +50,16 @@ namespace Microsoft.Crm.Sdk
         internal override object MatchValue { get { return Value.Value; } }
     }
 
-    public partial class Lookup
+    public class Lookup : CrmReference
     {
         public Lookup() { }
         public Lookup(string type, Guid value) { this.type = type; Value = value; }
-
-        public string type { get; set; }
-        public Guid Value { get; set; }
-        public override string ToString() { return Value.ToString(); }
     }
 
-    public class LookupProperty : Property
+    public class LookupProperty : CrmReferenceProperty<Lookup>
     {
         public LookupProperty() { }
         public LookupProperty(string name, Lookup value) { Name = name; Value = value; }
-
-        public Lookup Value { get; set; }
-        internal override object Content { get { return Value; } set { Value = (Lookup)value; } }
-        internal override string Text
-        {
-            get { return Value.type + ":" + Value.Value; }
-            set { Value = new Lookup(value.Substring(0, value.IndexOf(':')), new Guid(value.Substring(value.IndexOf(':') + 1))); }
-        }
-        internal override object MatchValue { get { return Value.Value; } }
     }
 
     public partial class CrmNumber
