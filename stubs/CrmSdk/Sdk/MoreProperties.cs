@@ -20,10 +20,6 @@ namespace Microsoft.Crm.Sdk
         }
     }
 
-    public partial class CrmNumber : CrmNullableValue
-    {
-    }
-
     /// <summary>A property whose value the CRM stand-in keeps as text (Format/Parse) and compares by MatchValue.</summary>
     public abstract class CrmValueProperty<T> : Property where T : class
     {
@@ -120,13 +116,7 @@ namespace Microsoft.Crm.Sdk
     public class CrmFloatProperty : CrmValueProperty<CrmFloat, double> { }
     public class CrmBooleanProperty : CrmValueProperty<CrmBoolean, bool> { }
     public class UniqueIdentifierProperty : CrmValueProperty<UniqueIdentifier, Guid> { }
-
-    public class CrmNumberProperty : CrmValueProperty<CrmNumber>
-    {
-        internal override string Format(CrmNumber value) { return value.ToString(); }
-        internal override CrmNumber Parse(string text) { return new CrmNumber(int.Parse(text, CultureInfo.InvariantCulture)); }
-        internal override object MatchValue { get { return Value.Value; } }
-    }
+    public class CrmNumberProperty : CrmValueProperty<CrmNumber, int> { }
 
     /// <summary>The state of a record by name (e.g. Active); SetState requests write it.</summary>
     public class StateProperty : Property

@@ -62,12 +62,9 @@ namespace Microsoft.Crm.Sdk
         public LookupProperty(string name, Lookup value) { Name = name; Value = value; }
     }
 
-    public partial class CrmNumber
+    public class CrmNumber : CrmValue<int>
     {
         public CrmNumber() { }
         public CrmNumber(int value) { Value = value; }
-
-        public int Value { get; set; }
-        public override string ToString() { return Value.ToString(); }
     }
 }
