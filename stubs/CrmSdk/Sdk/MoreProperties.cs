@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using CrmStandIn;
 
 namespace Microsoft.Crm.Sdk
 {
@@ -147,8 +148,7 @@ namespace Microsoft.Crm.Sdk
     {
         internal override string Format(DynamicEntity[] value)
         {
-            return new XElement("entities", value.Select(e => new XElement("entity", new XAttribute("name", e.Name),
-                e.Properties.Select(p => new XElement("property", new XAttribute("name", p.Name), new XAttribute("type", p.GetType().FullName), p.Text)))))
+            return new XElement("entities", value.Select(e => new XElement("entity", new XAttribute("name", e.Name), e.Properties.Select(CrmStore.ToXml))))
                 .ToString(SaveOptions.DisableFormatting);
         }
 
@@ -157,13 +157,7 @@ namespace Microsoft.Crm.Sdk
             return XElement.Parse(text).Elements("entity").Select(e =>
             {
                 DynamicEntity entity = new DynamicEntity((string)e.Attribute("name"));
-                foreach (XElement element in e.Elements("property"))
-                {
-                    Property property = (Property)Activator.CreateInstance(typeof(Property).Assembly.GetType((string)element.Attribute("type"), true));
-                    property.Name = (string)element.Attribute("name");
-                    property.Text = element.Value;
-                    entity.Properties.Add(property);
-                }
+                entity.Properties.AddRange(e.Elements("property").Select(CrmStore.ToProperty).ToArray());
                 return entity;
             }).ToArray();
         }

@@ -95,21 +95,28 @@ namespace CrmStandIn
             return new XElement("record",
                 new XAttribute("entity", entity.Name),
                 new XAttribute("id", entity.Properties[entity.Name + "id"].ToString()),
-                entity.Properties.Where(p => !CrmNullableValue.IsEmpty(p.Content)).Select(p => new XElement("property",
-                    new XAttribute("name", p.Name), new XAttribute("type", p.GetType().FullName), p.Text)));
+                entity.Properties.Where(p => !CrmNullableValue.IsEmpty(p.Content)).Select(ToXml));
         }
 
         static DynamicEntity ToEntity(XElement record)
         {
             DynamicEntity entity = new DynamicEntity((string)record.Attribute("entity"));
-            foreach (XElement element in record.Elements("property"))
-            {
-                Property property = (Property)Activator.CreateInstance(typeof(Property).Assembly.GetType((string)element.Attribute("type"), true));
-                property.Name = (string)element.Attribute("name");
-                property.Text = element.Value;
-                entity.Properties.Add(property);
-            }
+            entity.Properties.AddRange(record.Elements("property").Select(ToProperty).ToArray());
             return entity;
+        }
+
+        /// <summary>A property as the data file keeps it: its name, its class and its value as text.</summary>
+        internal static XElement ToXml(Property property)
+        {
+            return new XElement("property", new XAttribute("name", property.Name), new XAttribute("type", property.GetType().FullName), property.Text);
+        }
+
+        internal static Property ToProperty(XElement element)
+        {
+            Property property = (Property)Activator.CreateInstance(typeof(Property).Assembly.GetType((string)element.Attribute("type"), true));
+            property.Name = (string)element.Attribute("name");
+            property.Text = element.Value;
+            return property;
         }
 
         /// <summary>The error a CRM web service call ends in (a SoapException with a detail node).</summary>
