@@ -16,19 +16,27 @@ namespace CrmStandIn
 
         public List<EntityMetadata> Entities()
         {
-            return Section("entities").Elements("entity").Select(e => new EntityMetadata
+            return Section("entities").Elements("entity").Select(e => NewEntityMetadata((string)e.Attribute("name"), (string)e.Attribute("key"), (int)e.Attribute("typecode"),
+                e.Elements("attribute").Select(a => NewAttributeMetadata((string)a.Attribute("name"), (AttributeType)Enum.Parse(typeof(AttributeType), (string)a.Attribute("type"))))))
+                .ToList();
+        }
+
+        /// <summary>An entity's metadata as the stand-in hands it out: schema name and logical name are the same.</summary>
+        static EntityMetadata NewEntityMetadata(string name, string primaryKey, int typeCode, IEnumerable<AttributeMetadata> attributes)
+        {
+            return new EntityMetadata
             {
-                SchemaName = (string)e.Attribute("name"),
-                LogicalName = (string)e.Attribute("name"),
-                PrimaryKey = (string)e.Attribute("key"),
-                ObjectTypeCode = new CrmNumber((int)e.Attribute("typecode")),
-                Attributes = e.Elements("attribute").Select(a => new AttributeMetadata
-                {
-                    SchemaName = (string)a.Attribute("name"),
-                    LogicalName = (string)a.Attribute("name"),
-                    AttributeType = new CrmAttributeType((AttributeType)Enum.Parse(typeof(AttributeType), (string)a.Attribute("type")))
-                }).ToArray()
-            }).ToList();
+                SchemaName = name,
+                LogicalName = name,
+                PrimaryKey = primaryKey,
+                ObjectTypeCode = new CrmNumber(typeCode),
+                Attributes = attributes.ToArray()
+            };
+        }
+
+        static AttributeMetadata NewAttributeMetadata(string name, AttributeType type)
+        {
+            return new AttributeMetadata { SchemaName = name, LogicalName = name, AttributeType = new CrmAttributeType(type) };
         }
 
         /// <summary>Adds an entity with its primary key attribute (<c>&lt;name&gt;id</c>); returns its logical name.</summary>

@@ -27,19 +27,8 @@ namespace CrmStandIn
                     continue;
                 int typeCode;
                 BuiltInTypeCodes.TryGetValue(name, out typeCode);
-                entities.Add(new EntityMetadata
-                {
-                    SchemaName = name,
-                    LogicalName = name,
-                    PrimaryKey = name + "id",
-                    ObjectTypeCode = new CrmNumber(typeCode),
-                    Attributes = Records(name).SelectMany(r => r.Properties).GroupBy(p => p.Name).Select(g => new AttributeMetadata
-                    {
-                        SchemaName = g.Key,
-                        LogicalName = g.Key,
-                        AttributeType = new CrmAttributeType(AttributeTypeOf(g.First()))
-                    }).ToArray()
-                });
+                entities.Add(NewEntityMetadata(name, name + "id", typeCode,
+                    Records(name).SelectMany(r => r.Properties).GroupBy(p => p.Name).Select(g => NewAttributeMetadata(g.Key, AttributeTypeOf(g.First())))));
             }
             return entities;
         }
