@@ -35,7 +35,6 @@ namespace Microsoft.Crm.Sdk
 {
     public partial class BusinessEntityCollection
     {
-        public bool MoreRecords { get; set; }
         public string PagingCookie { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace Microsoft.Crm.Sdk
     }
 
     /// <summary>The properties of a DynamicEntity; the indexer reads and writes the property's value.</summary>
-    public partial class PropertyCollection : IEnumerable<Property>
+    public class PropertyCollection : IEnumerable<Property>
     {
         readonly List<Property> m_items = new List<Property>();
 
@@ -39,18 +39,13 @@ namespace Microsoft.Crm.Sdk
                 Property property = m_items.FirstOrDefault(p => p.Name == name);
                 if (property == null)
                 {
-                    CreateProperty(value, ref property);
-                    if (property == null)
-                        property = value is Key ? new KeyProperty() : value is Lookup ? (Property)new LookupProperty() : new StringProperty();
+                    property = value is Key ? new KeyProperty() : value is Lookup ? (Property)new LookupProperty() : new StringProperty();
                     property.Name = name;
                     m_items.Add(property);
                 }
                 property.Content = value;
             }
         }
-
-        /// <summary>Lets other files pick the Property class for a value the indexer adds.</summary>
-        static partial void CreateProperty(object value, ref Property property);
 
         public void Add(Property property) { m_items.Add(property); }
         public void AddRange(params Property[] properties) { m_items.AddRange(properties); }

@@ -25,7 +25,6 @@ namespace Microsoft.Crm.SdkTypeProxy
             if (page != null && page.Count > 0)
             {
                 int number = Math.Max(page.PageNumber, 1);
-                result.MoreRecords = list.Count > number * page.Count;
                 result.PagingCookie = "<cookie page=\"" + number + "\" />";
                 list = list.Skip((number - 1) * page.Count).Take(page.Count).ToList();
             }

@@ -8,7 +8,6 @@ namespace Microsoft.Crm.Sdk.Metadata
 {
     public enum MetadataItems
     {
-        EntitiesOnly = 1,
         IncludeAttributes = 2
     }
 }
@@ -22,10 +21,7 @@ namespace Microsoft.Crm.SdkTypeProxy.Metadata
         internal override MetadataServiceResponse Execute(MetadataService service)
         {
             CrmService.CheckUrl(service.Url);
-            EntityMetadata[] entities = CrmStore.Open().AllEntities().ToArray();
-            if ((MetadataItems & MetadataItems.IncludeAttributes) == 0)
-                entities.ToList().ForEach(e => e.Attributes = new AttributeMetadata[0]);
-            return new RetrieveAllEntitiesResponse { CrmMetadata = entities };
+            return new RetrieveAllEntitiesResponse { CrmMetadata = CrmStore.Open().AllEntities().ToArray() };
         }
     }
 
