@@ -65,7 +65,7 @@ namespace Microsoft.Crm.Sdk.Query
         public ConditionOperator Operator { get; set; }
         public object[] Values { get; set; }
 
-        internal virtual bool Matches(DynamicEntity entity)
+        internal bool Matches(DynamicEntity entity)
         {
             Property property = entity.Properties.FirstOrDefault(p => p.Name == AttributeName);
             object value = property == null ? null : property.MatchValue;

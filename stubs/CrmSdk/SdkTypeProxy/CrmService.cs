@@ -83,10 +83,7 @@ namespace Microsoft.Crm.SdkTypeProxy
     public abstract class Request
     {
         /// <summary>Each request type carries its own execution against the CRM stand-in.</summary>
-        internal virtual Response Execute(CrmService service)
-        {
-            throw CrmStore.Fault("The CRM stand-in does not execute " + GetType().Name);
-        }
+        internal abstract Response Execute(CrmService service);
     }
 
     public abstract class Response

@@ -1,7 +1,6 @@
 // Stand-in for the CRM 4.0 metadata web service proxy (Microsoft.Crm.SdkTypeProxy.Metadata), written from the callers.
 // It does not call a server: each request runs against the CRM stand-in's data file (CrmStandIn.CrmStore).
 using System.Net;
-using CrmStandIn;
 
 namespace Microsoft.Crm.SdkTypeProxy.Metadata
 {
@@ -20,10 +19,7 @@ namespace Microsoft.Crm.SdkTypeProxy.Metadata
     public abstract class MetadataServiceRequest
     {
         /// <summary>Each request type carries its own execution against the CRM stand-in.</summary>
-        internal virtual MetadataServiceResponse Execute(MetadataService service)
-        {
-            throw CrmStore.Fault("The CRM stand-in does not execute " + GetType().Name);
-        }
+        internal abstract MetadataServiceResponse Execute(MetadataService service);
     }
 
     public abstract class MetadataServiceResponse
