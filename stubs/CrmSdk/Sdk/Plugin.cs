@@ -38,7 +38,6 @@ namespace Microsoft.Crm.Sdk
 
     public class InvalidPluginExecutionException : Exception
     {
-        public InvalidPluginExecutionException(string message) : base(message) { }
         public InvalidPluginExecutionException(string message, Exception inner) : base(message, inner) { }
     }
 }

@@ -32,7 +32,6 @@ namespace Microsoft.Crm.Sdk
 
     public class Key
     {
-        public Key() { }
         public Key(Guid value) { Value = value; }
 
         public Guid Value { get; set; }

@@ -133,13 +133,12 @@ namespace Microsoft.Crm.SdkTypeProxy
             foreach (QueryBase query in QuerySet)
                 store.Delete(query.EntityName, query.Matches);
             store.Save();
-            return new BulkDeleteResponse { JobId = Guid.NewGuid() };
+            return new BulkDeleteResponse();
         }
     }
 
     public class BulkDeleteResponse : Response
     {
-        public Guid JobId { get; set; }
     }
 
     /// <summary>A system view of an entity.</summary>
