@@ -11,8 +11,7 @@ namespace Microsoft.Crm.Sdk
 
     public class DynamicEntity : BusinessEntity
     {
-        public DynamicEntity() { Properties = new PropertyCollection(); }
-        public DynamicEntity(string name) : this() { Name = name; }
+        public DynamicEntity(string name) { Name = name; Properties = new PropertyCollection(); }
 
         public string Name { get; set; }
         public PropertyCollection Properties { get; set; }
