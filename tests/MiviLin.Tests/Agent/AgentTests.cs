@@ -3,9 +3,9 @@ using System.Data.Common;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Xml;
 using MiviLin.Elmah.Agent;
 using MiviLin.Elmah.Agent.ElmahWebService;
+using MiviLin.Tests.ElmahLogic;
 using Xunit;
 
 namespace MiviLin.Tests.Agent
@@ -98,8 +98,7 @@ namespace MiviLin.Tests.Agent
 
         private static string ErrorXml(Guid errorId)
         {
-            return string.Format("<error errorId=\"{0}\" application=\"AgentTests\" host=\"tests\" type=\"System.Exception\" message=\"agent test\" time=\"{1}\"><serverVariables /></error>",
-                errorId, XmlConvert.ToString(DateTime.Now, XmlDateTimeSerializationMode.Local));
+            return ElmahDatabase.ErrorXml(errorId, "AgentTests", "agent test", "/", "", ElmahDatabase.Firefox, "83.134.1.2", DateTime.Now);
         }
     }
 }
