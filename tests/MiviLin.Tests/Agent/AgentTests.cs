@@ -25,9 +25,9 @@ namespace MiviLin.Tests.Agent
         [Fact]
         public void PassLogsAndRemovesFilesAndMovesInvalidOnes()
         {
-            InOwnFolder(() =>
+            InOwnFolder(root =>
             {
-                var configuration = Configuration(AgentConfiguration.Load().ElmahWebServiceUrl);
+                var configuration = Configuration(root, AgentConfiguration.Load().ElmahWebServiceUrl);
                 var service = new Service { Url = configuration.ElmahWebServiceUrl };
                 Guid newId = Guid.NewGuid(), loggedId = Guid.NewGuid();
                 Assert.Equal(0, service.LogError(ErrorXml(loggedId), loggedId));
@@ -50,13 +50,13 @@ namespace MiviLin.Tests.Agent
         [Fact]
         public void UnreachableServiceLeavesFilesForTheNextBeat()
         {
-            InOwnFolder(() =>
+            InOwnFolder(root =>
             {
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
                 var port = ((IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
-                var configuration = Configuration(new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString());
+                var configuration = Configuration(root, new UriBuilder(AgentConfiguration.Load().ElmahWebServiceUrl) { Port = port }.Uri.ToString());
                 var file = Write(configuration, "error-new.xml", ErrorXml(Guid.NewGuid()));
 
                 Assert.Equal(1234, Program.Beat(configuration, new Service { Url = configuration.ElmahWebServiceUrl }, 1234));
@@ -65,13 +65,12 @@ namespace MiviLin.Tests.Agent
             });
         }
 
-        private static void InOwnFolder(Action test)
+        private static void InOwnFolder(Action<string> test)
         {
             var root = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid());
-            AppDomain.CurrentDomain.SetData("root", root);
             try
             {
-                test();
+                test(root);
             }
             finally
             {
@@ -79,9 +78,8 @@ namespace MiviLin.Tests.Agent
             }
         }
 
-        private static AgentConfiguration Configuration(string url)
+        private static AgentConfiguration Configuration(string root, string url)
         {
-            var root = (string)AppDomain.CurrentDomain.GetData("root");
             var configuration = new AgentConfiguration(new DateTime(2026, 1, 1), "AgentTests", "agent tests",
                 Path.Combine(root, "errors"), "error-*.xml", Path.Combine(root, "invalid"), url);
             Directory.CreateDirectory(configuration.ErrorXmlSourceFolder);
