@@ -1,42 +1,23 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 
 namespace MiviLin.Tests.Elmah
 {
 	/// <summary>
-	/// Serves examples/ErrorLogSite on port 8085 with scripts/serve-site.sh, unless it already answers there.
+	/// Serves examples/ErrorLogSite on port 8085, unless it already answers there.
 	/// </summary>
-	public class ErrorLogSiteFixture : IDisposable
+	public class ErrorLogSiteFixture : SiteFixture
 	{
 		public const string BaseUrl = "http://127.0.0.1:8085/";
-		private readonly bool _started;
 
 		public ErrorLogSiteFixture()
 		{
-			string root = AppDomain.CurrentDomain.BaseDirectory;
-			while (!File.Exists(Path.Combine(root, "MiviLin.sln")))
-				root = Path.GetDirectoryName(root.TrimEnd('/'));
-			SiteFolder = Path.Combine(root, "examples", "ErrorLogSite");
-			ErrorFolder = Path.Combine(SiteFolder, "App_Data", "errors");
-			ScriptPath = Path.Combine(root, "scripts", "serve-site.sh");
-
-			if (Get("").StatusCode == 0)
-			{
-				Run("start " + SiteFolder + " 8085");
-				_started = true;
-			}
+			Serve("examples/ErrorLogSite", BaseUrl);
 		}
 
-		public string SiteFolder { get; private set; }
-		public string ErrorFolder { get; private set; }
-		private string ScriptPath { get; set; }
-
-		public void Dispose()
+		public string ErrorFolder
 		{
-			if (_started)
-				Run("stop 8085");
+			get { return Path.Combine(Root, "examples", "ErrorLogSite", "App_Data", "errors"); }
 		}
 
 		/// <summary>
@@ -55,16 +36,6 @@ namespace MiviLin.Tests.Elmah
 			catch (WebException e)
 			{
 				return e.Response == null ? new Reply(null) : new Reply((HttpWebResponse)e.Response);
-			}
-		}
-
-		private void Run(string arguments)
-		{
-			using (Process process = Process.Start(new ProcessStartInfo("bash", ScriptPath + " " + arguments) { UseShellExecute = false }))
-			{
-				process.WaitForExit();
-				if (process.ExitCode != 0)
-					throw new InvalidOperationException("serve-site.sh " + arguments + " failed");
 			}
 		}
 

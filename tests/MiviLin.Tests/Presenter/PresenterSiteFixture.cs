@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data.Common;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using MiviLin.Elmah.Agent;
 using MiviLin.Elmah.Agent.ElmahWebService;
+using MiviLin.Tests.Elmah;
 using Xunit;
 using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
 
@@ -19,23 +19,18 @@ namespace MiviLin.Tests.Presenter
     /// scripts/serve-site.sh unless it already answers; errors of one new application and an agent logged
     /// through the web service as the agent sends them.
     /// </summary>
-    public class PresenterSiteFixture : IDisposable
+    public class PresenterSiteFixture : SiteFixture
     {
         public static readonly string SiteUrl = ConfigurationManager.AppSettings["PresenterSiteUrl"];
         public readonly string App = "/LM/W3SVC/1/ROOT/Presenter" + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly string Agent = "Presenter tests " + Guid.NewGuid().ToString("N").Substring(0, 8);
         public readonly Guid CartErrorId = Guid.NewGuid();
-        private readonly List<int> _started = new List<int>();
-        private readonly string _root;
 
         public PresenterSiteFixture()
         {
             // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
             // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
             DbProviderFactories.GetFactoryClasses();
-            _root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(_root, "MiviLin.sln")))
-                _root = Path.GetDirectoryName(_root.TrimEnd('/'));
             var service = new Service { Url = AgentConfiguration.Load().ElmahWebServiceUrl };
             Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", service.Url);
             Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", SiteUrl);
@@ -51,31 +46,6 @@ namespace MiviLin.Tests.Presenter
         {
             string xml = ErrorXml(id, App, message, "/cart.aspx", user, userAgent, "83.134.1.2", DateTime.Now.AddMinutes(-5));
             Assert.Equal(0, service.LogError(xml, id));
-        }
-
-        private void Serve(string site, string url)
-        {
-            if (new Browser().Get(url) != null)
-                return;
-            int port = new Uri(url).Port;
-            Run("start " + Path.Combine(_root, site) + " " + port);
-            _started.Add(port);
-        }
-
-        public void Dispose()
-        {
-            _started.ForEach(port => Run("stop " + port));
-        }
-
-        private void Run(string arguments)
-        {
-            var info = new ProcessStartInfo("bash", Path.Combine(_root, "scripts", "serve-site.sh") + " " + arguments)
-                { UseShellExecute = false };
-            using (Process process = Process.Start(info))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
         }
     }
 
