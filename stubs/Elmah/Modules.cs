@@ -13,7 +13,6 @@ namespace Elmah
 	public class ExceptionFilterEventArgs : EventArgs
 	{
 		private readonly Exception _exception;
-		private readonly object _context;
 		private bool _dismissed;
 
 		public ExceptionFilterEventArgs(Exception e, object context)
@@ -22,17 +21,11 @@ namespace Elmah
 				throw new ArgumentNullException("e");
 
 			_exception = e;
-			_context = context;
 		}
 
 		public Exception Exception
 		{
 			get { return _exception; }
-		}
-
-		public object Context
-		{
-			get { return _context; }
 		}
 
 		public bool Dismissed
@@ -84,9 +77,10 @@ namespace Elmah
 	}
 
 	/// <summary>
-	/// Logs every unhandled exception of the application to ErrorLog, unless a Filtering handler dismisses it.
+	/// Hands every unhandled exception of the application to LogException; the subclass (O1ErrorLogModule) logs it
+	/// to its ErrorLog unless a Filtering handler dismisses it.
 	/// </summary>
-	public class ErrorLogModule : IHttpModule, IExceptionFiltering
+	public abstract class ErrorLogModule : IHttpModule, IExceptionFiltering
 	{
 		public event ExceptionFilterEventHandler Filtering;
 
@@ -100,10 +94,7 @@ namespace Elmah
 		{
 		}
 
-		protected virtual ErrorLog ErrorLog
-		{
-			get { return SimpleServiceProviderFactory.CreateFromConfigSection("elmah/errorLog") as ErrorLog ?? new MemoryErrorLog(); }
-		}
+		protected abstract ErrorLog ErrorLog { get; }
 
 		protected virtual void OnError(object sender, EventArgs args)
 		{
@@ -111,13 +102,7 @@ namespace Elmah
 			LogException(application.Server.GetLastError(), application.Context);
 		}
 
-		protected virtual void LogException(Exception e, HttpContext context)
-		{
-			ExceptionFilterEventArgs args = new ExceptionFilterEventArgs(e, context);
-			OnFiltering(args);
-			if (!args.Dismissed)
-				ErrorLog.Log(new Error(e, context));
-		}
+		protected abstract void LogException(Exception e, HttpContext context);
 
 		protected virtual void OnFiltering(ExceptionFilterEventArgs args)
 		{
