@@ -33,8 +33,7 @@ namespace Elmah
 		public virtual object Create(object parent, object configContext, XmlNode section)
 		{
 			IDictionary config = (IDictionary)new ErrorLogSectionHandler().Create(parent, configContext, section);
-			Type type = Type.GetType((string)config["assemblyQualifiedName"], true);
-			return new ErrorFilterConfiguration((IAssertion)Activator.CreateInstance(type, config));
+			return new ErrorFilterConfiguration((IAssertion)SimpleServiceProviderFactory.CreateFromConfig(config));
 		}
 	}
 
@@ -64,6 +63,11 @@ namespace Elmah
 			if (config == null)
 				return null;
 
+			return CreateFromConfig(config);
+		}
+
+		internal static object CreateFromConfig(IDictionary config)
+		{
 			Type type = Type.GetType((string)config["assemblyQualifiedName"], true);
 			return Activator.CreateInstance(type, config);
 		}
