@@ -21,7 +21,7 @@ namespace MiviLin.Tests.Elmah
 		}
 
 		/// <summary>
-		/// One request, redirects not followed: status code (0 when nothing answers), Location and body.
+		/// One request, redirects not followed: status code, Location and body.
 		/// </summary>
 		public static Reply Get(string path)
 		{
@@ -33,9 +33,9 @@ namespace MiviLin.Tests.Elmah
 				using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
 					return new Reply(response);
 			}
-			catch (WebException e)
+			catch (WebException e) when (e.Response != null)
 			{
-				return e.Response == null ? new Reply(null) : new Reply((HttpWebResponse)e.Response);
+				return new Reply((HttpWebResponse)e.Response);
 			}
 		}
 
@@ -43,8 +43,6 @@ namespace MiviLin.Tests.Elmah
 		{
 			public Reply(HttpWebResponse response)
 			{
-				if (response == null)
-					return;
 				StatusCode = (int)response.StatusCode;
 				Location = response.Headers["Location"];
 				using (StreamReader reader = new StreamReader(response.GetResponseStream()))

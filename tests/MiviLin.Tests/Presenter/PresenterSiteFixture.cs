@@ -57,7 +57,7 @@ namespace MiviLin.Tests.Presenter
         private readonly CookieContainer _cookies = new CookieContainer();
 
         /// <summary>
-        /// The page's HTML, or null when nothing answers.
+        /// The page's HTML.
         /// </summary>
         public string Get(string url)
         {
@@ -115,10 +115,8 @@ namespace MiviLin.Tests.Presenter
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     return reader.ReadToEnd();
             }
-            catch (WebException e)
+            catch (WebException e) when (e.Response != null)
             {
-                if (e.Response == null)
-                    return null;
                 using (var reader = new StreamReader(e.Response.GetResponseStream()))
                     throw new InvalidOperationException(reader.ReadToEnd(), e);
             }
