@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Web.Services.Protocols;
 using System.Xml.Linq;
 using MiviLin.Elmah.Agent.ElmahWebService;
 
@@ -60,7 +61,8 @@ namespace MiviLin.Elmah.Agent
         }
 
         /// <summary>
-        /// Logs one file: removed once logged, moved to the invalid folder when it can't be logged.
+        /// Logs one file: removed once logged, moved to the invalid folder when it can't be logged (Failed, not error XML,
+        /// or a fault the service answers for it).
         /// </summary>
         private static void Send(AgentConfiguration configuration, Service service, string file)
         {
@@ -75,7 +77,20 @@ namespace MiviLin.Elmah.Agent
                 // not error XML
             }
 
-            if (errorId == Guid.Empty || service.LogError(xml, errorId) == Failed)
+            var status = Failed;
+            try
+            {
+                if (errorId != Guid.Empty)
+                {
+                    status = service.LogError(xml, errorId);
+                }
+            }
+            catch (SoapException)
+            {
+                // the service's fault for this file: it can't be logged
+            }
+
+            if (status == Failed)
             {
                 File.Move(file, Path.Combine(configuration.InvalidLogFileFolder, Path.GetFileName(file)));
                 Console.WriteLine("{0:u} Not logged, moved to the invalid folder: {1}", DateTime.Now, file);

@@ -1,27 +1,31 @@
 using System;
-using System.Data.Common;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using MiviLin.Elmah.Agent;
 using MiviLin.Elmah.Agent.ElmahWebService;
+using MiviLin.Tests.Elmah;
 using MiviLin.Tests.ElmahLogic;
 using Xunit;
 
 namespace MiviLin.Tests.Agent
 {
     /// <summary>
-    /// The agent's pass over a folder, against the running web service site whose URL the test App.config names.
+    /// The web service site on the agent's URL of the test App.config, served unless it answers.
     /// </summary>
-    public class AgentTests
+    public class WebServiceFixture : SiteFixture
     {
-        public AgentTests()
+        public WebServiceFixture()
         {
-            // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
-            // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
-            DbProviderFactories.GetFactoryClasses();
+            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", AgentConfiguration.Load().ElmahWebServiceUrl);
         }
+    }
 
+    /// <summary>
+    /// The agent's pass over a folder, against the web service site.
+    /// </summary>
+    public class AgentTests : IClassFixture<WebServiceFixture>
+    {
         [Fact]
         public void PassLogsAndRemovesFilesAndMovesInvalidOnes()
         {
@@ -34,6 +38,7 @@ namespace MiviLin.Tests.Agent
                 var fresh = Write(configuration, "error-new.xml", ErrorXml(newId));
                 var already = Write(configuration, "error-logged.xml", ErrorXml(loggedId));
                 var broken = Write(configuration, "error-broken.xml", "<error errorId=");
+                var refused = Write(configuration, "error-order.xml", "<order errorId=\"" + Guid.NewGuid() + "\"/>");
                 var other = Write(configuration, "notes.txt", "not matched by the filter");
 
                 Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
@@ -41,7 +46,9 @@ namespace MiviLin.Tests.Agent
                 Assert.False(File.Exists(fresh));
                 Assert.False(File.Exists(already));
                 Assert.False(File.Exists(broken));
+                Assert.False(File.Exists(refused));
                 Assert.True(File.Exists(Path.Combine(configuration.InvalidLogFileFolder, "error-broken.xml")));
+                Assert.True(File.Exists(Path.Combine(configuration.InvalidLogFileFolder, "error-order.xml")));
                 Assert.True(File.Exists(other));
                 Assert.Equal(1, service.LogError(ErrorXml(newId), newId));
             });

@@ -1,9 +1,9 @@
 using System;
-using System.Configuration;
 using System.Data.Common;
 using System.IO;
 using System.Xml;
 using Elmah;
+using MiviLin.Elmah.Data;
 using MiviLin.Elmah.Logic;
 using Xunit;
 
@@ -20,19 +20,21 @@ namespace MiviLin.Tests.ElmahLogic
         public const string Firefox = "Mozilla/5.0 Firefox/120.0";
         public const string Googlebot = "Mozilla/5.0 (compatible; Googlebot/2.1)";
 
+        public static readonly string Schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElmahLogic", "ElmahDatabase.sql"));
+
         public static void Create()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            File.Delete(Path.Combine(folder, "elmah-test.db"));
-            Execute(File.ReadAllText(Path.Combine(folder, "ElmahLogic", "ElmahDatabase.sql")));
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "elmah-test.db"));
+            Execute(Schema);
         }
 
-        public static void Execute(string sql)
+        // Runs the SQL on the test database, or on the one the connection string names (a site's).
+        public static void Execute(string sql, string connectionString = null)
         {
-            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings["MiviLinElmah"];
-            using (DbConnection connection = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection())
+            using (DbConnection connection = new ElmahDataProvider().Context.Connection)
             {
-                connection.ConnectionString = settings.ConnectionString;
+                if (connectionString != null)
+                    connection.ConnectionString = connectionString;
                 connection.Open();
                 DbCommand command = connection.CreateCommand();
                 command.CommandText = sql;

@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Data.Common;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using MiviLin.Elmah.Agent;
 using MiviLin.Elmah.Agent.ElmahWebService;
+using MiviLin.Tests.Agent;
 using MiviLin.Tests.Elmah;
 using Xunit;
 using static MiviLin.Tests.ElmahLogic.ElmahDatabase;
@@ -19,7 +19,7 @@ namespace MiviLin.Tests.Presenter
     /// scripts/serve-site.sh unless it already answers; errors of one new application and an agent logged
     /// through the web service as the agent sends them.
     /// </summary>
-    public class PresenterSiteFixture : SiteFixture
+    public class PresenterSiteFixture : WebServiceFixture
     {
         public static readonly string SiteUrl = ConfigurationManager.AppSettings["PresenterSiteUrl"];
         public readonly string App = "/LM/W3SVC/1/ROOT/Presenter" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -28,11 +28,7 @@ namespace MiviLin.Tests.Presenter
 
         public PresenterSiteFixture()
         {
-            // Mono: once the web service client has touched System.Web, DbProviderFactories would read its table from
-            // System.Data.dll.config and miss the stand-in of App.config that the database tests need; read it now.
-            DbProviderFactories.GetFactoryClasses();
             var service = new Service { Url = AgentConfiguration.Load().ElmahWebServiceUrl };
-            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", service.Url);
             Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", SiteUrl);
 
             Log(service, CartErrorId, "Null reference in the cart", "", Firefox);
