@@ -27,9 +27,7 @@ namespace CrmUpdater
                 List<Connection> connections = Connection.Load().Where(c => c.Label != args[1]).ToList();
                 connections.Add(new Connection(args[1], args[5], args[6], args[4], args[2], args[3], 0));
                 Connection.Save(connections);
-                Connection saved = Connection.Load().Single(c => c.Label == args[1]);
-                Console.WriteLine("Saved {0}: server {1}, instance {2}, user {3}\\{4}, password read back {5}", saved.Label, saved.Server,
-                    saved.Instance, saved.Domain, saved.UserName, saved.Password == args[6] ? "intact" : "DIFFERENT");
+                Console.WriteLine("Saved " + args[1]);
                 return 0;
             }
             Connection connection = args.Length < 2 ? null : Connection.Load().FirstOrDefault(c => c.Label == args[0]);

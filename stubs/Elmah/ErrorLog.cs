@@ -49,21 +49,13 @@ namespace Elmah
 	}
 
 	/// <summary>
-	/// A log kept in the memory of the process, used when no log is configured.
+	/// The log used when no log is configured: it keeps nothing and gives each error a new id.
 	/// </summary>
 	public class MemoryErrorLog : ErrorLog
 	{
-		private static readonly Hashtable _errors = Hashtable.Synchronized(new Hashtable());
-
 		public override string Log(Error error)
 		{
-			if (error == null)
-				throw new ArgumentNullException("error");
-
-			string errorId = Guid.NewGuid().ToString();
-			error.ApplicationName = ApplicationName;
-			_errors[errorId] = error;
-			return errorId;
+			return Guid.NewGuid().ToString();
 		}
 	}
 }

@@ -15,21 +15,9 @@ namespace PluginRegistration
         {
             var options = args.Where(a => a.StartsWith("/") && a.Contains(":"))
                               .ToDictionary(a => a.Substring(1, a.IndexOf(':') - 1), a => a.Substring(a.IndexOf(':') + 1));
-            string op;
-            if (!options.TryGetValue("op", out op) || op != "import" || !options.ContainsKey("c") || !options.ContainsKey("f"))
-            {
-                Console.Error.WriteLine("usage: PluginRegistration /c:<connections file> /f:<registration xml> /cl:<label> /op:import /org:<organisation>");
-                return 1;
-            }
-            XElement connection = XDocument.Load(options["c"]).Root.Elements("CrmConnection")
-                .FirstOrDefault(c => !options.ContainsKey("cl") || (string)c.Element("Label") == options["cl"]);
-            if (connection == null)
-            {
-                Console.Error.WriteLine("No connection labelled " + options["cl"] + " in " + options["c"]);
-                return 1;
-            }
+            XElement connection = XDocument.Load(options["c"]).Root.Elements("CrmConnection").First(c => (string)c.Element("Label") == options["cl"]);
             Console.WriteLine("Connecting to {0}, organisation {1}, as {2}\\{3}", (string)connection.Element("DiscoveryServerName"),
-                options.ContainsKey("org") ? options["org"] : "", (string)connection.Element("UserDomain"), (string)connection.Element("UserName"));
+                options["org"], (string)connection.Element("UserDomain"), (string)connection.Element("UserName"));
 
             foreach (XElement solution in XDocument.Load(options["f"]).Root.Elements("Solution"))
             {

@@ -7,20 +7,17 @@ namespace SqlServerStandIn
 {
     public static class TSql
     {
-        private static readonly Regex Top = new Regex(@"\bSELECT(\s+DISTINCT)?\s+TOP\s*\((\d+)\)", RegexOptions.IgnoreCase);
+        private static readonly Regex Top = new Regex(@"\bSELECT\s+TOP\s*\((\d+)\)", RegexOptions.IgnoreCase);
         private static readonly Regex Call = new Regex(@"\b(CONVERT|DATEDIFF|DATEADD)\(\s*(\w+)(\(\w+\))?\s*,", RegexOptions.IgnoreCase);
-        private static readonly Regex Len = new Regex(@"\bLEN\(", RegexOptions.IgnoreCase);
         private const string Ms = "CAST(ROUND((julianday({1}) - julianday({0})) * 86400000) AS INTEGER)";
 
         /// <summary>
-        /// SELECT [DISTINCT] TOP (n) ... becomes SELECT [DISTINCT] ... LIMIT n; CONVERT(type, x) becomes
-        /// CAST(x AS TEXT|INTEGER|REAL); DATEDIFF(DAY|MILLISECOND, a, b) and DATEADD(DAY, n, d) work on julianday;
-        /// LEN( becomes LENGTH(.
+        /// SELECT TOP (n) ... becomes SELECT ... LIMIT n; CONVERT(type, x) becomes CAST(x AS TEXT|INTEGER|REAL);
+        /// DATEDIFF(DAY|MILLISECOND, a, b) and DATEADD(DAY, n, d) work on julianday.
         /// </summary>
         public static string ToSqlite(string sql)
         {
             if (sql == null) return null;
-            sql = Len.Replace(sql, "LENGTH(");
             Match m;
             while ((m = Call.Match(sql)).Success)
             {
@@ -39,7 +36,7 @@ namespace SqlServerStandIn
                         call = string.Format("strftime('%Y-%m-%d %H:%M:%f', julianday({1}) + ({0}))", args[0], args[1]);
                         break;
                     default:
-                        string type = unit.EndsWith("INT") ? "INTEGER" : unit == "FLOAT" || unit == "REAL" ? "REAL" : "TEXT";
+                        string type = unit.EndsWith("INT") ? "INTEGER" : unit == "FLOAT" ? "REAL" : "TEXT";
                         call = "CAST(" + args[0] + " AS " + type + ")";
                         break;
                 }
@@ -49,8 +46,8 @@ namespace SqlServerStandIn
             {
                 int start = m.Index + m.Length, end;
                 Arguments(sql, start, out end);
-                sql = sql.Substring(0, m.Index) + "SELECT" + m.Groups[1].Value + sql.Substring(start, end - start)
-                    + " LIMIT " + m.Groups[2].Value + sql.Substring(end);
+                sql = sql.Substring(0, m.Index) + "SELECT" + sql.Substring(start, end - start) + " LIMIT " + m.Groups[1].Value
+                    + sql.Substring(end);
             }
             return sql;
         }

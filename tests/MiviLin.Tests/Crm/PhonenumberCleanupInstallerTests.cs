@@ -1,11 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
-using System.Reflection;
 using CrmStandIn;
 using Microsoft.Crm.Sdk;
-using Microsoft.Crm.Sdk.Metadata;
-using Microsoft.Crm.SdkTypeProxy;
-using Microsoft.Crm.SdkTypeProxy.Metadata;
 using MiviLin.CRM.Plugins.PhonenumberCleanupInstaller;
 using Xunit;
 
@@ -15,36 +13,38 @@ namespace MiviLin.Tests.Crm
     public class PhonenumberCleanupInstallerTests : CrmTestData
     {
         [Fact]
-        public void InstallerCreatesEntitiesAndUploadsRecordsWithMappedCountryIds()
+        public void InstallerCreatesEntitiesUploadsRecordsWithMappedCountryIdsAndRegistersTheSteps()
         {
-            Type installer = typeof(Country).Assembly.GetType("MiviLin.CRM.Plugins.PhonenumberCleanupInstaller.PhonenumberCleanupInstaller");
-            const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
-            installer.GetField("m_service", flags).SetValue(null, new CrmService());
-            installer.GetField("m_metadataService", flags).SetValue(null, new MetadataService());
-
-            installer.GetMethod("createNewEntities", flags).Invoke(null, null);
-            installer.GetMethod("populateNewEntities", flags).Invoke(null, null);
+            // The installer with its config and PluginRegistration.exe beside it, in a folder of its own: it writes its
+            // registration files in the working folder.
+            string folder = Path.Combine(Path.GetTempPath(), "installer-" + Guid.NewGuid());
+            Directory.CreateDirectory(folder);
+            try
+            {
+                foreach (string file in new[] { "PhonenumberCleanupInstaller.exe", "PhonenumberCleanupInstaller.exe.config", "PluginRegistration.exe", "Microsoft.Crm.Sdk.dll", "MiviLin.CRM.dll" })
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(folder, file));
+                ProcessStartInfo start = new ProcessStartInfo("mono", "PhonenumberCleanupInstaller.exe")
+                    { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
+                using (Process installer = Process.Start(start))
+                    // read to the end once PluginRegistration.exe, which the installer starts without waiting, has ended too
+                    Assert.DoesNotContain("Exception", installer.StandardOutput.ReadToEnd());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
 
             CrmStore store = CrmStore.Open();
-            EntityMetadata areaCode = store.Entities().Single(e => e.LogicalName == "new_areacode");
-            Assert.Equal("new_areacodeid", areaCode.PrimaryKey);
-            Assert.Equal(AttributeType.Lookup, areaCode.Attributes.Single(a => a.LogicalName == "new_countryid").AttributeType.Value);
             Assert.Contains(store.Entities(), e => e.LogicalName == "new_country");
-
+            Assert.Contains(store.Entities(), e => e.LogicalName == "new_areacode");
             var countries = store.Records("new_country");
             Assert.Equal(Country.Load().Count, countries.Count);
             Guid belgium = ((Key)countries.Single(c => (string)c.Properties["new_name"] == "Belgium").Properties["new_countryid"]).Value;
             var areaCodes = store.Records("new_areacode");
             Assert.Equal(AreaCode.Load().Count, areaCodes.Count);
             Assert.All(areaCodes, a => Assert.Equal(belgium, ((Lookup)a.Properties["new_countryid"]).Value));
-        }
-
-        [Fact]
-        public void EveryAreaCodeBelongsToACountryOfCountryLoad()
-        {
-            var countryIds = Country.Load().Select(c => c.Id).ToList();
-
-            Assert.All(AreaCode.Load(), a => Assert.Contains(a.CountryId, countryIds));
+            Assert.Equal(new[] { "Create account", "Create contact", "Create lead", "Update account", "Update contact", "Update lead" },
+                store.Records("sdkmessageprocessingstep").Select(s => s.Properties["messagename"] + " " + s.Properties["primaryentityname"]).OrderBy(s => s));
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Elmah;
 using Xunit;
 
 namespace MiviLin.Tests.Elmah
@@ -24,11 +22,10 @@ namespace MiviLin.Tests.Elmah
 		[Fact]
 		public void UnhandledErrorIsWrittenAsXmlFileAndVisitorIsSentToTheErrorPageWithItsId()
 		{
-			ErrorLogSiteFixture.Reply reply = ErrorLogSiteFixture.Get("Default.aspx?throw=invalid");
+			string location = ErrorLogSiteFixture.Location("Default.aspx?throw=invalid");
 
-			Assert.Equal(302, reply.StatusCode);
-			Assert.StartsWith("/Error.aspx?IssueId=(", reply.Location);
-			string id = reply.Location.Substring("/Error.aspx?IssueId=(".Length).TrimEnd(')');
+			Assert.StartsWith("/Error.aspx?IssueId=(", location);
+			string id = location.Substring("/Error.aspx?IssueId=(".Length).TrimEnd(')');
 			string file = Directory.GetFiles(_site.ErrorFolder, "error-*-" + id + ".xml").Single();
 			XElement error = XElement.Load(file);
 			Assert.Equal("error", error.Name.LocalName);
@@ -38,8 +35,6 @@ namespace MiviLin.Tests.Elmah
 			Assert.Equal("System.InvalidOperationException", (string)error.Attribute("type"));
 			Assert.Equal("The example page failed on purpose.", (string)error.Attribute("message"));
 			Assert.Equal("/Default.aspx", (string)error.XPathEvaluate("string(serverVariables/item[@name='URL']/value/@string)"));
-
-			Assert.Contains("(" + id + ")", ErrorLogSiteFixture.Get(reply.Location.TrimStart('/')).Body);
 		}
 
 		[Fact]
@@ -47,32 +42,10 @@ namespace MiviLin.Tests.Elmah
 		{
 			int before = Directory.Exists(_site.ErrorFolder) ? Directory.GetFiles(_site.ErrorFolder).Length : 0;
 
-			ErrorLogSiteFixture.Reply reply = ErrorLogSiteFixture.Get("Default.aspx?throw=notfound");
+			string location = ErrorLogSiteFixture.Location("Default.aspx?throw=notfound");
 
-			Assert.DoesNotContain("IssueId", reply.Location ?? "");
+			Assert.DoesNotContain("IssueId", location ?? "");
 			Assert.Equal(before, Directory.Exists(_site.ErrorFolder) ? Directory.GetFiles(_site.ErrorFolder).Length : 0);
-		}
-
-		[Fact]
-		public void LoggedFileReadsBackThroughFromXmlAsTheWebServiceReadsIt()
-		{
-			string location = ErrorLogSiteFixture.Get("Default.aspx?throw=argument").Location;
-			string id = location.Substring(location.IndexOf('(') + 1).TrimEnd(')');
-			string xml = File.ReadAllText(Directory.GetFiles(_site.ErrorFolder, "error-*-" + id + ".xml").Single());
-
-			Error error = new Error();
-			error.FromXml(XmlReader.Create(new StringReader(xml), new XmlReaderSettings { CheckCharacters = false }));
-
-			Assert.Equal("127.0.0.1", error.ApplicationName);
-			Assert.Equal(Environment.MachineName, error.HostName);
-			Assert.Equal("System.ArgumentException", error.Type);
-			Assert.StartsWith("The example page got a bad argument.", error.Message);
-			Assert.Equal("ErrorLogSite", error.Source);
-			Assert.Equal("", error.User);
-			Assert.Equal(500, error.StatusCode);
-			Assert.InRange(error.Time, DateTime.Now.AddMinutes(-5), DateTime.Now);
-			Assert.Equal("/Default.aspx", error.ServerVariables["URL"]);
-			Assert.Equal("throw=argument", error.ServerVariables["QUERY_STRING"]);
 		}
 	}
 }

@@ -21,37 +21,14 @@ namespace MiviLin.Tests.Elmah
 		}
 
 		/// <summary>
-		/// One request, redirects not followed: status code, Location and body.
+		/// Where one request sends the visitor (its Location, redirects not followed), or null.
 		/// </summary>
-		public static Reply Get(string path)
+		public static string Location(string path)
 		{
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
 			request.AllowAutoRedirect = false;
-			request.Timeout = 60000;
-			try
-			{
-				using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-					return new Reply(response);
-			}
-			catch (WebException e) when (e.Response != null)
-			{
-				return new Reply((HttpWebResponse)e.Response);
-			}
-		}
-
-		public class Reply
-		{
-			public Reply(HttpWebResponse response)
-			{
-				StatusCode = (int)response.StatusCode;
-				Location = response.Headers["Location"];
-				using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-					Body = reader.ReadToEnd();
-			}
-
-			public int StatusCode { get; private set; }
-			public string Location { get; private set; }
-			public string Body { get; private set; }
+			using (HttpWebResponse response = Send(request))
+				return response.Headers["Location"];
 		}
 	}
 }

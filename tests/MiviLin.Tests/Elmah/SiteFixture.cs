@@ -63,16 +63,32 @@ namespace MiviLin.Tests.Elmah
 			_started.ForEach(port => Run("stop " + port));
 		}
 
+		/// <summary>
+		/// One request with a minute to answer: its response, also when its status is an error.
+		/// </summary>
+		public static HttpWebResponse Send(HttpWebRequest request)
+		{
+			request.Timeout = 60000;
+			try
+			{
+				return (HttpWebResponse)request.GetResponse();
+			}
+			catch (WebException e) when (e.Response != null)
+			{
+				return (HttpWebResponse)e.Response;
+			}
+		}
+
 		private static bool Answers(string url)
 		{
 			try
 			{
-				WebRequest.Create(url).GetResponse().Close();
+				Send((HttpWebRequest)WebRequest.Create(url)).Close();
 				return true;
 			}
-			catch (WebException e)
+			catch (WebException)
 			{
-				return e.Response != null;
+				return false;
 			}
 		}
 

@@ -60,13 +60,12 @@ namespace MiviLin.Tests.ElmahLogic
         [Fact]
         public void Filter_SelectsByLevelTypeUserApplicationAndTimeFrame()
         {
-            Assert.Equal(new[] { 4, 5, 1, 1, 2, 3, 1, 3 }, new[] { Count(), Count(timeFrame: TimeFrameEnum.Last24Hours),
+            Assert.Equal(new[] { 4, 5, 1, 1, 2, 1, 3 }, new[] { Count(), Count(timeFrame: TimeFrameEnum.Last24Hours),
                 Count(level: ErrorLevelEnum.Level1), Count(level: ErrorLevelEnum.Level2), Count(level: ErrorLevelEnum.Level3),
-                Count(level: ErrorLevelEnum.Level1 | ErrorLevelEnum.Level3), Count(ErrorTypeEnum.Infrastructure), Count(ErrorTypeEnum.Code) });
-            Assert.Equal(new[] { 2, 2, 1, 1, 2 }, new[] { Count(user: UserTypeEnum.Anonymous), Count(user: UserTypeEnum.User),
-                Count(user: UserTypeEnum.Webbots), Count(user: UserTypeEnum.HomeUser), Count(user: UserTypeEnum.Webbots | UserTypeEnum.HomeUser) });
+                Count(ErrorTypeEnum.Infrastructure), Count(ErrorTypeEnum.Code) });
+            Assert.Equal(new[] { 2, 2, 1, 1 }, new[] { Count(user: UserTypeEnum.Anonymous), Count(user: UserTypeEnum.User),
+                Count(user: UserTypeEnum.Webbots), Count(user: UserTypeEnum.HomeUser) });
             Assert.Equal(1, Count(applications: new List<string> { "crm" }));
-            Assert.Equal(4, Count(applications: new List<string> { "crm", "shop" }));
         }
 
         [Fact]

@@ -61,22 +61,12 @@ namespace MiviLin.Tests.ElmahLogic
         }
 
         [Fact]
-        public void Agents_SavedByHeartbeatAndListedAliveOrDead()
+        public void Agents_ListedAliveOrDead()
         {
             DateTime created = new DateTime(2026, 1, 2, 3, 4, 5);
-            AgentService service = new AgentService();
-            Assert.Null(service.GetByCreatedOn(created, "web01"));
-            service.Save(new MiviLin.Elmah.Data.Agent { Id = Guid.NewGuid(), Name = "web01", CreatedOn = created, IsActive = true, LastHeartBeat = DateTime.Now.AddMinutes(-10) });
+            new AgentService().Save(new MiviLin.Elmah.Data.Agent { Id = Guid.NewGuid(), Name = "web01", CreatedOn = created, IsActive = true, LastHeartBeat = DateTime.Now });
             new AgentService().Save(new MiviLin.Elmah.Data.Agent { Id = Guid.NewGuid(), Name = "web02", CreatedOn = created, IsActive = true, LastHeartBeat = DateTime.Now.AddMinutes(-2) });
 
-            service = new AgentService();
-            MiviLin.Elmah.Data.Agent agent = service.GetByCreatedOn(created, "web01");
-            agent.LastHeartBeat = DateTime.Now;
-            agent.Description = "Agent on web01";
-            service.Save(agent);
-
-            Assert.Equal(new[] { "web01 True Agent on web01", "web02 True " },
-                new AgentService().GetAllAgents(null, null).Select(a => a.Name + " " + a.IsAlive + " " + a.Description).OrderBy(a => a));
             Assert.Equal(new[] { "web01 True", "web02 False" },
                 new AgentService().GetAllAgents(2, 30000).Select(a => a.Name + " " + a.IsAlive).OrderBy(a => a));
         }

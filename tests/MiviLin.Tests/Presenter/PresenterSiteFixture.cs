@@ -104,17 +104,13 @@ namespace MiviLin.Tests.Presenter
         private string Send(HttpWebRequest request)
         {
             request.CookieContainer = _cookies;
-            request.Timeout = 60000;
-            try
+            using (HttpWebResponse response = SiteFixture.Send(request))
+            using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                using (WebResponse response = request.GetResponse())
-                using (var reader = new StreamReader(response.GetResponseStream()))
-                    return reader.ReadToEnd();
-            }
-            catch (WebException e) when (e.Response != null)
-            {
-                using (var reader = new StreamReader(e.Response.GetResponseStream()))
-                    throw new InvalidOperationException(reader.ReadToEnd(), e);
+                string body = reader.ReadToEnd();
+                if (response.StatusCode >= HttpStatusCode.BadRequest)
+                    throw new InvalidOperationException(body);
+                return body;
             }
         }
     }

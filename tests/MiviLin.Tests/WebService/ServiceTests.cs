@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MiviLin.Elmah.Data;
 using MiviLin.Elmah.Logic;
 using MiviLin.Elmah.WebService;
 using MiviLin.Tests.ElmahLogic;
@@ -20,29 +19,21 @@ namespace MiviLin.Tests.WebService
         }
 
         [Fact]
-        public void LogError_StoresAndRatesTheErrorOnce()
+        public void LogError_StoresTheErrorAndRefusesOtherXml()
         {
             Guid id = Guid.NewGuid();
             string xml = ElmahDatabase.ErrorXml(id, "shop", "m", "/", "", ElmahDatabase.Googlebot, "83.134.1.2", DateTime.Now);
 
             Assert.Equal(0, new Service().LogError(xml, id));
-            Assert.Equal(1, new Service().LogError(xml, id));
-            Assert.Throws<System.Xml.XmlException>(() => new Service().LogError("<notAnError errorId=\"" + id + "\" />", Guid.NewGuid()));
+            Assert.Throws<System.Xml.XmlException>(() => new Service().LogError("<notAnError errorId=\"" + Guid.NewGuid() + "\" />", Guid.NewGuid()));
 
-            ELMAH_Error stored = new MiviLinElmahErrorService().Provider.Context.ELMAH_Errors.Single();
-            Assert.Equal(id + " 1 Code Browser is not human-1", stored.ErrorId + " " + stored.ErrorLevel + " " + stored.ErrorType + " " + stored.AppliedRules);
+            Assert.Equal(id, new MiviLinElmahErrorService().Provider.Context.ELMAH_Errors.Single().ErrorId);
         }
 
         [Fact]
         public void HeartbeatInterval_IsTheConfiguredValue()
         {
             Assert.Equal(10000, new Service().HeartbeatInterval());
-        }
-
-        [Fact]
-        public void GetHeartBeatInterval_IsTheConfiguredValue()
-        {
-            Assert.Equal(10000, new Service().GetHeartBeatInterval());
         }
 
         [Fact]

@@ -35,5 +35,4 @@
         <tr><td><asp:TextBox ID="tbSearchFilterName10" runat="server" /></td><td><asp:Button ID="SaveFilter10" runat="server" Text="Save" CommandArgument="10" OnClick="SaveFilter_Click" /></td><td><a href="?fsid=10">Use</a></td></tr>
     </table>
 </div>
-<asp:Repeater ID="Errors" runat="server" />
 <mv:GroupedView ID="Results" runat="server" CssClass="results" />

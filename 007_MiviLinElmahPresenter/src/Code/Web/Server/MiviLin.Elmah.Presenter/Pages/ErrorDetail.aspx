@@ -5,25 +5,25 @@
 <body>
     <h1>Error</h1>
     <p><a href="../Default.aspx">Dashboard</a> | <a href="Search.aspx">Search errors</a></p>
-    <% if (Error == null) { %>
+    <% if (StoredError == null) { %>
     <p>No error with this id.</p>
     <% } else { %>
     <table class="detail">
-        <tr><th>Id</th><td><%= Error.ErrorId %></td></tr>
-        <tr><th>Time</th><td><%= Error.HappeningTime.ToString("g") %></td></tr>
-        <tr><th>Application</th><td><%= HttpUtility.HtmlEncode(Error.ApplicationName) %></td></tr>
-        <tr><th>Host</th><td><%= HttpUtility.HtmlEncode(Error.HostName) %></td></tr>
-        <tr><th>Message</th><td><%= HttpUtility.HtmlEncode(Error.ErrorMessage) %></td></tr>
-        <tr><th>Exception type</th><td><%= HttpUtility.HtmlEncode(Error.ExceptionType) %></td></tr>
-        <tr><th>Source</th><td><%= HttpUtility.HtmlEncode(Error.Source) %></td></tr>
-        <tr><th>User</th><td><%= HttpUtility.HtmlEncode(Error.UserName) %></td></tr>
-        <tr><th>Status code</th><td><%= Error.StatusCode %></td></tr>
-        <tr><th>Error level</th><td><%= Error.ErrorLevel %></td></tr>
-        <tr><th>Error type</th><td><%= HttpUtility.HtmlEncode(Error.ErrorType) %></td></tr>
-        <tr><th>Applied rules</th><td><%= HttpUtility.HtmlEncode(Error.AppliedRules) %></td></tr>
+        <tr><th>Id</th><td><%= StoredError.ErrorId %></td></tr>
+        <tr><th>Time</th><td><%= StoredError.HappeningTime.ToString("g") %></td></tr>
+        <tr><th>Application</th><td><%= HttpUtility.HtmlEncode(StoredError.ApplicationName) %></td></tr>
+        <tr><th>Host</th><td><%= HttpUtility.HtmlEncode(StoredError.HostName) %></td></tr>
+        <tr><th>Message</th><td><%= HttpUtility.HtmlEncode(StoredError.ErrorMessage) %></td></tr>
+        <tr><th>Exception type</th><td><%= HttpUtility.HtmlEncode(StoredError.ExceptionType) %></td></tr>
+        <tr><th>Source</th><td><%= HttpUtility.HtmlEncode(StoredError.Source) %></td></tr>
+        <tr><th>User</th><td><%= HttpUtility.HtmlEncode(StoredError.UserName) %></td></tr>
+        <tr><th>Status code</th><td><%= StoredError.StatusCode %></td></tr>
+        <tr><th>Error level</th><td><%= StoredError.ErrorLevel %></td></tr>
+        <tr><th>Error type</th><td><%= HttpUtility.HtmlEncode(StoredError.ErrorType) %></td></tr>
+        <tr><th>Applied rules</th><td><%= HttpUtility.HtmlEncode(StoredError.AppliedRules) %></td></tr>
     </table>
     <h2>XML</h2>
-    <pre><%= HttpUtility.HtmlEncode(Error.AllXml.ToString()) %></pre>
+    <pre><%= HttpUtility.HtmlEncode(StoredError.AllXml.ToString()) %></pre>
     <% } %>
 </body>
 </html>

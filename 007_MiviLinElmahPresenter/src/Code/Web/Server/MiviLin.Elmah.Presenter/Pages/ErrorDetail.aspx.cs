@@ -6,7 +6,7 @@ namespace MiviLin.Elmah.Presenter
 {
     public partial class ErrorDetail : System.Web.UI.Page
     {
-        protected ELMAH_Error Error { get; private set; }
+        protected ELMAH_Error StoredError { get; private set; }
 
         protected override void OnLoad(EventArgs e)
         {
@@ -15,7 +15,7 @@ namespace MiviLin.Elmah.Presenter
             Guid id;
             if (Guid.TryParse(Request.QueryString["id"], out id))
             {
-                Error = new ElmahDataProvider().Context.ELMAH_Errors.SingleOrDefault(error => error.ErrorId == id);
+                StoredError = new ElmahDataProvider().Context.ELMAH_Errors.SingleOrDefault(error => error.ErrorId == id);
             }
         }
     }
