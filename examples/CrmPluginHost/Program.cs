@@ -3,7 +3,7 @@
 // stores the record in the CRM stand-in and prints its fields.
 //   mono CrmPluginHost.exe Create <entity> field=value ...
 //   mono CrmPluginHost.exe Update <entity> <id> field=value ...
-// A field <entity>id is the key; another field ending in "id" whose value is a Guid is a lookup to <field minus id>.
+// A field <entity>id (activityid for an activity) is the key; another field ending in "id" whose value is a Guid is a lookup to <field minus id>.
 using System;
 using System.Linq;
 using System.Web.Services.Protocols;
@@ -20,7 +20,8 @@ namespace CrmPluginHost
 
         static int Main(string[] args)
         {
-            if (args.Length < 2 || (args[0] != "Create" && args[0] != "Update") || (args[0] == "Update" && args.Length < 3))
+            if (args.Length < 2 || (args[0] != "Create" && args[0] != "Update") || (args[0] == "Update" && args.Length < 3)
+                || args.Skip(args[0] == "Update" ? 3 : 2).Any(pair => !pair.Contains("=")))
             {
                 Console.Error.WriteLine("usage: CrmPluginHost Create <entity> field=value ... | Update <entity> <id> field=value ...");
                 return 2;
@@ -28,13 +29,13 @@ namespace CrmPluginHost
             string message = args[0], entityName = args[1];
             DynamicEntity target = new DynamicEntity(entityName);
             if (message == "Update")
-                target.Properties.Add(new KeyProperty(entityName + "id", new Key(new Guid(args[2]))));
+                target.Properties.Add(new KeyProperty(CrmStore.KeyName(entityName), new Key(new Guid(args[2]))));
             foreach (string pair in args.Skip(message == "Update" ? 3 : 2))
             {
                 int equals = pair.IndexOf('=');
                 string field = pair.Substring(0, equals), value = pair.Substring(equals + 1);
                 Guid id;
-                if (field == entityName + "id")
+                if (field == CrmStore.KeyName(entityName))
                     target.Properties.Add(new KeyProperty(field, new Key(new Guid(value))));
                 else if (field.EndsWith("id") && Guid.TryParse(value, out id))
                     target.Properties.Add(new LookupProperty(field, new Lookup(field.Substring(0, field.Length - 2), id)));
@@ -43,6 +44,7 @@ namespace CrmPluginHost
             }
 
             CrmService service = new CrmService();
+            Guid key = message == "Update" ? new Guid(args[2]) : Guid.Empty;
             try
             {
                 if (PluginEntities.Contains(entityName))
@@ -52,7 +54,7 @@ namespace CrmPluginHost
                         plugin.Execute(new PluginExecutionContext(message, 10, target));
                 }
                 if (message == "Create")
-                    service.Create(target);
+                    key = service.Create(target);
                 else
                     service.Update(target);
             }
@@ -64,9 +66,8 @@ namespace CrmPluginHost
                 return 1;
             }
 
-            Guid key = ((Key)target.Properties[entityName + "id"]).Value;
             QueryExpression query = new QueryExpression { EntityName = entityName, ColumnSet = new AllColumns(), Criteria = new FilterExpression() };
-            query.Criteria.Conditions.Add(new ConditionExpression { AttributeName = entityName + "id", Operator = ConditionOperator.Equal, Values = new object[] { key } });
+            query.Criteria.Conditions.Add(new ConditionExpression { AttributeName = CrmStore.KeyName(entityName), Operator = ConditionOperator.Equal, Values = new object[] { key } });
             RetrieveMultipleResponse stored = (RetrieveMultipleResponse)service.Execute(new RetrieveMultipleRequest { Query = query, ReturnDynamicEntities = true });
             DynamicEntity record = (DynamicEntity)stored.BusinessEntityCollection.BusinessEntities.Single();
             foreach (Property property in record.Properties)

@@ -4,7 +4,7 @@
 //   mono CrmUpdater.exe <label> queries <entity>
 //   mono CrmUpdater.exe <label> get <entity> <file.csv> [query name]      (all columns without a query)
 //   mono CrmUpdater.exe <label> upload <entity> <file.csv>               (rows with the key column update, rows without create)
-//   mono CrmUpdater.exe <label> setstate <entity> <file.csv>             (columns <entity>id, statecode, statuscode)
+//   mono CrmUpdater.exe <label> setstate <entity> <file.csv>             (columns: the key, <entity>id or activityid, statecode, statuscode)
 //   mono CrmUpdater.exe <label> delete <entity> [query name]             (asks Yes/No in a message box: needs an X display)
 // CSV files use ';' between fields and '"' around fields.
 using System;

@@ -19,8 +19,9 @@ namespace Mivilin.CRM.Plugins.PhonenumberCleanup
         private List<string> m_phoneNumberFields = new List<string> { "address1_telephone1", "address1_telephone2", "address1_telephone3", "address1_fax",
                                                                       "address2_telephone1", "address2_telephone2", "address2_telephone3", "address2_fax",
                                                                       "telephone1", "telephone2", "telephone3", "fax", "assistantphone", "managerphone", "mobilephone", "pager",
-                                                                      "billto_telephone", "shipto_telephone" , "billto_fax", "shipto_Fax"};
-        private ICrmService m_service;
+                                                                      "billto_telephone", "shipto_telephone" , "billto_fax", "shipto_fax"};
+        [ThreadStatic]
+        private static ICrmService m_service;
         #endregion
 
 
@@ -70,7 +71,7 @@ namespace Mivilin.CRM.Plugins.PhonenumberCleanup
         private void convertPhoneNumbers(DynamicEntity entity)
         {
             var props = entity.Properties.Where(prop => m_phoneNumberFields.Contains(prop.Name)).ToList();
-            props.ForEach(prop => entity.Properties[prop.Name] = cleanPhoneNumber(((StringProperty)prop).Value.ToString()));
+            props.ForEach(prop => entity.Properties[prop.Name] = cleanPhoneNumber(((StringProperty)prop).Value));
         }
 
         private bool validatePhoneNumber(string sourceNumber)
@@ -125,7 +126,8 @@ namespace Mivilin.CRM.Plugins.PhonenumberCleanup
             var dCountry = country;
 
             // remove the prefix from the sourceNumber
-            cleanNumber = cleanNumber.Remove(0, dCountry.Properties["new_telephoneprefix"].ToString().Length); // remove prefix
+            if (cleanNumber.StartsWith(dCountry.Properties["new_telephoneprefix"].ToString()))
+                cleanNumber = cleanNumber.Remove(0, dCountry.Properties["new_telephoneprefix"].ToString().Length); // remove prefix
 
             //Get AreaCodes for the country
             var criteriaArea = new FilterExpression { FilterOperator = LogicalOperator.And };

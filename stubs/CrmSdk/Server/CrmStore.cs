@@ -62,7 +62,7 @@ namespace CrmStandIn
         /// <summary>Stores a new record; gives it a new key unless it holds one, and returns the key.</summary>
         public Guid Add(DynamicEntity entity)
         {
-            string keyName = entity.Name + "id";
+            string keyName = KeyName(entity.Name);
             if (!entity.Properties.Contains(keyName))
                 entity.Properties.Add(new KeyProperty(keyName, new Key(Guid.NewGuid())));
             else if (FindRecord(entity.Name, ((Key)entity.Properties[keyName]).Value) != null)
@@ -74,7 +74,7 @@ namespace CrmStandIn
         /// <summary>Writes the given properties over the stored record with the entity's key.</summary>
         public void Merge(DynamicEntity entity)
         {
-            Guid id = ((Key)entity.Properties[entity.Name + "id"]).Value;
+            Guid id = ((Key)entity.Properties[KeyName(entity.Name)]).Value;
             XElement record = FindRecord(entity.Name, id);
             if (record == null)
                 throw Fault(entity.Name + " With Id = " + id + " Does Not Exist");
@@ -83,6 +83,15 @@ namespace CrmStandIn
                 stored.Properties.Put(property);
             record.ReplaceWith(ToXml(stored));
         }
+
+        /// <summary>Activities (task, phone call, e-mail, ...) have the key activityid, as in CRM; other entities &lt;name&gt;id.</summary>
+        public static string KeyName(string entityName)
+        {
+            return ActivityEntities.Contains(entityName) ? "activityid" : entityName + "id";
+        }
+
+        static readonly string[] ActivityEntities = { "appointment", "campaignactivity", "campaignresponse", "email", "fax", "incidentresolution",
+            "letter", "opportunityclose", "orderclose", "phonecall", "quoteclose", "serviceappointment", "task" };
 
         XElement FindRecord(string entityName, Guid id)
         {
@@ -94,7 +103,7 @@ namespace CrmStandIn
         {
             return new XElement("record",
                 new XAttribute("entity", entity.Name),
-                new XAttribute("id", entity.Properties[entity.Name + "id"].ToString()),
+                new XAttribute("id", entity.Properties[KeyName(entity.Name)].ToString()),
                 entity.Properties.Where(p => !CrmNullableValue.IsEmpty(p.Content)).Select(ToXml));
         }
 

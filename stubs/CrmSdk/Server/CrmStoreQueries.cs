@@ -27,7 +27,7 @@ namespace CrmStandIn
                     continue;
                 int typeCode;
                 BuiltInTypeCodes.TryGetValue(name, out typeCode);
-                entities.Add(NewEntityMetadata(name, name + "id", typeCode,
+                entities.Add(NewEntityMetadata(name, KeyName(name), typeCode,
                     Records(name).SelectMany(r => r.Properties).GroupBy(p => p.Name).Select(g => NewAttributeMetadata(g.Key, AttributeTypeOf(g.First())))));
             }
             return entities;
@@ -50,7 +50,7 @@ namespace CrmStandIn
         public void SetState(string entityName, Guid id, string state, int status)
         {
             DynamicEntity entity = new DynamicEntity(entityName);
-            entity.Properties.AddRange(new KeyProperty(entityName + "id", new Key(id)), new StateProperty { Name = "statecode", Value = state },
+            entity.Properties.AddRange(new KeyProperty(KeyName(entityName), new Key(id)), new StateProperty { Name = "statecode", Value = state },
                 new StatusProperty { Name = "statuscode", Value = new Status { Value = status } });
             Merge(entity);
         }

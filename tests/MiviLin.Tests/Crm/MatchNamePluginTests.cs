@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Crm.Sdk;
 using MiviLin.CRM.Plugins;
 using Xunit;
@@ -18,6 +19,18 @@ namespace MiviLin.Tests.Crm
         }
 
         [Fact]
+        public void BracketsKeepTheCharacterBeforeThemAndAnUnmatchedOneEnds()
+        {
+            Assert.Equal("peeters", Run(new MatchNamePlugin(), "Create", "account", new StringProperty("name", "Peeters(sales) SA")).Properties["new_matchname"]);
+
+            DynamicEntity unmatched = null;
+            Thread thread = new Thread(() => unmatched = Run(new MatchNamePlugin(), "Create", "account", new StringProperty("name", "Dupont) en Zonen (Gent"))) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(10000));
+            Assert.Equal("dupontenzonengent", unmatched.Properties["new_matchname"]);
+        }
+
+        [Fact]
         public void AccountNameLosesLegalFormSuffix()
         {
             DynamicEntity account = Run(new MatchNamePlugin(), "Create", "account", new StringProperty("name", "Brouwerij Van Eecke BVBA"));
@@ -33,6 +46,10 @@ namespace MiviLin.Tests.Crm
 
             Assert.Equal("annajanssens", lead.Properties["new_matchcontact"]);
             Assert.Equal("bakkerijdupont", lead.Properties["new_matchcompany"]);
+
+            lead = Run(new MatchNamePlugin(), "Create", "lead", new StringProperty("firstname", "Anna"), new StringProperty("lastname", "Janssens"));
+
+            Assert.Equal("", lead.Properties["new_matchcompany"]);
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace MiviLin.Tests.Crm
             AreaCode(Country("32"), "9");
 
             Assert.Equal("+32 (9) 123.45.67", Clean("0032 9 123 45 67"));
+            Assert.Equal("+32 (9) 123.45.67", Clean("09 123 45 67"));
         }
 
         [Fact]
@@ -50,7 +51,13 @@ namespace MiviLin.Tests.Crm
         {
             AreaCode(Country("32"), "9");
 
-            Assert.Equal("+32 20.79.46.00.00", Clean("0044 20 7946 0000"));
+            Assert.Equal("+32 44.20.79.46.00.00", Clean("0044 20 7946 0000"));
+        }
+
+        [Fact]
+        public void ClearedPhoneFieldStaysEmpty()
+        {
+            Assert.Equal("", Run(new PhonenumberCleanup(), "Update", "contact", new StringProperty("telephone1", null)).Properties["telephone1"]);
         }
 
         [Fact]

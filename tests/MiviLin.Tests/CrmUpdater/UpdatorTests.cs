@@ -99,6 +99,8 @@ namespace MiviLin.Tests.CrmUpdater
             updator.UploadToCrm(table, "new_country");
             Wait(updator);
 
+            Assert.Equal(1, updator.ErrorCounter);
+            Assert.True(updator.Error);
             UpdaterErrorEventArgs error = Assert.Single(errors);
             Assert.Equal(2, error.RowIndex);
             Assert.Equal(0, error.ColumnIndex);
@@ -122,6 +124,40 @@ namespace MiviLin.Tests.CrmUpdater
         }
 
         [Fact]
+        public void ChangeStateReportsEachFailingRowOnItsOwnRow()
+        {
+            Guid contact = Store("contact", new StringProperty("lastname", "Peeters"));
+            Updator updator = LogIn();
+            DataTable table = ("contactid;statecode;statuscode\r\nnot-a-guid;Inactive;2\r\n" + Guid.NewGuid() + ";Inactive;2\r\n" + contact + ";Inactive;2\r\n").FromCsv('"', ';');
+            List<string> rows = new List<string>();
+            updator.RowUploadCompleted += (s, e) => rows.Add(e.RowIndex + ":" + (e.Message == null ? "done" : "error"));
+
+            updator.ChangeStateInCrm(table, "contact");
+            Wait(updator);
+
+            Assert.Equal(new[] { "0:error", "1:error", "2:done" }, rows);
+            Assert.Equal(2, updator.ErrorCounter);
+            Assert.True(updator.Error);
+        }
+
+        [Fact]
+        public void ChangeStateReadsTheKeyColumnOfEachEntity()
+        {
+            string[] entities = { "incident", "discounttype", "campaignresponse", "phonecall", "task" };
+            Guid[] ids = entities.Select(e => Store(e, new StringProperty("subject", e))).ToArray();
+            Updator updator = LogIn();
+
+            for (int i = 0; i < entities.Length; i++)
+            {
+                updator.ChangeStateInCrm((updator.Metadata[entities[i]].PrimaryKey + ";statecode;statuscode\r\n" + ids[i] + ";1;5").FromCsv('"', ';'), entities[i]);
+                Wait(updator);
+
+                Assert.Equal(5, ((Status)CrmStore.Open().Find(entities[i], ids[i]).Properties["statuscode"]).Value);
+            }
+            Assert.Equal(0, updator.ErrorCounter);
+        }
+
+        [Fact]
         public void DeleteAnsweredYesRemovesWhatTheQueryMatches()
         {
             Updator updator = LogIn();
@@ -139,15 +175,19 @@ namespace MiviLin.Tests.CrmUpdater
             Guid id = Store("lead", new CrmBooleanProperty { Name = "donotphone", Value = new CrmBoolean(true) },
                 new PicklistProperty { Name = "industrycode", Value = new Picklist { Value = 3 } },
                 new UniqueIdentifierProperty { Name = "processid", Value = new UniqueIdentifier(m_belgium) },
-                new LookupProperty("new_countryid", new Lookup("new_country", m_belgium)), new CrmNumberProperty { Name = "numberofemployees", Value = new CrmNumber(12) });
+                new LookupProperty("new_countryid", new Lookup("new_country", m_belgium)), new CrmNumberProperty { Name = "numberofemployees", Value = new CrmNumber(12) },
+                new CrmMoneyProperty { Name = "revenue", Value = new CrmMoney(100) }, new CrmFloatProperty { Name = "address1_latitude", Value = new CrmFloat(50) },
+                new CustomerProperty { Name = "customerid", Value = new Customer("account", m_belgium) });
             Updator updator = LogIn();
             DataTable table = updator.GetRecords(null, "lead");
             DataRow row = table.Rows[0];
-            Assert.Equal(new object[] { "1", "3", m_belgium.ToString(), "new_country," + m_belgium, "12" },
-                new[] { "donotphone", "industrycode", "processid", "new_countryid", "numberofemployees" }.Select(c => row[c]));
+            Assert.Equal(new object[] { "1", "3", m_belgium.ToString(), "new_country," + m_belgium, "12", "100", "50" },
+                new[] { "donotphone", "industrycode", "processid", "new_countryid", "numberofemployees", "revenue", "address1_latitude" }.Select(c => row[c]));
 
             row["donotphone"] = "0";
             row["industrycode"] = "4";
+            row["numberofemployees"] = "";
+            row["customerid"] = "";
             updator.UploadToCrm(table, "lead");
             Wait(updator);
 
@@ -156,6 +196,8 @@ namespace MiviLin.Tests.CrmUpdater
             Assert.Equal(4, ((Picklist)stored.Properties["industrycode"]).Value);
             Assert.Equal(m_belgium, ((Lookup)stored.Properties["new_countryid"]).Value);
             Assert.Equal(m_belgium, ((UniqueIdentifier)stored.Properties["processid"]).Value);
+            Assert.False(stored.Properties.Contains("numberofemployees"));
+            Assert.False(stored.Properties.Contains("customerid"));
         }
 
         /// <summary>Answers the next message box; starts an X server (Xvfb) for the test run when there is no display.</summary>

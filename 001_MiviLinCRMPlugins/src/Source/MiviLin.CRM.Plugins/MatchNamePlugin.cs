@@ -119,6 +119,7 @@ namespace MiviLin.CRM.Plugins
                                 matchname = normalize(name.Trim());
                                 setFieldString(contact, "new_matchcontact", matchname);
 
+                                name = "";
                                 if (contact.Properties.Contains("companyname"))
                                     name = (contact).Properties["companyname"].ToString();
                                 matchname = normalize(name.Trim());
@@ -171,9 +172,9 @@ namespace MiviLin.CRM.Plugins
         /// <returns></returns>
         string removeStuffBetweenParenthesis(string toClean)
         {
-            while (toClean.Contains("(") && toClean.Contains(")"))
+            while (toClean.Contains("(") && toClean.IndexOf(")", toClean.IndexOf("(")) > -1)
             {
-                toClean = (toClean.IndexOf("(") != 0 ? toClean.Substring(0, toClean.IndexOf("(") - 1) : "") + toClean.Substring(toClean.IndexOf(")", toClean.IndexOf("(")) + 1);
+                toClean = (toClean.IndexOf("(") != 0 ? toClean.Substring(0, toClean.IndexOf("(")).TrimEnd() : "") + toClean.Substring(toClean.IndexOf(")", toClean.IndexOf("(")) + 1);
             }
             return toClean;
         }
@@ -292,7 +293,7 @@ namespace MiviLin.CRM.Plugins
                 case 229: // å
                     return "a";
                 case 230: // æ
-                    return "oe";
+                    return "ae";
                 case 231: // ç
                     return "c";
                 case 232: // è

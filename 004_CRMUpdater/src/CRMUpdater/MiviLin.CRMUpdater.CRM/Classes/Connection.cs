@@ -58,7 +58,7 @@ namespace MiviLin.CRMUpdater.CRM
                     return (List<Connection>)data;
                 }
             }
-            catch { return new List<Connection>(); }
+            catch ( FileNotFoundException ) { return new List<Connection>(); }
         }
         public static void Save( List<Connection> connections )
         {

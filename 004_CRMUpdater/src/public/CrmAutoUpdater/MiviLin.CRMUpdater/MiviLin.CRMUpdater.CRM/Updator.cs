@@ -229,7 +229,8 @@ namespace MiviLin.CRMUpdater.CRM
         private void startThread()
         {
             createServices();
-            retrieveMetaData();
+            if (!Error)
+                retrieveMetaData();
 
             if (!Error)
                 Status = "Initialization completed";
@@ -370,6 +371,8 @@ namespace MiviLin.CRMUpdater.CRM
                     
                     if (skip == false)
                         entities.Add(entity_, r);
+                    else
+                        ErrorCounter++;
                 }
             }
 
@@ -377,7 +380,7 @@ namespace MiviLin.CRMUpdater.CRM
             /*
              * Upload rows to CRM
              */
-            Error = false;
+            Error = ErrorCounter > 0;
 
             entities.ToList().ForEach(row => uploadRow(row, 10));
 
@@ -488,9 +491,9 @@ namespace MiviLin.CRMUpdater.CRM
                 {typeof(Picklist).Name, (prop, pi) => {return ((Picklist)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
                 {typeof(Status).Name, (prop, pi) => {return ((Status)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
                 {typeof(CrmNumber).Name, (prop, pi) => {return ((CrmNumber)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
-                {typeof(CrmMoney).Name, (prop, pi) => {var value = ((CrmMoney)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null)?value.TrimEnd('0'):value; }},
-                {typeof(CrmFloat).Name, (prop, pi) => {var value = ((CrmFloat)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null)?value.TrimEnd('0'):value; }},
-                {typeof(CrmDecimal).Name, (prop, pi) => {var value = ((CrmDecimal)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null)?value.TrimEnd('0'):value; }},
+                {typeof(CrmMoney).Name, (prop, pi) => {var value = ((CrmMoney)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
+                {typeof(CrmFloat).Name, (prop, pi) => {var value = ((CrmFloat)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
+                {typeof(CrmDecimal).Name, (prop, pi) => {var value = ((CrmDecimal)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
                 
                 {typeof(Owner).Name, (prop, pi) => {var value = (Owner)((PropertyInfo)pi).GetValue((Property)prop, null);
                                                     return value.type + "," + value.Value; }},
@@ -530,10 +533,19 @@ namespace MiviLin.CRMUpdater.CRM
 
             table.Rows.Cast<DataRow>().ToList().ForEach(dr => 
             { 
-                try{ toExecute.Add(GetRequestByEntity[entityName](dr)); } catch { } 
+                try{ toExecute.Add(GetRequestByEntity[entityName](dr)); }
+                catch (Exception ex)
+                {
+                    this.Exception = ex;
+                    OnError(ex, toExecute.Count, 1);
+                    OnRowUploadCompleted(toExecute.Count, ex.Message);
+                    toExecute.Add(null);
+                    ErrorCounter++;
+                    Error = true;
+                }
             });
 
-            var requestList = toExecute.Select((req, r) => new{ r, req}).ToList();
+            var requestList = toExecute.Select((req, r) => new{ r, req}).Where(a => a.req != null).ToList();
             requestList.ForEach(
                     a =>
                     {
@@ -626,18 +638,18 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateCampaignActivityRequest
                         {
-                            EntityId = new Guid(dr["campaignactivityid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             CampaignActivityState = (CampaignActivityState)Enum.Parse(typeof(CampaignActivityState), dr["statecode"].ToString()),
                             CampaignActivityStatus = int.Parse(dr["statuscode"].ToString())
                         };
                     }
                 },
                 {
-                    "campaignrespons",
+                    "campaignresponse",
                     (dr) => {
                         return new SetStateCampaignResponseRequest
                         {
-                            EntityId = new Guid(dr["campaignresponsid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             CampaignResponseState = (CampaignResponseState)Enum.Parse(typeof(CampaignResponseState), dr["statecode"].ToString()),
                             CampaignResponseStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -681,7 +693,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateDiscountTypeRequest
                         {
-                            EntityId = new Guid(dr["activityid"].ToString()),
+                            EntityId = new Guid(dr["discounttypeid"].ToString()),
                             DiscountTypeState = (DiscountTypeState)Enum.Parse(typeof(DiscountTypeState), dr["statecode"].ToString()),
                             DiscountTypeStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -714,7 +726,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateIncidentRequest
                         {
-                            EntityId = new Guid(dr["activityid"].ToString()),
+                            EntityId = new Guid(dr["incidentid"].ToString()),
                             IncidentState = (IncidentState)Enum.Parse(typeof(IncidentState), dr["statecode"].ToString()),
                             IncidentStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -802,7 +814,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateOpportunityCloseRequest
                         {
-                            EntityId = new Guid(dr["opportunitycloseid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             OpportunityCloseState = (OpportunityCloseState)Enum.Parse(typeof(OpportunityCloseState), dr["statecode"].ToString()),
                             OpportunityCloseStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -813,7 +825,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateOrderCloseRequest
                         {
-                            EntityId = new Guid(dr["ordercloseid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             OrderCloseState = (OrderCloseState)Enum.Parse(typeof(OrderCloseState), dr["statecode"].ToString()),
                             OrderCloseStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -824,7 +836,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStatePhoneCallRequest
                         {
-                            EntityId = new Guid(dr["phonecallid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             PhoneCallState = (PhoneCallState)Enum.Parse(typeof(PhoneCallState), dr["statecode"].ToString()),
                             PhoneCallStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -868,7 +880,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateQuoteCloseRequest
                         {
-                            EntityId = new Guid(dr["quotecloseid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             QuoteCloseState = (QuoteCloseState)Enum.Parse(typeof(QuoteCloseState), dr["statecode"].ToString()),
                             QuoteCloseStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -912,7 +924,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateServiceAppointmentRequest
                         {
-                            EntityId = new Guid(dr["serviceappointmentid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             ServiceAppointmentState = (ServiceAppointmentState)Enum.Parse(typeof(ServiceAppointmentState), dr["statecode"].ToString()),
                             ServiceAppointmentStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -934,7 +946,7 @@ namespace MiviLin.CRMUpdater.CRM
                     (dr) => {
                         return new SetStateTaskRequest
                         {
-                            EntityId = new Guid(dr["taskid"].ToString()),
+                            EntityId = new Guid(dr["activityid"].ToString()),
                             TaskState = (TaskState)Enum.Parse(typeof(TaskState), dr["statecode"].ToString()),
                             TaskStatus = int.Parse(dr["statuscode"].ToString())
                         };
@@ -978,7 +990,7 @@ namespace MiviLin.CRMUpdater.CRM
         private static Dictionary<string, Func<string, Property>> MapStringToProperties = new Dictionary<string, Func<string, Property>>
             {
                 {"Owner",   (string val) => { 
-                                                return new OwnerProperty { 
+                                                return string.IsNullOrEmpty(val) ? null : new OwnerProperty { 
                                                     Value = new Owner(val.Substring(0, val.IndexOf(',')), new Guid(val.Substring(val.IndexOf(',') + 1))) 
                                                 };
                                             } 
@@ -1065,7 +1077,7 @@ namespace MiviLin.CRMUpdater.CRM
                 },
                 {"Customer",(string val) => { 
                                                  return new CustomerProperty { 
-                                                    Value = new Customer(val.Substring(0, val.IndexOf(',')), new Guid(val.Substring(val.IndexOf(',') + 1)))
+                                                    Value = string.IsNullOrEmpty(val) ? new Customer { IsNull = true, IsNullSpecified = true } : new Customer(val.Substring(0, val.IndexOf(',')), new Guid(val.Substring(val.IndexOf(',') + 1)))
                                                  };
                                              } 
                 },
@@ -1073,7 +1085,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmNumberProperty { 
                                                     Value = new CrmNumber(Convert.ToInt32((string.IsNullOrEmpty(val))?"0":val))
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };
@@ -1083,7 +1095,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmNumberProperty { 
                                                     Value = new CrmNumber(Convert.ToInt32((string.IsNullOrEmpty(val))?"0":val))
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };
@@ -1093,7 +1105,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmMoneyProperty { 
                                                     Value = new CrmMoney(Convert.ToDecimal((string.IsNullOrEmpty(val))?"0":val))
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };
@@ -1103,7 +1115,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmDecimalProperty { 
                                                     Value = new CrmDecimal(Convert.ToDecimal((string.IsNullOrEmpty(val))?"0":val))
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };
@@ -1113,7 +1125,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmFloatProperty { 
                                                     Value = new CrmFloat(Convert.ToDouble((string.IsNullOrEmpty(val))?"0":val))
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };
@@ -1143,7 +1155,7 @@ namespace MiviLin.CRMUpdater.CRM
                                                 return new CrmBooleanProperty { 
                                                     Value = new CrmBoolean(val == "1")
                                                         {
-                                                            IsNull = false,
+                                                            IsNull = string.IsNullOrEmpty(val),
                                                             IsNullSpecified = true
                                                         }
                                                 };

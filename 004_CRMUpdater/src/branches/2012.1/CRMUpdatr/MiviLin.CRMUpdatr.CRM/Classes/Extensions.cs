@@ -11,7 +11,7 @@ namespace MiviLin.CRMUpdater.CRM
         {
             var builder = new StringBuilder();
             builder.AppendLine( string.Join( fieldDelimiter.ToString(), ( from d in table.Columns.Cast<DataColumn>()
-                                                                          select d.Caption.Contains( fieldDelimiter ) ? dataDelimiter.ToString() + d.Caption + dataDelimiter.ToString() : d.Caption ).ToArray() ) );
+                                                                          select ( d.Caption.Contains( fieldDelimiter ) || d.Caption.Contains( "\n" ) || d.Caption.Contains( dataDelimiter ) ) ? dataDelimiter.ToString() + d.Caption.Replace( dataDelimiter.ToString(), new string( dataDelimiter, 2 ) ) + dataDelimiter.ToString() : d.Caption ).ToArray() ) );
             builder.Append( string.Join( "\r\n", ( from row in table.Rows.Cast<DataRow>()
                                                    select string.Join( fieldDelimiter.ToString(), ( from s in row.ItemArray
                                                                                                      select ( ( s.ToString().Contains( fieldDelimiter ) ) || ( (s.GetType() == typeof( System.DBNull ) ? "" : s.ToString()).Contains( "\n" )) || s.ToString().Contains( dataDelimiter ) ) ? dataDelimiter.ToString() + ( s.GetType() == typeof( System.DBNull ) ? "" : s.ToString() ).Replace( dataDelimiter.ToString(), new string( dataDelimiter, 2 ) ) + dataDelimiter.ToString() : ( s.GetType() == typeof( System.DBNull ) ? "" : s.ToString() ) ).ToArray() ) ).ToArray() ) );
@@ -21,7 +21,7 @@ namespace MiviLin.CRMUpdater.CRM
 
         public static DataTable FromCsv( this string csv, char dataDelimiter, char fieldDelimiter )
         {
-            var lines = csv.Replace( "\r\n", "\n" ).splitter( dataDelimiter, '\n' ).ToArray(); // line breaks between data delimiters stay in the field
+            var lines = csv.Replace( "\r\n", "\n" ).TrimEnd( '\n' ).splitter( dataDelimiter, '\n' ).ToArray(); // line breaks between data delimiters stay in the field
             var dt = new DataTable();
             dt.Columns.AddRange( ( from c in lines.First().fields( dataDelimiter, fieldDelimiter )
                                    select new DataColumn( c ) ).ToArray() );
