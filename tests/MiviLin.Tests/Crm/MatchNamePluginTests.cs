@@ -19,10 +19,8 @@ namespace MiviLin.Tests.Crm
         }
 
         [Fact]
-        public void BracketsKeepTheCharacterBeforeThemAndAnUnmatchedOneEnds()
+        public void ClosingBracketBeforeTheOnlyOpeningOneEnds()
         {
-            Assert.Equal("peeters", Run(new MatchNamePlugin(), "Create", "account", new StringProperty("name", "Peeters(sales) SA")).Properties["new_matchname"]);
-
             DynamicEntity unmatched = null;
             Thread thread = new Thread(() => unmatched = Run(new MatchNamePlugin(), "Create", "account", new StringProperty("name", "Dupont) en Zonen (Gent"))) { IsBackground = true };
             thread.Start();

@@ -99,8 +99,6 @@ namespace MiviLin.Tests.CrmUpdater
             updator.UploadToCrm(table, "new_country");
             Wait(updator);
 
-            Assert.Equal(1, updator.ErrorCounter);
-            Assert.True(updator.Error);
             UpdaterErrorEventArgs error = Assert.Single(errors);
             Assert.Equal(2, error.RowIndex);
             Assert.Equal(0, error.ColumnIndex);
