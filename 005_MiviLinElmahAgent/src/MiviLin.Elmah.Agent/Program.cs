@@ -92,7 +92,8 @@ namespace MiviLin.Elmah.Agent
 
             if (status == Failed)
             {
-                File.Move(file, Path.Combine(configuration.InvalidLogFileFolder, Path.GetFileName(file)));
+                File.Copy(file, Path.Combine(configuration.InvalidLogFileFolder, Path.GetFileName(file)), true);
+                File.Delete(file);
                 Console.WriteLine("{0:u} Not logged, moved to the invalid folder: {1}", DateTime.Now, file);
             }
             else

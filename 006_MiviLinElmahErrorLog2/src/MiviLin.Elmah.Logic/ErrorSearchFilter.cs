@@ -130,7 +130,7 @@ namespace MiviLin.Elmah.Logic
 
         internal SearchRecordCollection GetSearchView(IQueryable<ELMAH_Error> errors, int startRowIndex, int maximumRows)
         {
-            return GetSearchView(errors, DateTime.Now.AddYears(-1), startRowIndex, maximumRows);
+            return GetSearchView(errors, DateTime.Now, startRowIndex, maximumRows);
         }
 
         internal SearchRecordCollection GetSearchView(IQueryable<ELMAH_Error> errors, DateTime? end, int startRowIndex, int maximumRows)
@@ -147,7 +147,7 @@ namespace MiviLin.Elmah.Logic
             InnerBuffer.AppendFormat("{0}={1}", QUERY_STRING_ALL_APPLICATION, AllApplications.ToString().ToLower());
 
             if (!AllApplications)
-                InnerBuffer.AppendFormat("&{0}={1}", QUERY_STRING_APPLICATION, String.Join(",", Applications.ToArray()));
+                InnerBuffer.AppendFormat("&{0}={1}", QUERY_STRING_APPLICATION, String.Join(",", Applications.Select(app => HttpUtility.UrlEncode(app)).ToArray()));
 
             InnerBuffer.AppendFormat("&{0}={1}", QUERY_STRING_ERROR_LEVEL, (int)ErrorLevel);
             InnerBuffer.AppendFormat("&{0}={1}", QUERY_STRING_ERROR_TYPE, (int)ErrorType);

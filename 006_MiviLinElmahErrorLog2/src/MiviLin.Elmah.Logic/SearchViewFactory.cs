@@ -42,10 +42,10 @@ namespace MiviLin.Elmah.Logic
 				error => new
 				         	{
 				         		error.ApplicationName,
-				         		Url = error.AllXml.DescendantsAndSelf("error").Descendants("serverVariables").Descendants("item").Where(el => el.Attribute("name")!=null && el.Attribute("name").Value == "URL").Descendants("value").Attributes("string").FirstOrDefault().Value
+				         		Url = (string)error.AllXml.DescendantsAndSelf("error").Descendants("serverVariables").Descendants("item").Where(el => el.Attribute("name")!=null && el.Attribute("name").Value == "URL").Descendants("value").Attributes("string").FirstOrDefault()
 				         	});
 			var resultCount = results.Count();
-			var searchRecords = results.OrderByDescending(order => (DateTime.Now - order.Max(error => error.HappeningTime)))
+			var searchRecords = results.OrderBy(order => (DateTime.Now - order.Max(error => error.HappeningTime)))
 				.Select(errorGroup => new SearchRecord(
 				                      	errorGroup.Key.ApplicationName + errorGroup.Key.Url,
 				                      	errorGroup.OrderByDescending(error => error.HappeningTime).Select(

@@ -75,9 +75,8 @@ namespace MiviLin.Elmah
 							appName=m.Groups[2].ToString() ;
 						}
 
-						DirectoryEntry de = new DirectoryEntry (String.Format("IIS://{0}/W3SVC/{1}", host, iisServerPath));
-
-						return String.Format("{0}{1}", de.Properties["ServerComment"][0],appName).Trim("/".ToCharArray());
+						using(DirectoryEntry de = new DirectoryEntry (String.Format("IIS://{0}/W3SVC/{1}", host, iisServerPath)))
+							return String.Format("{0}{1}", de.Properties["ServerComment"][0],appName).Trim("/".ToCharArray());
 					}
 				}
 			}
@@ -104,9 +103,8 @@ namespace MiviLin.Elmah
 							appName=m.Groups[2].ToString() ;
 						}
 
-						DirectoryEntry de = new DirectoryEntry (String.Format("IIS://{0}/W3SVC/{1}", host, iisServerPath), userName, password);
-
-						return String.Format("{0}{1}", de.Properties["ServerComment"][0],appName).Trim("/".ToCharArray());
+						using(DirectoryEntry de = new DirectoryEntry (String.Format("IIS://{0}/W3SVC/{1}", host, iisServerPath), userName, password))
+							return String.Format("{0}{1}", de.Properties["ServerComment"][0],appName).Trim("/".ToCharArray());
 					}
 				}
 			}
@@ -118,7 +116,7 @@ namespace MiviLin.Elmah
 		public override string Log(Error error)
 		{
 			string errorId = Guid.NewGuid().ToString();
-			string when = DateTime.Now.ToString("yyyy-MM-ddHHmmssZ", CultureInfo.InvariantCulture);
+			string when = DateTime.UtcNow.ToString("yyyy-MM-ddHHmmssZ", CultureInfo.InvariantCulture);
 
 			string errorFileName = Path.Combine(LogPath, string.Format("error-{0}-{1}.xml", when, errorId));
 			XmlTextWriter writer = new XmlTextWriter(errorFileName, Encoding.UTF8);

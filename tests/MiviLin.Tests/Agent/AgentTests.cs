@@ -40,6 +40,7 @@ namespace MiviLin.Tests.Agent
                 var broken = Write(configuration, "error-broken.xml", "<error errorId=");
                 var refused = Write(configuration, "error-order.xml", "<order errorId=\"" + Guid.NewGuid() + "\"/>");
                 var other = Write(configuration, "notes.txt", "not matched by the filter");
+                File.WriteAllText(Path.Combine(configuration.InvalidLogFileFolder, "error-broken.xml"), "moved by an earlier beat");
 
                 Assert.Equal(service.HeartbeatInterval(), Program.Beat(configuration, service, -1));
 

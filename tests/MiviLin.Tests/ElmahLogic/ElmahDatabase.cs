@@ -50,7 +50,8 @@ namespace MiviLin.Tests.ElmahLogic
                 ApplicationName = application, HostName = "web01", Type = "System.InvalidOperationException",
                 Message = message, Source = "App_Web", Detail = "at Page_Load()", User = user, Time = time, StatusCode = 500
             };
-            error.ServerVariables.Add("URL", url);
+            if (url != null)
+                error.ServerVariables.Add("URL", url);
             error.ServerVariables.Add("HTTP_USER_AGENT", userAgent);
             error.ServerVariables.Add("REMOTE_ADDR", address);
             StringWriter text = new StringWriter();

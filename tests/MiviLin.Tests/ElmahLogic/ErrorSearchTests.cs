@@ -49,12 +49,28 @@ namespace MiviLin.Tests.ElmahLogic
         {
             Assert.Equal("4:Object reference not set=2/2,Timeout expired=1/1,Timeout expired=1/1,Old timeout=1/1", Groups(ResultViewGroup.ExceptionMessage));
             Assert.Equal("2:Code=4/4,Infrastructure=1/1", Groups(ResultViewGroup.ExceptionType));
-            Assert.Equal("3:shop/cart.aspx=2/2,shop/pay.aspx=1/1,crm/login.aspx=2/2", Groups(ResultViewGroup.URL));
+            Assert.Equal("3:crm/login.aspx=2/2,shop/pay.aspx=1/1,shop/cart.aspx=2/2", Groups(ResultViewGroup.URL));
             SearchRecordCollection list = Search(new ErrorSearchFilter { TimeFrame = TimeFrameEnum.Last24Hours });
             Assert.Equal(5, list.SearchRecords[0].Count);
             Assert.Equal("InternalUser Bot Known Anonymous Anonymous", string.Join(" ", list.SearchRecords[0].Errors.Select(e => e.UserType)));
             SearchRecordCollection page = new MiviLinElmahErrorService().SearchErrors(new ErrorSearchFilter { ViewGroup = ResultViewGroup.URL, TimeFrame = TimeFrameEnum.Last24Hours }, 1, 1);
             Assert.Equal("3:shop/pay.aspx", page.Count + ":" + page.SearchRecords.Single().Key);
+        }
+
+        [Fact]
+        public void ErrorsWithoutAnUrl_AreGroupedUnderTheirApplication()
+        {
+            Log("shop", "Background job failed", url: null, minutesAgo: 1);
+            Assert.Equal("shop/cart.aspx=2,shop=1", string.Join(",", new MiviLinElmahErrorService()
+                .GetUrlErrorCountsForMessagesGroupedByUrl(DateTime.Now.AddHours(-1)).Select(u => u.Error.ApplicationName + u.Url + "=" + u.ErrorCount)));
+            Assert.Equal("4:shop=1/1,crm/login.aspx=2/2,shop/pay.aspx=1/1,shop/cart.aspx=2/2", Groups(ResultViewGroup.URL));
+        }
+
+        [Fact]
+        public void SearchView_WithoutAnEndEndsNow()
+        {
+            SearchRecordCollection found = new ErrorSearchFilter().GetSearchView(new MiviLinElmahErrorService().Provider.Context.ELMAH_Errors, 0, 50);
+            Assert.Equal(5, found.SearchRecords[0].Count);
         }
 
         [Fact]

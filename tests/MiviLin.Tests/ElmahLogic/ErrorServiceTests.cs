@@ -89,8 +89,8 @@ namespace MiviLin.Tests.ElmahLogic
             Log("crm", "Yesterday", minutesAgo: 60 * 25);
 
             IDictionary<string, double> health = service.GetApplicationsHealth();
-            Assert.Equal(2 / 24.0 * 3, health["shop"], 6);
-            Assert.Equal(2 / 24.0 * 3.5, health["crm"], 6);
+            Assert.Equal(2 / 24.0 * 1.2 * 3, health["shop"], 6);
+            Assert.Equal(2 / 24.0 * 1.2 * 3.5, health["crm"], 6);
             Assert.Equal("crm=2,shop=2", Counts(service.GetTopApplications().OrderBy(a => a.Key), a => a));
             Assert.Equal("Known Known,Home InternalUser,Bot Bot,Object reference not set Anonymous,Yesterday Anonymous",
                 string.Join(",", service.GetLast100Errors().Select(e => e.ErrorMessage + " " + e.UserType)));

@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text.RegularExpressions;
+using MiviLin.Elmah.Logic;
 using Xunit;
 
 namespace MiviLin.Tests.Presenter
@@ -24,8 +28,8 @@ namespace MiviLin.Tests.Presenter
             string html = new Browser().Get(PresenterSiteFixture.SiteUrl);
 
             Assert.Contains("<td>" + _site.App + "</td><td>3</td>", html);
-            // 3 errors in 24 hours, average level (5 + 5 + 1) / 3: health 0.46, the first colour
-            Assert.Matches(Regex.Escape(_site.App) + "</td>\\s*<td style='background-color:Green'>0.46</td>", html);
+            // 3 errors in 24 hours, average level (5 + 5 + 1) / 3, 2 messages (x 1.2): health 0.55, the first colour
+            Assert.Matches(Regex.Escape(_site.App) + "</td>\\s*<td style='background-color:Green'>0.55</td>", html);
             Assert.Matches("<tr class='alive'>\\s*<td>" + _site.Agent + "</td>", html);
             Assert.Contains("ErrorDetail.aspx?id=" + _site.CartErrorId, html);
         }
@@ -53,6 +57,18 @@ namespace MiviLin.Tests.Presenter
 
             Assert.Matches("id=\"ErrorSearch_ErrorLevelsValidator\"[^>]*>Select at least one error level.<", html);
             Assert.DoesNotMatch("id=\"ErrorSearch_ErrorTypesValidator\"[^>]*>Select", html);
+        }
+
+        [Fact]
+        public void Search_StoresTheChosenFilterAsTheProfilesDefault()
+        {
+            var browser = new Browser();
+            browser.Post(Search, browser.Get(Search + "?app=" + _site.App), "ErrorSearch$Search",
+                new Dictionary<string, string> { { "ErrorSearch$Keyword", "cart" } });
+
+            FileInfo profile = new DirectoryInfo(_site.ProfileFolder).GetFiles().OrderBy(file => file.LastWriteTimeUtc).Last();
+            string saved = File.ReadAllLines(profile.FullName).Single(line => line.StartsWith("SearchFilters.DefaultSearchFilter ")).Split(' ')[2];
+            Assert.Equal("cart", ((ErrorSearchFilter)new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(saved)))).Keyword);
         }
 
         [Fact]

@@ -38,6 +38,11 @@ namespace MiviLin.Tests.Presenter
                 { Name = Agent, Description = "sends test errors", CreatedOn = DateTime.Now, Current = DateTime.Now });
         }
 
+        public string ProfileFolder
+        {
+            get { return Path.Combine(Root, "007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter/App_Data/Profiles"); }
+        }
+
         private void Log(Service service, Guid id, string message, string user, string userAgent)
         {
             string xml = ErrorXml(id, App, message, "/cart.aspx", user, userAgent, "83.134.1.2", DateTime.Now.AddMinutes(-5));

@@ -88,7 +88,7 @@ namespace MiviLin.Elmah.Logic
         {
             return GetAllCodeErrorsHigherThenLevel0After(dateTime)
                 .ToList()
-                .GroupBy(error => new { Application = error.ApplicationName, Url = error.AllXml.DescendantsAndSelf("error").Descendants("serverVariables").Descendants("item").Where(el => el.Attribute("name") != null && el.Attribute("name").Value == "URL").Descendants("value").Attributes("string").FirstOrDefault().Value })
+                .GroupBy(error => new { Application = error.ApplicationName, Url = (string)error.AllXml.DescendantsAndSelf("error").Descendants("serverVariables").Descendants("item").Where(el => el.Attribute("name") != null && el.Attribute("name").Value == "URL").Descendants("value").Attributes("string").FirstOrDefault() })
                 .Select(errorGroup => new UrlErrorCount(errorGroup.OrderByDescending(error => error.HappeningTime).FirstOrDefault(), errorGroup.Key.Url, errorGroup.Count()))
                 .OrderByDescending(urlErrorCount => urlErrorCount.ErrorCount).ToList();
         }
@@ -127,7 +127,7 @@ namespace MiviLin.Elmah.Logic
                                             DistinctApplicationErrorCount = errorGroup.Select(error => error.ErrorMessage).Distinct().Count()
                                         });
 
-            IDictionary<string, double> returnList = applications.ToDictionary(application => application.ApplicationName, application => (application.ErrorCount / (end - start).TotalHours) * (1 + (application.DistinctApplicationErrorCount / 10)) * application.AverageErrorLevel);
+            IDictionary<string, double> returnList = applications.ToDictionary(application => application.ApplicationName, application => (application.ErrorCount / (end - start).TotalHours) * (1 + (application.DistinctApplicationErrorCount / 10.0)) * application.AverageErrorLevel);
 
             return returnList;
         }

@@ -26,7 +26,7 @@ namespace MiviLin.Elmah.Logic
                 xAppErrs.Add( new XElement("application", 
                     new XAttribute("name", item.Key),
                     new XAttribute("count", item.Value),
-                    new XAttribute("link", String.Format(urlAppTempl, item.Key))));
+                    new XAttribute("link", String.Format(urlAppTempl, System.Web.HttpUtility.UrlEncode(item.Key)))));
             }
 
             // messages

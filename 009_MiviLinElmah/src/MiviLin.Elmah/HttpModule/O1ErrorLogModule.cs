@@ -41,7 +41,6 @@ namespace MiviLin.Elmah.HttpModule
 			{
 				string issueIdAsString= ErrorLog.Log(new Error(e, context));;
 				issueId=new Guid(issueIdAsString);
-				RedirectToErrorPage(issueId);
 			}
 			catch(Exception ex)
 			{

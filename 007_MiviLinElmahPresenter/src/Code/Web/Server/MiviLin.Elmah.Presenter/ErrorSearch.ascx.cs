@@ -55,8 +55,6 @@ namespace MiviLin.Elmah.Presenter
         {
             var profile = Context.Profile.GetProfileGroup("SearchFilters");
 
-            profile.SetPropertyValue("DefaultSearchFilter", SearchFilter);
-
             if (!Page.IsValid)
             {
                 SearchFilter = new ErrorSearchFilter();
@@ -65,6 +63,7 @@ namespace MiviLin.Elmah.Presenter
             }
 
             MapUIToFilter();
+            profile.SetPropertyValue("DefaultSearchFilter", SearchFilter);
             SetSearchResults();
         }
 
@@ -315,7 +314,7 @@ namespace MiviLin.Elmah.Presenter
                                            AllApplications = allApplications,
                                            TimeFrame = timeFrame,
                                            ViewGroup = resultGroupView,
-                                           Keyword = HttpUtility.UrlDecode(keyword),
+                                           Keyword = keyword,
                                            ErrorLevel = errorLevel,
                                            ErrorType = errorType,
                                            UserType = userType
