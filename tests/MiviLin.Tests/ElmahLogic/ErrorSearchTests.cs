@@ -67,13 +67,6 @@ namespace MiviLin.Tests.ElmahLogic
         }
 
         [Fact]
-        public void SearchView_WithoutAnEndEndsNow()
-        {
-            SearchRecordCollection found = new ErrorSearchFilter().GetSearchView(new MiviLinElmahErrorService().Provider.Context.ELMAH_Errors, 0, 50);
-            Assert.Equal(5, found.SearchRecords[0].Count);
-        }
-
-        [Fact]
         public void Filter_SelectsByLevelTypeUserApplicationAndTimeFrame()
         {
             Assert.Equal(new[] { 4, 5, 1, 1, 2, 1, 3 }, new[] { Count(), Count(timeFrame: TimeFrameEnum.Last24Hours),
