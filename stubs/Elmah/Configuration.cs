@@ -1,4 +1,4 @@
-// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah (009): the errorLog and errorFilter
+// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah: the errorLog and errorFilter
 // configuration sections, in the form the comments of LogSectionHandler.cs and FilterSectionHandler.cs show:
 // <section assemblyQualifiedName="Type, Assembly"><param name="..." value="..." /></section>
 using System;

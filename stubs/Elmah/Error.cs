@@ -1,4 +1,4 @@
-// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah (009) and MiviLin.Elmah.Logic (006):
+// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah and MiviLin.Elmah.Logic:
 // one error as logged, with the request's server variables, written to and read back from XML.
 using System;
 using System.Collections.Specialized;

@@ -1,4 +1,4 @@
-// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah (009): the logs an Error is written to.
+// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah: the logs an Error is written to.
 using System;
 using System.Collections;
 using System.IO;

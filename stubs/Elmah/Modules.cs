@@ -1,4 +1,4 @@
-// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah (009): the HTTP modules that log an
+// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah: the HTTP modules that log an
 // application's unhandled errors and dismiss those an assertion matches.
 using System;
 using System.Collections;

@@ -1,4 +1,4 @@
-// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah (009): the assertions an errorFilter
+// ELMAH replacement (stubs/), written from its callers in MiviLin.Elmah: the assertions an errorFilter
 // section names to dismiss errors.
 using System;
 using System.Collections;

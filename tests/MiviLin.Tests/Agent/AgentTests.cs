@@ -17,7 +17,7 @@ namespace MiviLin.Tests.Agent
     {
         public WebServiceFixture()
         {
-            Serve("008_MivilinElmahWebService/src/Source/Mivilin.Elmah.WebService", AgentConfiguration.Load().ElmahWebServiceUrl);
+            Serve("MiviLin.Elmah.WebService", AgentConfiguration.Load().ElmahWebServiceUrl);
         }
     }
 

@@ -14,7 +14,7 @@ namespace MiviLin.Tests.ElmahLogic
     {
     }
 
-    // The test database of App.config, made afresh from ElmahDatabase.sql; errors logged in the 009 module's form.
+    // The test database of App.config, made afresh from ElmahDatabase.sql; errors logged in the MiviLin.Elmah module's form.
     internal static class ElmahDatabase
     {
         public const string Firefox = "Mozilla/5.0 Firefox/120.0";

@@ -29,7 +29,7 @@ namespace MiviLin.Tests.Presenter
         public PresenterSiteFixture()
         {
             var service = new Service { Url = AgentConfiguration.Load().ElmahWebServiceUrl };
-            Serve("007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter", SiteUrl);
+            Serve("MiviLin.Elmah.Presenter", SiteUrl);
 
             Log(service, CartErrorId, "Null reference in the cart", "", Firefox);
             Log(service, Guid.NewGuid(), "Null reference in the cart", "DOMAIN\\jan", Firefox);
@@ -40,7 +40,7 @@ namespace MiviLin.Tests.Presenter
 
         public string ProfileFolder
         {
-            get { return Path.Combine(Root, "007_MiviLinElmahPresenter/src/Code/Web/Server/MiviLin.Elmah.Presenter/App_Data/Profiles"); }
+            get { return Path.Combine(Root, "MiviLin.Elmah.Presenter/App_Data/Profiles"); }
         }
 
         private void Log(Service service, Guid id, string message, string user, string userAgent)
