@@ -123,31 +123,29 @@ namespace Mivilin.CRM.Plugins.PhonenumberCleanup
                             .FirstOrDefault();
             if (country == null) country = countries.Single(c => c.Properties["new_telephoneprefix"].ToString() == "32");
 
-            var dCountry = country;
-
             // remove the prefix from the sourceNumber
-            if (cleanNumber.StartsWith(dCountry.Properties["new_telephoneprefix"].ToString()))
-                cleanNumber = cleanNumber.Remove(0, dCountry.Properties["new_telephoneprefix"].ToString().Length); // remove prefix
+            if (cleanNumber.StartsWith(country.Properties["new_telephoneprefix"].ToString()))
+                cleanNumber = cleanNumber.Remove(0, country.Properties["new_telephoneprefix"].ToString().Length); // remove prefix
 
             //Get AreaCodes for the country
             var criteriaArea = new FilterExpression { FilterOperator = LogicalOperator.And };
-            criteriaArea.Conditions.Add(getEqualCondition("new_countryid", ((Key)dCountry.Properties["new_countryid"]).Value));
+            criteriaArea.Conditions.Add(getEqualCondition("new_countryid", ((Key)country.Properties["new_countryid"]).Value));
             var areaCodes = getMultipleEntities("new_areacode", criteriaArea);
 
             // Check for trunk prefix (0); strip it if it's there
             if (cleanNumber.StartsWith("0")) cleanNumber = cleanNumber.Substring(1);
 
             // Check if the current string starts with any of the areacodes; pick the longest one if there are conflicts
-            var areaCode = areaCodes.Where(a => cleanNumber.StartsWith(((object)a.Properties["new_areacode"]).ToString()))
-                              .OrderByDescending(a => ((object)a.Properties["new_areacode"]).ToString().Length)
-                              .Select(a => ((object)a.Properties["new_areacode"]).ToString())
+            var areaCode = areaCodes.Where(a => cleanNumber.StartsWith(a.Properties["new_areacode"].ToString()))
+                              .OrderByDescending(a => a.Properties["new_areacode"].ToString().Length)
+                              .Select(a => a.Properties["new_areacode"].ToString())
                               .FirstOrDefault();
 
             // Remove the areacode from the string
             if (!string.IsNullOrEmpty(areaCode) && cleanNumber.StartsWith(areaCode)) cleanNumber = cleanNumber.Substring(areaCode.Length);
             
-            return (string.IsNullOrEmpty(areaCode)) ? string.Format("+{0} {1}", dCountry.Properties["new_telephoneprefix"], toDottedPhone(cleanNumber))
-                                                    : string.Format("+{0} ({1}) {2}", dCountry.Properties["new_telephoneprefix"], areaCode, toDottedPhone(cleanNumber));
+            return (string.IsNullOrEmpty(areaCode)) ? string.Format("+{0} {1}", country.Properties["new_telephoneprefix"], toDottedPhone(cleanNumber))
+                                                    : string.Format("+{0} ({1}) {2}", country.Properties["new_telephoneprefix"], areaCode, toDottedPhone(cleanNumber));
         }
 
         private IEnumerable<DynamicEntity> getMultipleEntities(string entityName, FilterExpression criteria)
@@ -164,10 +162,10 @@ namespace Mivilin.CRM.Plugins.PhonenumberCleanup
                 } 
             };
 
-            var areaCodes = (RetrieveMultipleResponse)(m_service.Execute(query));
+            var response = (RetrieveMultipleResponse)m_service.Execute(query);
 
             //Loop through instances in the RetrieveMultiple response
-            return areaCodes.BusinessEntityCollection.BusinessEntities.Cast<DynamicEntity>();
+            return response.BusinessEntityCollection.BusinessEntities.Cast<DynamicEntity>();
         }
 
         private ConditionExpression getEqualCondition(string fieldName, object value)

@@ -171,8 +171,8 @@ namespace MiviLin.CRM.Plugins.PhonenumberCleanupInstaller
 
             m_metadataService.Execute(createEntityRequest);
 
-            CreateAttributeRequest createcountryprefixrequest = new CreateAttributeRequest() { EntityName = "new_areacode", Attribute = getStringAttribute("new_areacode", "Area Code", "The area code in the country", 7, AttributeRequiredLevel.Recommended) };
-            m_metadataService.Execute(createcountryprefixrequest);
+            CreateAttributeRequest createareacoderequest = new CreateAttributeRequest() { EntityName = "new_areacode", Attribute = getStringAttribute("new_areacode", "Area Code", "The area code in the country", 7, AttributeRequiredLevel.Recommended) };
+            m_metadataService.Execute(createareacoderequest);
 
             m_metadataService.Execute(new CreateOneToManyRequest()
             {

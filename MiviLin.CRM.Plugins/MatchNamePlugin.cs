@@ -44,15 +44,15 @@ namespace MiviLin.CRM.Plugins
         public void Execute(IPluginExecutionContext context)
         {
             //Get the Target from inputparameter
-            DynamicEntity contact = null;
+            DynamicEntity target = null;
             try
             {
                 if (context.InputParameters.Properties.Contains("target")
                  && context.InputParameters.Properties["target"] is DynamicEntity)
                 {
-                    contact = (DynamicEntity)context.InputParameters.Properties["target"];
+                    target = (DynamicEntity)context.InputParameters.Properties["target"];
                 }
-                if (contact == null)
+                if (target == null)
                     throw new NullReferenceException("target");
 
                 //make sure the context is PreOperation, ignore the plugin in PostOperationStage
@@ -63,31 +63,31 @@ namespace MiviLin.CRM.Plugins
                     if (context.MessageName == "Update")
                     {
                         ICrmService service = context.CreateCrmService(true);
-                        BusinessEntity businessEntity = service.Retrieve(contact.Name, ((Key)contact.Properties[contact.Name + "id"]).Value, new AllColumns());
+                        BusinessEntity businessEntity = service.Retrieve(target.Name, ((Key)target.Properties[target.Name + "id"]).Value, new AllColumns());
 
                         String matchname;
-                        switch (contact.Name)
+                        switch (target.Name)
                         {
                             case "contact":
-                                name = ((contact).Properties.Contains("firstname") ? (contact).Properties["firstname"] + " " : ((Microsoft.Crm.SdkTypeProxy.contact)businessEntity).firstname + " ");
-                                name += (contact.Properties.Contains("lastname") ? (contact).Properties["lastname"].ToString() : ((Microsoft.Crm.SdkTypeProxy.contact)businessEntity).lastname);
+                                name = (target.Properties.Contains("firstname") ? target.Properties["firstname"] + " " : ((contact)businessEntity).firstname + " ");
+                                name += (target.Properties.Contains("lastname") ? target.Properties["lastname"].ToString() : ((contact)businessEntity).lastname);
                                 matchname = normalize(name);
-                                setFieldString(contact, "new_matchname", matchname);
+                                setFieldString(target, "new_matchname", matchname);
                                 break;
                             case "account":
-                                name = (contact.Properties.Contains("name") ? (contact).Properties["name"].ToString() : ((account)businessEntity).name);
+                                name = (target.Properties.Contains("name") ? target.Properties["name"].ToString() : ((account)businessEntity).name);
                                 matchname = normalize(name);
-                                setFieldString(contact, "new_matchname", matchname);
+                                setFieldString(target, "new_matchname", matchname);
                                 break;
                             case "lead":
-                                name = (contact.Properties.Contains("firstname") ? (contact).Properties["firstname"] + " " : ((lead)businessEntity).firstname + " ");
-                                name += (contact.Properties.Contains("lastname") ? (contact).Properties["lastname"].ToString() : ((lead)businessEntity).lastname);
+                                name = (target.Properties.Contains("firstname") ? target.Properties["firstname"] + " " : ((lead)businessEntity).firstname + " ");
+                                name += (target.Properties.Contains("lastname") ? target.Properties["lastname"].ToString() : ((lead)businessEntity).lastname);
                                 matchname = normalize(name);
-                                setFieldString(contact, "new_matchcontact", matchname);
+                                setFieldString(target, "new_matchcontact", matchname);
 
-                                name = (contact.Properties.Contains("companyname") ? (contact).Properties["companyname"].ToString() : ((lead)businessEntity).companyname);
+                                name = (target.Properties.Contains("companyname") ? target.Properties["companyname"].ToString() : ((lead)businessEntity).companyname);
                                 matchname = normalize(name);
-                                setFieldString(contact, "new_matchcompany", matchname);
+                                setFieldString(target, "new_matchcompany", matchname);
                                 break;
                             default:
                                 throw new NullReferenceException("target");
@@ -95,35 +95,35 @@ namespace MiviLin.CRM.Plugins
                     }
                     else if (context.MessageName == "Create")
                     {
-                        switch (contact.Name)
+                        switch (target.Name)
                         {
                             case "contact":
-                                if (contact.Properties.Contains("firstname"))
-                                    name = (contact).Properties["firstname"] + " ";
-                                if (contact.Properties.Contains("lastname"))
-                                    name += (contact).Properties["lastname"].ToString();
+                                if (target.Properties.Contains("firstname"))
+                                    name = target.Properties["firstname"] + " ";
+                                if (target.Properties.Contains("lastname"))
+                                    name += target.Properties["lastname"].ToString();
                                 String matchname = normalize(name.Trim());
-                                setFieldString(contact, "new_matchname", matchname);
+                                setFieldString(target, "new_matchname", matchname);
                                 break;
                             case "account":
-                                if (contact.Properties.Contains("name"))
-                                    name = (contact).Properties["name"].ToString();
+                                if (target.Properties.Contains("name"))
+                                    name = target.Properties["name"].ToString();
                                 matchname = normalize(name.Trim());
-                                setFieldString(contact, "new_matchname", matchname);
+                                setFieldString(target, "new_matchname", matchname);
                                 break;
                             case "lead":
-                                if (contact.Properties.Contains("firstname"))
-                                    name = (contact).Properties["firstname"] + " ";
-                                if (contact.Properties.Contains("lastname"))
-                                    name += (contact).Properties["lastname"].ToString();
+                                if (target.Properties.Contains("firstname"))
+                                    name = target.Properties["firstname"] + " ";
+                                if (target.Properties.Contains("lastname"))
+                                    name += target.Properties["lastname"].ToString();
                                 matchname = normalize(name.Trim());
-                                setFieldString(contact, "new_matchcontact", matchname);
+                                setFieldString(target, "new_matchcontact", matchname);
 
                                 name = "";
-                                if (contact.Properties.Contains("companyname"))
-                                    name = (contact).Properties["companyname"].ToString();
+                                if (target.Properties.Contains("companyname"))
+                                    name = target.Properties["companyname"].ToString();
                                 matchname = normalize(name.Trim());
-                                setFieldString(contact, "new_matchcompany", matchname);
+                                setFieldString(target, "new_matchcompany", matchname);
                                 break;
                             default:
                                 throw new NullReferenceException("target");
