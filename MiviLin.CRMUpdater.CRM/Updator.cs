@@ -285,10 +285,7 @@ namespace MiviLin.CRMUpdater.CRM
         private enum QueryType {savedquery, userquery};
         private BusinessEntityCollection retrieveQueryCollection(QueryType type, string entity)
         {
-            QueryBase qe = getQueryExpression(type, entity);
-            BusinessEntityCollection response = Service.RetrieveMultiple(qe); 
-
-            return response;
+            return Service.RetrieveMultiple(getQueryExpression(type, entity));
         }
         private QueryBase getQueryExpression(QueryType type, string entity)
         {
@@ -334,7 +331,7 @@ namespace MiviLin.CRMUpdater.CRM
                     /*
                      * Fill row with values.
                      */
-                    DynamicEntity entity_ = new DynamicEntity(entity);
+                    DynamicEntity rowEntity = new DynamicEntity(entity);
                     bool skip = false;
 
                     for (int i = 0; i < table.Columns.Count; i++)
@@ -356,7 +353,7 @@ namespace MiviLin.CRMUpdater.CRM
                                     if (prop != null)
                                     {
                                         prop.Name = table.Columns[i].ToString().Replace("\r", "");
-                                        entity_.Properties.Add(prop);
+                                        rowEntity.Properties.Add(prop);
                                     }
                                 }
                             }
@@ -370,7 +367,7 @@ namespace MiviLin.CRMUpdater.CRM
                     }
                     
                     if (skip == false)
-                        entities.Add(entity_, r);
+                        entities.Add(rowEntity, r);
                     else
                         ErrorCounter++;
                 }
@@ -447,7 +444,7 @@ namespace MiviLin.CRMUpdater.CRM
             string val;
             try
             {
-                val = FuncDict[name](prop, pi);
+                val = MapValueToString[name](prop, pi);
             }
             catch
             {
@@ -455,7 +452,7 @@ namespace MiviLin.CRMUpdater.CRM
             }
             return new KeyValuePair<int, string>(i, val);
         };
-        private static readonly Func<Property, string, string> MapPropertyToString2 = (prop, i) =>
+        private static readonly Func<Property, string, string> MapPartyPropertyToString = (prop, i) =>
         {
             if (prop == null)
                 return "";
@@ -465,7 +462,7 @@ namespace MiviLin.CRMUpdater.CRM
             string val;
             try
             {
-                val = FuncDict[name](prop, pi);
+                val = MapValueToString[name](prop, pi);
             }
             catch
             {
@@ -473,41 +470,41 @@ namespace MiviLin.CRMUpdater.CRM
             }
             return string.Format("({0},{1},{2})", i, prop.ToString().Replace("Microsoft.Crm.Sdk.", ""), val);
         };
-        private static readonly IDictionary<string, Func<Property, PropertyInfo, string>> FuncDict =
+        private static readonly IDictionary<string, Func<Property, PropertyInfo, string>> MapValueToString =
             new Dictionary<string, Func<Property, PropertyInfo, string>>()
             {
-                {typeof(string).Name, (prop, pi) => (string)((PropertyInfo)pi).GetValue((Property)prop, null)},
-                {typeof(Key).Name, (prop, pi) => {return ((Key)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
-                {typeof(Guid).Name, (prop, pi) => {return ((Guid)((PropertyInfo)pi).GetValue((Property)prop, null)).ToString();}},
-                {typeof(DateTime).Name, (prop, pi) => {return((DateTime)((PropertyInfo)pi).GetValue((Property)prop, null)).ToString(CultureInfo.InvariantCulture);}},
+                {typeof(string).Name, (prop, pi) => (string)pi.GetValue(prop, null)},
+                {typeof(Key).Name, (prop, pi) => {return ((Key)pi.GetValue(prop, null)).Value.ToString();}},
+                {typeof(Guid).Name, (prop, pi) => {return ((Guid)pi.GetValue(prop, null)).ToString();}},
+                {typeof(DateTime).Name, (prop, pi) => {return((DateTime)pi.GetValue(prop, null)).ToString(CultureInfo.InvariantCulture);}},
                 {typeof(CrmDateTime).Name, (prop, pi) => {string date = "";
-                                                          var dateValue = (CrmDateTime)((PropertyInfo)pi).GetValue((Property)prop, null);
+                                                          var dateValue = (CrmDateTime)pi.GetValue(prop, null);
                                                           if (prop.Name == "modifiedon")
                                                               date = dateValue.Value;
                                                           else if (dateValue != null)
                                                               date = dateValue.UserTime.ToString();
                                                               return date; }},
-                {typeof(CrmBoolean).Name, (prop, pi) => {return ((CrmBoolean)((PropertyInfo)pi).GetValue((Property)prop, null)).Value == true ? "1" : "0";}},
-                {typeof(Picklist).Name, (prop, pi) => {return ((Picklist)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
-                {typeof(Status).Name, (prop, pi) => {return ((Status)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
-                {typeof(CrmNumber).Name, (prop, pi) => {return ((CrmNumber)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString();}},
-                {typeof(CrmMoney).Name, (prop, pi) => {var value = ((CrmMoney)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
-                {typeof(CrmFloat).Name, (prop, pi) => {var value = ((CrmFloat)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
-                {typeof(CrmDecimal).Name, (prop, pi) => {var value = ((CrmDecimal)((PropertyInfo)pi).GetValue((Property)prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
+                {typeof(CrmBoolean).Name, (prop, pi) => {return ((CrmBoolean)pi.GetValue(prop, null)).Value == true ? "1" : "0";}},
+                {typeof(Picklist).Name, (prop, pi) => {return ((Picklist)pi.GetValue(prop, null)).Value.ToString();}},
+                {typeof(Status).Name, (prop, pi) => {return ((Status)pi.GetValue(prop, null)).Value.ToString();}},
+                {typeof(CrmNumber).Name, (prop, pi) => {return ((CrmNumber)pi.GetValue(prop, null)).Value.ToString();}},
+                {typeof(CrmMoney).Name, (prop, pi) => {var value = ((CrmMoney)pi.GetValue(prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
+                {typeof(CrmFloat).Name, (prop, pi) => {var value = ((CrmFloat)pi.GetValue(prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
+                {typeof(CrmDecimal).Name, (prop, pi) => {var value = ((CrmDecimal)pi.GetValue(prop, null)).Value.ToString(); return (value != null && value.Contains(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))?value.TrimEnd('0'):value; }},
                 
-                {typeof(Owner).Name, (prop, pi) => {var value = (Owner)((PropertyInfo)pi).GetValue((Property)prop, null);
+                {typeof(Owner).Name, (prop, pi) => {var value = (Owner)pi.GetValue(prop, null);
                                                     return value.type + "," + value.Value; }},
-                {typeof(Lookup).Name, (prop, pi) => {var value = (Lookup)((PropertyInfo)pi).GetValue((Property)prop, null);
+                {typeof(Lookup).Name, (prop, pi) => {var value = (Lookup)pi.GetValue(prop, null);
                                                     return value.type + "," + value.Value; }},
-                {typeof(Customer).Name, (prop, pi) => {var value = (Customer)((PropertyInfo)pi).GetValue((Property)prop, null);
+                {typeof(Customer).Name, (prop, pi) => {var value = (Customer)pi.GetValue(prop, null);
                                                     return value.type + "," + value.Value; }},
-                {typeof(DynamicEntity[]).Name, (prop, pi) => {var entities = (DynamicEntity[])((PropertyInfo)pi).GetValue((Property)prop, null);
+                {typeof(DynamicEntity[]).Name, (prop, pi) => {var entities = (DynamicEntity[])pi.GetValue(prop, null);
                                                             System.Text.StringBuilder sb = new System.Text.StringBuilder();
                                                             entities.ToList().ForEach(
                                                                         delegate(DynamicEntity e) 
                                                                         {
                                                                             sb.Append(e.Name + "{");
-                                                                            e.Properties.ToList().ForEach(delegate(Property p) { sb.Append(MapPropertyToString2(p, p.Name)); });
+                                                                            e.Properties.ToList().ForEach(delegate(Property p) { sb.Append(MapPartyPropertyToString(p, p.Name)); });
                                                                             sb.Append("};");
                                                                         }
                                                                     );
@@ -1195,14 +1192,12 @@ namespace MiviLin.CRMUpdater.CRM
             DialogResult result = MessageBox.Show("This will create a new Bulk deletion job. Are you sure you want to continue?", "Bulk Deletion job", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
             if (result == DialogResult.Yes)
             {
-                var whoami = (WhoAmIResponse)Service.Execute(new WhoAmIRequest()); // Check if connection went well
-                var id = whoami.UserId;
+                Service.Execute(new WhoAmIRequest()); // Check if connection went well
 
                 QueryExpression qe;
                 if (query != null)
                 {
-                    var result1 = (FetchXmlToQueryExpressionResponse)Service.Execute(new FetchXmlToQueryExpressionRequest { FetchXml = query.SavedQueryXml });
-                    qe = result1.Query;
+                    qe = ((FetchXmlToQueryExpressionResponse)Service.Execute(new FetchXmlToQueryExpressionRequest { FetchXml = query.SavedQueryXml })).Query;
                 }
                 else
                 {

@@ -54,8 +54,7 @@ namespace MiviLin.CRMUpdater.CRM
                 var xs = new XmlSerializer(typeof(List<Connection>));
                 using ( var reader = System.Xml.XmlReader.Create( "Connections.xml" ) )
                 {
-                    var data = xs.Deserialize( reader );
-                    return (List<Connection>)data;
+                    return (List<Connection>)xs.Deserialize( reader );
                 }
             }
             catch ( FileNotFoundException ) { return new List<Connection>(); }

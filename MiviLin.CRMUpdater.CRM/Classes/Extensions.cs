@@ -25,8 +25,8 @@ namespace MiviLin.CRMUpdater.CRM
             var dt = new DataTable();
             dt.Columns.AddRange( ( from c in lines.First().fields( dataDelimiter, fieldDelimiter )
                                    select new DataColumn( c ) ).ToArray() );
-            var lines2 = ( from r in lines.Skip( 1 )
-                           select new { result = dt.Rows.Add( r.fields( dataDelimiter, fieldDelimiter ).ToArray() ), row = r } ).ToArray();
+            foreach ( var r in lines.Skip( 1 ) )
+                dt.Rows.Add( r.fields( dataDelimiter, fieldDelimiter ).ToArray() );
             return dt;
         }
 
