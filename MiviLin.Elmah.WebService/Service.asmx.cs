@@ -20,8 +20,8 @@ namespace MiviLin.Elmah.WebService
 
         public Service() {
 
-            var logfile = new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            XmlConfigurator.ConfigureAndWatch(logfile);
+            var configFile = new FileInfo(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            XmlConfigurator.ConfigureAndWatch(configFile);
             _logger.Info("Service constructed");
         }
 
@@ -31,8 +31,8 @@ namespace MiviLin.Elmah.WebService
         public int LogError(string errorXml, Guid errorId)
         {
             _logger.Debug(string.Concat("Logging error : ", errorId));
-            var errorandAgenService = new MiviLinElmahErrorService();
-            return (int)errorandAgenService.SaveError(errorXml, errorId);
+            var errorService = new MiviLinElmahErrorService();
+            return (int)errorService.SaveError(errorXml, errorId);
         }
 
         [WebMethod()]

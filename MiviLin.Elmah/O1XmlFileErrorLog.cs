@@ -46,7 +46,7 @@ namespace MiviLin.Elmah
 				if(applicationName==String.Empty)
 					return  
 						String.Format("{0}{1}",System.Web.HttpContext.Current.Request.Url.Host,System.Web.HttpContext.Current.Request.ApplicationPath)
-						.Trim("/".ToCharArray());;
+						.Trim("/".ToCharArray());
 			
 				return applicationName;
 			}

@@ -39,7 +39,7 @@ namespace MiviLin.Elmah.HttpModule
 
 			try
 			{
-				string issueIdAsString= ErrorLog.Log(new Error(e, context));;
+				string issueIdAsString= ErrorLog.Log(new Error(e, context));
 				issueId=new Guid(issueIdAsString);
 			}
 			catch(Exception ex)
@@ -60,20 +60,11 @@ namespace MiviLin.Elmah.HttpModule
 		/// <param name="issueId">Error log id</param>
 		private void RedirectToErrorPage(Guid issueId)
 		{
-			Assembly assembly = Assembly.GetAssembly(typeof(HttpApplication));
-		
-			BindingFlags exposuare =
-				BindingFlags.GetField | 
-				BindingFlags.DeclaredOnly |
-				BindingFlags.NonPublic |
-				BindingFlags.Static |
-				BindingFlags.Instance;
-		
-			CustomErrorsSection obj = (CustomErrorsSection)ConfigurationSettings.GetConfig(CUSTOM_ERRORS_CONFIG_SECTION);
-			if(obj.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE]==null)
+			CustomErrorsSection customErrors = (CustomErrorsSection)ConfigurationSettings.GetConfig(CUSTOM_ERRORS_CONFIG_SECTION);
+			if(customErrors.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE]==null)
 				return;
 
-			string redirectToErrorPage=obj.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE].Redirect;
+			string redirectToErrorPage=customErrors.Errors[INTERNAL_SERVER_ERROR_STATUS_CODE].Redirect;
 			if(redirectToErrorPage.Length>0)
 			{
 				if(redirectToErrorPage.IndexOf("?")==-1)
