@@ -25,19 +25,19 @@ namespace MiviLin.Elmah.Logic
         /// <summary>
         /// Gets the list of agents
         /// </summary>
-        public IList<Agent> GetAllAgents(int? deathHeartbeats, int? hearthbeatInterval)
+        public IList<Agent> GetAllAgents(int? deathHeartbeats, int? heartbeatInterval)
         {
             if (!deathHeartbeats.HasValue)
                 deathHeartbeats = 6;
 
-            if (!hearthbeatInterval.HasValue)
-                hearthbeatInterval = 30000;
+            if (!heartbeatInterval.HasValue)
+                heartbeatInterval = 30000;
 
             return (from agent in Provider.Context.Agents
                     select new Agent(agent.Name, agent.Description,
                         agent.LastHeartBeat, agent.CreatedOn,
                         (((DateTime.Now - agent.LastHeartBeat).TotalMilliseconds <
-                            (deathHeartbeats * hearthbeatInterval)))
+                            (deathHeartbeats * heartbeatInterval)))
                                 ? true : false
                     )).ToList<Agent>();
 

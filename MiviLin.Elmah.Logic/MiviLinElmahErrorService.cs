@@ -80,8 +80,7 @@ namespace MiviLin.Elmah.Logic
         {
             var errorsInTimeFrame = GetAllCodeErrorsHigherThenLevel0After(dateTime).GroupBy(error => error.ApplicationName).Select(errorGroup => new KeyValuePair<string, int>(errorGroup.Key, errorGroup.Count()));
 
-            var returnList = errorsInTimeFrame.ToList();
-            return returnList.OrderByDescending(pair => pair.Value).ToDictionary(pair => pair.Key, pair => pair.Value);
+            return errorsInTimeFrame.ToList().OrderByDescending(pair => pair.Value).ToDictionary(pair => pair.Key, pair => pair.Value);
         }
 
         public IList<UrlErrorCount> GetUrlErrorCountsForMessagesGroupedByUrl(DateTime dateTime)
@@ -127,9 +126,7 @@ namespace MiviLin.Elmah.Logic
                                             DistinctApplicationErrorCount = errorGroup.Select(error => error.ErrorMessage).Distinct().Count()
                                         });
 
-            IDictionary<string, double> returnList = applications.ToDictionary(application => application.ApplicationName, application => (application.ErrorCount / (end - start).TotalHours) * (1 + (application.DistinctApplicationErrorCount / 10.0)) * application.AverageErrorLevel);
-
-            return returnList;
+            return applications.ToDictionary(application => application.ApplicationName, application => (application.ErrorCount / (end - start).TotalHours) * (1 + (application.DistinctApplicationErrorCount / 10.0)) * application.AverageErrorLevel);
         }
 
         public IDictionary<string, int> GetTopApplications()
@@ -171,8 +168,7 @@ namespace MiviLin.Elmah.Logic
                                    error.UserName,
                                    error.AppliedRules);
 
-            var result = query.Take(100).ToList();
-            return result;
+            return query.Take(100).ToList();
         }
 
         public SearchRecordCollection SearchErrors(ErrorSearchFilter searchFilter, int startRowIndex, int maximumRows)
@@ -182,9 +178,7 @@ namespace MiviLin.Elmah.Logic
 
         public SearchRecordCollection SearchErrors(ErrorSearchFilter searchFilter, DateTime? end, int startRowIndex, int maximumRows)
         {
-            var view = searchFilter.GetSearchView(this.Provider.Context.ELMAH_Errors, end, startRowIndex, maximumRows);
-
-            return view;
+            return searchFilter.GetSearchView(this.Provider.Context.ELMAH_Errors, end, startRowIndex, maximumRows);
         }
 
         public LogStatus SaveError(string errorXml, Guid errorId)
@@ -261,10 +255,9 @@ namespace MiviLin.Elmah.Logic
                 from xpath in this.Provider.Context.XPaths.ToList()
                 where doc.XPathSelectElements(xpath.XPathString).Count() != 0
                 select xpath;
-            var filterRules2 = filterRules.ToList();
 
             // In the end this gets us the list of ErrorFilterRules that match the error applied
-            var appliedFilterResults = from xpath in filterRules2
+            var appliedFilterResults = from xpath in filterRules.ToList()
                                        join errXPathMap in this.Provider.Context.ErrorFilterRuleXPathMaps on xpath.Id equals errXPathMap.XPathId
                                        join errorFilterRule in this.Provider.Context.ErrorFilterRules on errXPathMap.ErrorFilterRuleId equals errorFilterRule.Id
                                        select errorFilterRule;
@@ -275,7 +268,7 @@ namespace MiviLin.Elmah.Logic
         {
             return Provider.Context.ELMAH_Errors.Where(error => error.HappeningTime >= dateTime && error.ErrorLevel > 0
                                                                 && (error.AppliedRules == null || error.AppliedRules != null &&
-                                                                !error.AppliedRules.Contains("Browser is not human")) && error.ErrorType == ErrorSearchFilter.ErrorTypeEnum.Code.ToString());
+                                                                !error.AppliedRules.Contains(Constants.RuleNameBots)) && error.ErrorType == ErrorSearchFilter.ErrorTypeEnum.Code.ToString());
         }
 
         public LogStatus Save(ELMAH_Error error)
