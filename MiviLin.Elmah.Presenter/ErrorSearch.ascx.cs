@@ -228,8 +228,8 @@ namespace MiviLin.Elmah.Presenter
         {
             int searchFilterIndex;
 
-            if (!string.IsNullOrEmpty(Request.QueryString["fsid"]) &&
-                int.TryParse(Request.QueryString["fsid"], out searchFilterIndex))
+            if (!string.IsNullOrEmpty(Request.QueryString[ErrorSearchFilter.QUERY_STRING_SEARCHFILTER_ID]) &&
+                int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_SEARCHFILTER_ID], out searchFilterIndex))
             {
                 var newSearchFilter =
                     Utility.GetSearchFilter(Context, string.Format("SearchFilter{0}", searchFilterIndex));
@@ -257,51 +257,51 @@ namespace MiviLin.Elmah.Presenter
                 var errorType = ErrorSearchFilter.ErrorTypeEnum.All;
                 var userType = ErrorSearchFilter.UserTypeEnum.All;
 
-                if (Request.QueryString["allapp"].IsNotNullOrEmpty() &&
-                    Request.QueryString["allapp"].ToLower() == "true")
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_ALL_APPLICATION].IsNotNullOrEmpty() &&
+                    Request.QueryString[ErrorSearchFilter.QUERY_STRING_ALL_APPLICATION].ToLower() == "true")
                 {
                     allApplications = true;
                     createSearchFilter = true;
                 }
-                if (Request.QueryString["app"].IsNotNullOrEmpty())
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_APPLICATION].IsNotNullOrEmpty())
                 {
-                    applications = Request.QueryString["app"];
+                    applications = Request.QueryString[ErrorSearchFilter.QUERY_STRING_APPLICATION];
                     createSearchFilter = true;
                 }
 
                 int newEnum;
-                if (Request.QueryString["tf"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["tf"], out newEnum))
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_TIME_FRAME].IsNotNullOrEmpty() && int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_TIME_FRAME], out newEnum))
                 {
                     timeFrame = (ErrorSearchFilter.TimeFrameEnum) Enum.ToObject(typeof (ErrorSearchFilter.TimeFrameEnum),
                                                                                 newEnum);
                     createSearchFilter = true;
                 }
 
-                if (Request.QueryString["gv"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["gv"], out newEnum))
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_GROUP_VIEW].IsNotNullOrEmpty() && int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_GROUP_VIEW], out newEnum))
                 {
                     resultGroupView = newEnum.EnumToObject<ErrorSearchFilter.ResultViewGroup>();
                     createSearchFilter = true;
                 }
 
-                if (Request.QueryString["kw"].IsNotNullOrEmpty())
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_KEYWORD].IsNotNullOrEmpty())
                 {
-                    keyword = Request.QueryString["kw"];
+                    keyword = Request.QueryString[ErrorSearchFilter.QUERY_STRING_KEYWORD];
                     createSearchFilter = true;
                 }
 
-                if (Request.QueryString["el"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["el"], out newEnum))
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_ERROR_LEVEL].IsNotNullOrEmpty() && int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_ERROR_LEVEL], out newEnum))
                 {
                     errorLevel = newEnum.EnumToObject<ErrorSearchFilter.ErrorLevelEnum>();
                     createSearchFilter = true;
                 }
 
-                if (Request.QueryString["et"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["et"], out newEnum))
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_ERROR_TYPE].IsNotNullOrEmpty() && int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_ERROR_TYPE], out newEnum))
                 {
                     errorType = newEnum.EnumToObject<ErrorSearchFilter.ErrorTypeEnum>();
                     createSearchFilter = true;
                 }
 
-                if (Request.QueryString["ut"].IsNotNullOrEmpty() && int.TryParse(Request.QueryString["ut"], out newEnum))
+                if (Request.QueryString[ErrorSearchFilter.QUERY_STRING_USER_TYPE].IsNotNullOrEmpty() && int.TryParse(Request.QueryString[ErrorSearchFilter.QUERY_STRING_USER_TYPE], out newEnum))
                 {
                     userType = newEnum.EnumToObject<ErrorSearchFilter.UserTypeEnum>();
                     createSearchFilter = true;

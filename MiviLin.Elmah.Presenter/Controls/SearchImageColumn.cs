@@ -20,17 +20,17 @@ namespace MiviLin.Elmah.Presenter
 
         protected override void Render(HtmlTextWriter writer)
         {
-            var dateSpan = new HtmlGenericControl("span");
-            dateSpan.Attributes.Add("class", "searchimagecol " + FloatDirection.ToString().ToLowerInvariant());
+            var span = new HtmlGenericControl("span");
+            span.Attributes.Add("class", "searchimagecol " + FloatDirection.ToString().ToLowerInvariant());
 
             var htmlImage = new HtmlImage();
             htmlImage.Src = "../img/" + ImageSource;
             htmlImage.Alt = ToolTip;
             htmlImage.Attributes.Add("title", ToolTip);
             htmlImage.Attributes.Add("class", ImageCss);
-            dateSpan.Controls.Add(htmlImage);
+            span.Controls.Add(htmlImage);
 
-            dateSpan.RenderControl(writer);
+            span.RenderControl(writer);
         }
     }
 }
