@@ -18,7 +18,7 @@ namespace MiviLin.Elmah.Logic
             ApplicationName = applicationName;
             ErrorMessage = errorMessage;
             ErrorLevel = errorLevel;
-            GetUserInfo(userName, appliedRules);
+            SetUserInfo(userName, appliedRules);
         }
 
         public Guid Id { get; private set; }
@@ -31,7 +31,7 @@ namespace MiviLin.Elmah.Logic
         public UserTypeEnum UserType { get; private set; }
         public string UserInfo { get; private set; }
 
-        private void GetUserInfo(String user, String rules)
+        private void SetUserInfo(String user, String rules)
         {
             if (String.IsNullOrEmpty(user))
             {
